@@ -10,7 +10,7 @@ public interface IAttachmentSource
     /// The item is passed alongside the attachment so the provider can resolve the attachment
     /// within its own item.
     /// </summary>
-    Task<Stream> OpenAttachmentAsync(WorkItem item, AttachmentInfo attachment, CancellationToken ct);
+    Task<Stream> OpenAttachmentAsync(WorkItem item, AttachmentInfo attachment, CancellationToken ct = default);
 }
 
 /// <summary>A provider whose items carry a fetchable "intermediate view" beyond the
@@ -21,7 +21,7 @@ public interface IArticleSource
     /// Fetched on demand. It is separate from GetDetailAsync so only providers with an intermediate
     /// view implement it.
     /// </summary>
-    Task<ItemDetail> GetArticleAsync(WorkItem item, CancellationToken ct);
+    Task<ItemDetail> GetArticleAsync(WorkItem item, CancellationToken ct = default);
 }
 
 /// <summary>Feed-like discovery of subscriptions from a page or site URL.</summary>
@@ -69,7 +69,7 @@ public interface ICalendarTester
 }
 
 /// <summary>Result of probing a calendar URL: its name and how many upcoming events it holds.</summary>
-public sealed record CalendarTestResult(string Name, int UpcomingCount);
+public sealed record CalendarTestResult(string? Name, int UpcomingCount);
 
 /// <summary>A provider that can record a worklog entry against an item.</summary>
 public interface IWorklogSource
@@ -93,12 +93,12 @@ public interface IChangeNotifier
 public sealed class SourceChangedEventArgs : EventArgs
 {
     /// <summary>Which panel should refresh.</summary>
-    public SourceChangedEventArgs(string panelId) => PanelId = panelId;
+    public SourceChangedEventArgs(string? panelId) => PanelId = panelId;
 
     /// <summary>
     /// Names the panel to refresh, not a source. It is fixed at construction and never changes.
     /// </summary>
-    public string PanelId { get; }
+    public string? PanelId { get; }
 }
 
 /// <summary>Providers with per-item write operations the card surfaces as ToolActions.
@@ -111,7 +111,7 @@ public interface ICompletableSource
 
     /// <summary>Records a completion upstream; recurring items advance to their
     /// next occurrence. Permissions are checked by the caller.</summary>
-    Task CompleteAsync(WorkItem item, CancellationToken ct);
+    Task CompleteAsync(WorkItem item, CancellationToken ct = default);
 }
 
 /// <summary>How a delete resolved. The upstream decides whether a delete is recoverable,
@@ -135,14 +135,14 @@ public interface IDeletableSource
 
     /// <summary>Deletes the item upstream and reports which kind of deletion resolved.
     /// Permissions are checked by the caller.</summary>
-    Task<DeleteOutcome> DeleteAsync(WorkItem item, CancellationToken ct);
+    Task<DeleteOutcome> DeleteAsync(WorkItem item, CancellationToken ct = default);
 }
 
 /// <summary>A provider whose items map to a file on the local disk.</summary>
 public interface ILocalFileSource
 {
     /// <summary>The local path of the item's file.</summary>
-    string GetLocalPath(WorkItem item);
+    string? GetLocalPath(WorkItem item);
 }
 
 /// <summary>Keyword search inside a provider — capability-gated so the host stays provider-agnostic.</summary>
@@ -158,11 +158,11 @@ public interface ISearchableSource
 public interface IReadStateSource
 {
     /// <summary>Marks one of this source's items as read or unread upstream.</summary>
-    Task MarkAsReadAsync(WorkItem item, bool read, CancellationToken ct);
+    Task MarkAsReadAsync(WorkItem item, bool read, CancellationToken ct = default);
 
     /// <summary>Marks every unread item this source surfaces as read upstream.
     /// Permissions are checked by the caller.</summary>
-    Task MarkAllAsReadAsync(PanelSource source, CancellationToken ct);
+    Task MarkAllAsReadAsync(PanelSource source, CancellationToken ct = default);
 }
 
 /// <summary>Message-like read/unread for a single item -- its own capability rather than
@@ -171,5 +171,5 @@ public interface IMessageSource
 {
     /// <summary>Marks one message as read or unread upstream. Permissions are checked
     /// by the caller -- a read-only provider never receives this call.</summary>
-    Task MarkAsReadAsync(WorkItem item, bool read, CancellationToken ct);
+    Task MarkAsReadAsync(WorkItem item, bool read, CancellationToken ct = default);
 }

@@ -24,7 +24,7 @@ public interface ISourceProvider
     /// </summary>
     Task<QueryResult> QueryAsync(PanelSource source, FilterDefinition filter, CancellationToken ct);
 
-    Task<ItemDetail> GetDetailAsync(WorkItem item, CancellationToken ct);
+    Task<ItemDetail> GetDetailAsync(WorkItem item, CancellationToken ct = default);
 
     Task<ProviderHealth> CheckHealthAsync(PanelSource source, CancellationToken ct);
 }

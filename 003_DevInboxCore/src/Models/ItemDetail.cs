@@ -5,7 +5,7 @@ namespace DevInbox.Core.Models;
 public sealed record ItemDetail(
     WorkItem Item,
     IReadOnlyList<DetailField> Fields,
-    string HtmlBody,
+    string? HtmlBody,
     string TextBody)
 {
     /// <summary>
@@ -32,7 +32,7 @@ public sealed record DetailField(string Label, string Value, DateTimeOffset? Dat
     public bool DateOnly { get; init; }
 }
 
-public sealed record AttachmentInfo(string Id, string FileName, long? Size, string ContentType);
+public sealed record AttachmentInfo(string Id, string FileName, long? Size, string ContentType = "application/octet-stream");
 
 public sealed record MessageEnvelope(
     string From,

@@ -31,6 +31,7 @@ public enum BadgeKind
     Info,
     Warning,
     Error,
+    Success,
 }
 
 /// <summary>Outcome of a provider self-test.</summary>

@@ -13,8 +13,8 @@ public sealed record WorkItem(
     string Id,
     string Title,
     DateTimeOffset Timestamp,
-    string Author,
-    string Url,
+    string? Author,
+    string? Url,
     bool IsRead,
     IReadOnlyList<Badge> Badges)
 {
@@ -34,7 +34,7 @@ public sealed record WorkItem(
     /// <summary>
     /// Stays null unless the init accessor runs with a value; the getter above covers that case.
     /// </summary>
-    private readonly string _seenKey;
+    private readonly string? _seenKey;
 
     /// <summary>Last-modified time, where the provider has one. Shown only if it differs.</summary>
     public DateTimeOffset? Updated { get; init; }
@@ -96,13 +96,13 @@ public sealed record WorkItem(
         => new(date.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero);
 
     /// <summary>Plain-text dim subtitle line. Optional — many providers leave it empty.</summary>
-    public string Preview { get; init; }
+    public string? Preview { get; init; }
 
     /// <summary>
     /// The source's own display name, for when more than one source shows at once: account name on
     /// mail, feed name on feed, calendar name on calendar. Empty when there's only one source.
     /// </summary>
-    public string SourceName { get; init; }
+    public string? SourceName { get; init; }
 
     /// <summary>
     /// Has attachments — mail only, and only where the account's transport reports it (the
@@ -115,7 +115,7 @@ public sealed record WorkItem(
     /// category names, so searching matches who a message is <i>to</i>, not just who it's from.
     /// Lowercase, space-joined, and deliberately not displayed anywhere.
     /// </summary>
-    public string SearchText { get; init; }
+    public string? SearchText { get; init; }
 
     /// <summary>
     /// Folder path to this item, least-specific segment first (Inbox / Projects / Open) — what the

@@ -28,7 +28,7 @@ public static partial class MessageThreading
     /// `InReplyTo`/`References`, plus a subject-equality fallback for messages that name no
     /// related id at all) — not a graph walk, because edges can be added in any order.</para>
     /// </summary>
-    public static IReadOnlyDictionary<string, string?> AssignThreads(IEnumerable<ThreadingInfo> messages)
+    public static IReadOnlyDictionary<string, string> AssignThreads(IEnumerable<ThreadingInfo> messages)
     {
         ArgumentNullException.ThrowIfNull(messages);
 
@@ -109,7 +109,7 @@ public static partial class MessageThreading
         }
 
         // Pass 2: each message's thread id = the root of its own node.
-        var result = new Dictionary<string, string?>(StringComparer.Ordinal);
+        var result = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var message in all)
         {
             // The node always exists from pass 1. The thread id is a root node string, which may

@@ -75,11 +75,11 @@ public sealed class SeenItemTracker : ISeenItemTracker
             if (!_panels.TryGetValue(panelId, out var map)) return NewState.None;
             if (!map.TryGetValue(item.SeenKey, out var entry)) return NewState.New;
 
-            // A missing timestamp counts as 0. An entry stored with 0 never reports Updated, even
+            // A missing timestamp counts as 0. An entry stored with 0 never reports Changed, even
             // when a timestamp shows up later.
             var updated = item.Updated?.UtcTicks ?? 0;
             return updated > entry.UpdatedTicks && entry.UpdatedTicks != 0
-                ? NewState.Updated
+                ? NewState.Changed
                 : NewState.None;
         }
     }
