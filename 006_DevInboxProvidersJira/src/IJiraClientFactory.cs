@@ -8,5 +8,5 @@ public interface IJiraClientFactory
     /// <summary>
     /// The secret arrives as a delegate rather than a fixed string.
     /// </summary>
-    IJiraClient Create(JiraOptions options, Func<string> secret);
+    IJiraClient Create(JiraOptions options, Func<string?> secret);
 }

@@ -23,9 +23,9 @@ public sealed class JiraClient : IJiraClient {
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly JiraOptions _options;
-    private readonly Func<string> _secret;
+    private readonly Func<string?> _secret;
 
-    public JiraClient(IHttpClientFactory httpClientFactory, JiraOptions options, Func<string> secret) {
+    public JiraClient(IHttpClientFactory httpClientFactory, JiraOptions options, Func<string?> secret) {
         _httpClientFactory = httpClientFactory;
         _options = options;
         _secret = secret;
@@ -117,13 +117,13 @@ public sealed class JiraClient : IJiraClient {
             + offset.Minutes.ToString("00", CultureInfo.InvariantCulture);
     }
 
-    async Task<T> PostAsync<T>(string path, object body, CancellationToken ct) {
+    async Task<T?> PostAsync<T>(string path, object body, CancellationToken ct) {
         using var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         return await SendAsync<T>(HttpMethod.Post, path, content, ct).ConfigureAwait(false);
     }
 
     public async Task<JiraIssue?> GetIssueAsync(string key, bool withRenderedContent, CancellationToken ct) {
-        var path = $"rest/api/2/issue/{Uri.EscapeDataString(key)}?fields={SearchFields},description,comment";
+        var path = $"rest/api/2/issue/{Uri.EscapeDataString(key)}?fields={SearchFields},description,comment,timetracking";
         if (withRenderedContent) {
             path += "&expand=renderedFields";
         }
@@ -209,7 +209,7 @@ public sealed class JiraClient : IJiraClient {
     void AddAuthentication(HttpRequestMessage request) {
         // Auth modes not listed here send no Authorization header.
         switch (_options.AuthMode) {
-            case JiraAuthMode.PersonalAccessToken:
+            case JiraAuthMode.Token:
                 if (_options.IsCloud) {
                     throw new JiraAuthenticationException(
                         "Jira Cloud does not accept personal access tokens. Choose \"API-Token (Jira Cloud)\" and enter your e-mail address and an API token.");
@@ -218,8 +218,8 @@ public sealed class JiraClient : IJiraClient {
                 // client. An empty secret throws before anything is sent.
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", NonEmptySecret(_secret()));
                 break;
-            case JiraAuthMode.UsernameAndApiToken:
-            case JiraAuthMode.UsernameAndPassword:
+            case JiraAuthMode.ApiToken:
+            case JiraAuthMode.Basic:
                 var credentials = Encoding.UTF8.GetBytes(_options.Username + ":" + NonEmptySecret(_secret()));
                 request.Headers.Authorization =
                     new AuthenticationHeaderValue("Basic", Convert.ToBase64String(credentials));

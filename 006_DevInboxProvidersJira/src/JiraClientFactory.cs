@@ -13,7 +13,7 @@ public sealed class JiraClientFactory : IJiraClientFactory
         this.httpClientFactory = httpClientFactory;
     }
 
-    public IJiraClient Create(JiraOptions options, Func<string> secret)
+    public IJiraClient Create(JiraOptions options, Func<string?> secret)
     {
         // Hands the secret getter over uninvoked, so this factory never reads the secret; every
         // call builds a new client.

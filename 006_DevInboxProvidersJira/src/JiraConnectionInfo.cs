@@ -1,4 +1,4 @@
 namespace DevInbox.Providers.Jira;
 
 /// <summary>Server and user details of a Jira connection.</summary>
-public sealed record JiraConnectionInfo(string ServerTitle, string Version, string UserDisplayName);
+public sealed record JiraConnectionInfo(string ServerTitle, string? Version, string? UserDisplayName);

@@ -5,8 +5,8 @@ namespace DevInbox.Providers.Jira;
 /// <summary>The Jira call failed because of a transport or server problem.</summary>
 public sealed class JiraException : Exception
 {
-    public JiraException(string message, int? statusCode = null, Exception? inner = null)
-        : base(message, inner)
+    public JiraException(string message, int? statusCode = null, Exception? innerException = null)
+        : base(message, innerException)
     {
         StatusCode = statusCode;
     }

@@ -67,6 +67,15 @@ public sealed class JiraFields {
     public string? Duedate { get; set; }
     public string? Description { get; set; }
     public JiraCommentPage? Comment { get; set; }
+    public JiraTimetracking? Timetracking { get; set; }
+}
+
+/// <summary>
+/// Jira's own summary of the logged time, e.g. "3h 20m"; sent only when the request asks for the
+/// timetracking field.
+/// </summary>
+public sealed class JiraTimetracking {
+    public string? TimeSpent { get; set; }
 }
 
 public sealed class JiraRenderedFields {

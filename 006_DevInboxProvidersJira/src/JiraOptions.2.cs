@@ -16,7 +16,7 @@ public interface IJiraClient
 
     Task<int> CountAsync(string jql, CancellationToken ct);
 
-    Task<JiraIssue> GetIssueAsync(string key, bool withRenderedContent, CancellationToken ct);
+    Task<JiraIssue?> GetIssueAsync(string key, bool withRenderedContent, CancellationToken ct);
 
     /// <summary>
     /// The logged time is given in seconds, starting at started; the comment is optional.

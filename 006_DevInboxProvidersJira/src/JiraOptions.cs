@@ -14,7 +14,7 @@ public sealed record JiraOptions
     public Uri BaseUrl { get; init; } = new("https://jira.example.com/");
 
     /// <summary>How the caller authenticates.</summary>
-    public JiraAuthMode AuthMode { get; init; } = JiraAuthMode.Password;
+    public JiraAuthMode AuthMode { get; init; } = JiraAuthMode.Basic;
 
     /// <summary>Login name or an email address.</summary>
     public string Username { get; init; } = string.Empty;

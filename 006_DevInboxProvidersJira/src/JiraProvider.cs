@@ -208,7 +208,7 @@ public sealed partial class JiraProvider : ISourceProvider, IReadStateSource, IS
         ArgumentNullException.ThrowIfNull(item);
 
         // A null result is reported as a JiraException, the same type callers already handle.
-        var issue = await Guarded(client => client.GetIssueAsync(item.Id, includeRendered: true, ct)).ConfigureAwait(false)
+        var issue = await Guarded(client => client.GetIssueAsync(item.Id, withRenderedContent: true, ct)).ConfigureAwait(false)
             ?? throw new JiraException($"{item.Id} was not found or is not visible.");
         var fields = issue.Fields;
 
@@ -264,7 +264,7 @@ public sealed partial class JiraProvider : ISourceProvider, IReadStateSource, IS
         // neutral badge.
         var badgeKind = fields.Status?.StatusCategory?.Key switch
         {
-            "indeterminate" => BadgeKind.Accent,
+            "indeterminate" => BadgeKind.Info,
             "new" => BadgeKind.Success,
             _ => BadgeKind.Neutral,
         };
