@@ -11,7 +11,7 @@ public sealed record ParsedFeed(string Title, IReadOnlyList<FeedEntry> Entries);
 public sealed record FeedEntry(
     string Id,
     string Title,
-    string Link,
+    string? Link,
     string? Author,
     DateTimeOffset? Published,
     DateTimeOffset? Updated,

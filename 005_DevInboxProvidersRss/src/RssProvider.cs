@@ -30,7 +30,7 @@ public sealed partial class RssProvider(
 
     public string Id => ProviderId;
     public string DisplayName => "RSS/Atom";
-    public ProviderKind Kind => ProviderKind.Structured;
+    public ProviderKind Kind => ProviderKind.Feed;
     public FilterSchema FilterSchema => FilterSchema.Feed;
 
     public async Task<QueryResult> QueryAsync(PanelSource source, FilterDefinition filter, CancellationToken ct) {
@@ -48,9 +48,10 @@ public sealed partial class RssProvider(
             var read = readState.ReadIds(feed.Id);
             all.AddRange(state.Entries.Select(e => ToWorkItem(feed, state, e, read.Contains(e.Id), multiFeed)));
         }
-        // Same article in several feeds: first occurrence (list order = feed order) wins
+        // Same article in several feeds: first occurrence (list order = feed order) wins. The article is
+        // known by its link (the Id is feed-scoped), else by its Id
         var items = all
-            .GroupBy(i => i.Id, StringComparer.Ordinal)
+            .GroupBy(i => i.Url ?? i.Id, StringComparer.Ordinal)
             .Select(g => g.First())
             .OrderByDescending(i => i.Timestamp)
             .Take(source.MaxItems)
@@ -128,7 +129,7 @@ public sealed partial class RssProvider(
 
     internal static SmartReader.Article ExtractArticle(Uri url, byte[] html) {
         using var stream = new MemoryStream(html);
-        var reader = new SmartReader.Reader(url.ToString(), stream) { Debug = false, Logging = SmartReader.ReportLevel.None };
+        var reader = new SmartReader.Reader(url.ToString(), stream) { Debug = false, Logging = SmartReader.ReportLevel.Issue };
         SmartReader.Article article;
         try {
             article = reader.GetArticle();
@@ -154,7 +155,7 @@ public sealed partial class RssProvider(
             ? ProviderHealth.Ok
             : failing == source.Sources.Count
                 ? new ProviderHealth(HealthStatus.Error, "All feeds failed.")
-                : new ProviderHealth(HealthStatus.Warning, $"{failing} feed(s) failed."));
+                : new ProviderHealth(HealthStatus.Degraded, $"{failing} feed(s) failed."));
     }
 
     public Task MarkAsReadAsync(WorkItem item, bool read, CancellationToken ct) {
