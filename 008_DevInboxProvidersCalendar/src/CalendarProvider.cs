@@ -50,7 +50,7 @@ public sealed class CalendarProvider : ISourceProvider, ICalendarTester
 
     public string Id => ProviderId;
 
-    public string DisplayName => UiText.Pick(de: "Kalender", en: "Calendar");
+    public string DisplayName => UiText.Pick(german: "Kalender", english: "Calendar");
 
     public ProviderKind Kind => ProviderKind.Calendar;
 
@@ -230,8 +230,8 @@ public sealed class CalendarProvider : ISourceProvider, ICalendarTester
     private static WorkItem ToWorkItem(CalendarAppointment a, SourceRef source, bool showSourceBadge) =>
         new(ProviderId, source.Id, a.Id, a.Summary,
             a.Start, a.Organizer, a.Url?.ToString(),
-            CanAccept: true,
-            Badges: showSourceBadge ? new[] { new Badge(source.Name, BadgeKind.Source) } : Array.Empty<Badge>())
+            IsRead: true,
+            Badges: showSourceBadge ? new[] { new Badge(source.Name, BadgeKind.Neutral) } : Array.Empty<Badge>())
         {
             // "Changed" here means the event itself was — start moved, location or
             // time edited. Per series: a daily standup is not news again every morning.

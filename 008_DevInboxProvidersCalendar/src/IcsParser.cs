@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using DevInbox.Core.Domain;
 using Ical.Net;
 using Ical.Net.CalendarComponents;
 using Ical.Net.DataTypes;
@@ -61,7 +60,7 @@ public static class IcsParser
 
         var name = cal.Properties.Get<string>("X-WR-CALNAME");
         var until = now + lookAhead;
-        var from = new CalDateTime((now - LookBack).UtcDateTime, "UTC", utc: true);
+        var from = new CalDateTime((now - LookBack).UtcDateTime, "UTC", hasTime: true);
         var options = new EvaluationOptions { MaxUnmatchedIncrementsLimit = 1000 };
 
         var list = new List<CalendarAppointment>();

@@ -1,5 +1,3 @@
-using DevInbox.Core.Domain;
-
 namespace DevInbox.Providers.Calendar;
 
 /// <summary>
