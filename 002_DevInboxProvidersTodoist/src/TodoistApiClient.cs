@@ -43,13 +43,19 @@ public sealed class TodoistApiClient
     /// <summary>
     /// Gets all projects available to the authenticated user.
     /// </summary>
-    public async Task<IReadOnlyList<TodoistProject>> GetProjectsAsync(CancellationToken ct)
+    public Task<IReadOnlyList<TodoistProject>> GetProjectsAsync(CancellationToken ct = default) => GetProjectPagesAsync(null, 0, ct);
+
+    /// <summary>
+    /// Reads the page at <paramref name="cursor"/> and, while the response carries a
+    /// "next_cursor", the pages after it (at most MaxPages in all).
+    /// </summary>
+    private async Task<IReadOnlyList<TodoistProject>> GetProjectPagesAsync(string? cursor, int page, CancellationToken ct)
     {
         // Every failure path returns an empty list, so callers cannot tell a failed request from a
         // user with no projects.
         try
         {
-            var url = $"{ApiBaseUrl}/projects";
+            var url = $"{ApiBaseUrl}/projects" + (cursor == null ? "" : $"?cursor={Uri.EscapeDataString(cursor)}");
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiToken);
 
@@ -99,6 +105,10 @@ public sealed class TodoistApiClient
                             _logger.LogInformation("Found 'results' field, deserializing");
                             var projects = JsonSerializer.Deserialize<List<TodoistProject>>(resultsElement.GetRawText(), JsonOptions);
                             _logger.LogInformation("Fetched {Count} projects from Todoist (wrapped 'results' format)", projects?.Count ?? 0);
+                            // A failed later page ends with the pages read so far.
+                            if (root.TryGetProperty("next_cursor", out var next) && next.ValueKind == JsonValueKind.String
+                                && !string.IsNullOrEmpty(next.GetString()) && page + 1 < MaxPages)
+                                return [.. projects ?? [], .. await GetProjectPagesAsync(next.GetString(), page + 1, ct)];
                             return projects ?? new List<TodoistProject>();
                         }
                         
@@ -134,7 +144,7 @@ public sealed class TodoistApiClient
     /// Gets all filters from the user's Sync API.
     /// Stores user language for use in filter requests.
     /// </summary>
-    public async Task<IReadOnlyList<TodoistFilter>> GetFiltersAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<TodoistFilter>> GetFiltersAsync(CancellationToken ct = default)
     {
         // Like the project lookup, errors here produce an empty list rather than an exception.
         try
@@ -212,7 +222,7 @@ public sealed class TodoistApiClient
     /// </summary>
     public async Task<IReadOnlyList<TodoistTask>> GetTasksAsync(
         IEnumerable<string> projectIds,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Projects are fetched one after another. An empty sequence returns an empty list.
         // Repeated IDs are fetched again and their tasks appear twice. A failure for any project
@@ -236,7 +246,7 @@ public sealed class TodoistApiClient
     public async Task<IReadOnlyList<TodoistTask>> GetTasksByFilterAsync(
         string filterQuery,
         string filterId,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // The language is only known after GetFiltersAsync has read a "lang" value from the user
         // data. Before that, the query is sent without it.

@@ -19,14 +19,15 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
 
     public string Id => "todoist";
     public string DisplayName => "Todoist";
-    public ProviderKind Kind => ProviderKind.Todoist;
+    public ProviderKind Kind => ProviderKind.Ticket;
     public FilterSchema FilterSchema => FilterSchema.Ticket;
 
     // Cache for projects
     private Dictionary<string, TodoistProject> _projectCache = [];
     // Cache for filters by ID (filterId -> Filter)
     private Dictionary<string, TodoistFilter> _filterCache = [];
-    // Cache for tasks by project
+    // Cache for tasks by panel (PanelId -> tasks of that panel's latest query), as one provider
+    // serves every panel of an account
     private Dictionary<string, List<TodoistTask>> _taskCache = [];
     private readonly object _cacheLock = new();
 
@@ -99,7 +100,7 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
             {
                 try
                 {
-                    var projectTasks = await _apiClient.GetTasksAsync(new(projectId), ct);
+                    var projectTasks = await _apiClient.GetTasksAsync([projectId], ct);
                     // TryAdd drops a task already collected, so a task in several selected
                     // projects or filters appears once, taken from the first source that returned
                     // it.
@@ -131,30 +132,29 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
                     selectedFilters.Count, string.Join(", ", selectedFilters.Select(f => $"{f.Name}({f.Id})")));
                 lock (_cacheLock)
                 {
-                    // The filter cache holds only the filters matched by the latest query.
-                    _filterCache.Clear();
+                    // The filter cache keeps the filters matched by every panel's queries.
                     foreach (var f in selectedFilters)
                         _filterCache[f.Id] = f;
                 }
 
-                foreach (var filter in selectedFilters)
+                foreach (var savedFilter in selectedFilters)
                 {
-                    if (string.IsNullOrEmpty(filter.Query))
+                    if (string.IsNullOrEmpty(savedFilter.Query))
                     {
-                        _logger.LogWarning("Filter '{FilterName}' has no query", filter.Name);
+                        _logger.LogWarning("Filter '{FilterName}' has no query", savedFilter.Name);
                         continue;
                     }
 
                     try
                     {
-                        var filterTasks = await _apiClient.GetTasksByFilterAsync(filter.Query, filter.Id, ct);
+                        var filterTasks = await _apiClient.GetTasksByFilterAsync(savedFilter.Query, savedFilter.Id, ct);
                         foreach (var task in filterTasks)
                             tasks.TryAdd(task.Id, task);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        _logger.LogWarning(ex, "Failed to fetch tasks for filter {FilterId}", filter.Id);
-                        errors.Add(new SourceError($"filt:{filter.Id}", filter.Name, ex.Message));
+                        _logger.LogWarning(ex, "Failed to fetch tasks for filter {FilterId}", savedFilter.Id);
+                        errors.Add(new SourceError($"filt:{savedFilter.Id}", savedFilter.Name, ex.Message));
                         // Continue with other filters
                     }
                 }
@@ -169,16 +169,9 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
             // Cache everything
             lock (_cacheLock)
             {
-                // The task cache is rebuilt from this query only, grouped by each task's own
-                // ProjectId, including tasks reached through filters. GetDetailAsync, IsRecurring
-                // and MarkAllAsReadAsync see only tasks from the latest query.
-                _taskCache.Clear();
-                foreach (var t in tasks.Values)
-                {
-                    if (!_taskCache.ContainsKey(t.ProjectId))
-                        _taskCache[t.ProjectId] = [];
-                    _taskCache[t.ProjectId].Add(t);
-                }
+                // This panel's entry is replaced by this query, including tasks reached through
+                // filters; other panels keep theirs for GetDetailAsync and IsRecurring.
+                _taskCache[source.PanelId] = [.. tasks.Values];
             }
 
             // Resolve project names for items
@@ -219,6 +212,7 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
                     t.Id,
                     t.Content,
                     t.UpdatedAt,
+                    Author: null,
                     Url: t.Url,
                     IsRead: isRead,
                     Badges: badges) { SourceName = projectName, Preview = preview, Due = DueOf(t.Due, out var allDay), IsDueAllDay = allDay };
@@ -283,7 +277,7 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
         return null;
     }
 
-    public async Task<ItemDetail?> GetDetailAsync(WorkItem item, CancellationToken ct)
+    public async Task<ItemDetail> GetDetailAsync(WorkItem item, CancellationToken ct)
     {
         var task = GetCachedTask(item.Id);
         if (task == null)
@@ -329,7 +323,7 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
     public async Task<ProviderHealth> CheckHealthAsync(PanelSource source, CancellationToken ct)
     {
         if (_apiClient == null)
-            return new ProviderHealth(HealthStatus.NotConfigured, "Not configured");
+            return new ProviderHealth(HealthStatus.Error, "Not configured");
 
         // Returns an error text, or null on success.
         var error = await _apiClient.TestConnectionAsync(ct);
@@ -363,19 +357,13 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
 
     public async Task MarkAllAsReadAsync(PanelSource source, CancellationToken ct)
     {
-        // Collect all task IDs from cached tasks for this panel's sources
-        var sourceIds = source.Sources
-            .Select(s => s.Id.StartsWith("proj:", StringComparison.Ordinal) ? s.Id["proj:".Length..] : s.Id)
-            .ToList();
+        // Collect all task IDs from this panel's cached tasks, from projects and filters alike
         lock (_cacheLock)
         {
-            foreach (var sourceId in sourceIds)
+            if (_taskCache.TryGetValue(source.PanelId, out var tasks))
             {
-                if (_taskCache.TryGetValue(sourceId, out var tasks))
-                {
-                    foreach (var task in tasks)
-                        _readStore.MarkAsRead(task.Id);
-                }
+                foreach (var task in tasks)
+                    _readStore.MarkAsRead(task.Id);
             }
         }
         _readStore.Save();

@@ -14,7 +14,20 @@ public sealed class TodoistReadStore
     private const string StorageName = "todoist-read";
     private const int MaxEntriesPerTask = 5000; // Maximum read state entries
 
-    private Dictionary<string, HashSet<string>> _readTasks = new();
+    private Dictionary<string, HashSet<string>>? _readTasks;
+
+    /// <summary>
+    /// Loaded on first use (as GitHubReadStore), unless Initialize ran before.
+    /// </summary>
+    private Dictionary<string, HashSet<string>> ReadTasks
+    {
+        get
+        {
+            if (_readTasks == null)
+                Initialize();
+            return _readTasks!;
+        }
+    }
 
     public TodoistReadStore(IStateStore stateStore, ILogger<TodoistReadStore> logger)
     {
@@ -42,7 +55,7 @@ public sealed class TodoistReadStore
     {
         // Searches every bucket, not just "all", so ids under any other key in loaded state also
         // count as read.
-        foreach (var taskSet in _readTasks.Values)
+        foreach (var taskSet in ReadTasks.Values)
         {
             if (taskSet.Contains(taskId))
             {
@@ -55,10 +68,10 @@ public sealed class TodoistReadStore
     public void MarkAsRead(string taskId)
     {
         var key = "all";
-        if (!_readTasks.TryGetValue(key, out var taskSet))
+        if (!ReadTasks.TryGetValue(key, out var taskSet))
         {
             taskSet = new HashSet<string>();
-            _readTasks[key] = taskSet;
+            ReadTasks[key] = taskSet;
         }
         taskSet.Add(taskId);
 
@@ -79,7 +92,7 @@ public sealed class TodoistReadStore
     public void MarkAsUnread(string taskId)
     {
         // Removes the id from every bucket, matching IsRead's search across all of them.
-        foreach (var taskSet in _readTasks.Values)
+        foreach (var taskSet in ReadTasks.Values)
         {
             taskSet.Remove(taskId);
         }
@@ -89,7 +102,7 @@ public sealed class TodoistReadStore
     {
         try
         {
-            _stateStore.Save(StorageName, _readTasks);
+            _stateStore.Save(StorageName, ReadTasks);
         }
         catch (Exception ex)
         {
@@ -101,6 +114,6 @@ public sealed class TodoistReadStore
     public void Clear()
     {
         // Clears memory only; stored state stays until Save runs.
-        _readTasks.Clear();
+        ReadTasks.Clear();
     }
 }

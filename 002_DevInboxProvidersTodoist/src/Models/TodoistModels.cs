@@ -46,6 +46,12 @@ public sealed record TodoistProject(
     [property: JsonPropertyName("url")] string? Url
 );
 
+/// <summary>
+/// Todoist saved filter (from the Sync API).
+/// </summary>
+[JsonConverter(typeof(TodoistFilterConverter))]
+public sealed record TodoistFilter(string Id, string Name, string? Query, string? Color, int Order);
+
 public sealed record TodoistDue(
     [property: JsonPropertyName("date")] string? Date,
     [property: JsonPropertyName("datetime")] DateTimeOffset? DateTime,
