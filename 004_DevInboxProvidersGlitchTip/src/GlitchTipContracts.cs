@@ -18,6 +18,15 @@ public sealed class GlitchTipProject
     public string? Platform { get; set; }
 }
 
+/// <summary>GlitchTip organization: every panel of a connection is scoped by its slug.</summary>
+public sealed class GlitchTipOrganization
+{
+    [JsonConverter(typeof(StringOrNumberConverter))]
+    public string Id { get; set; } = string.Empty;
+    public string Slug { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
 /// <summary>The group-level view GlitchTip's UI renders: a fingerprint-grouped issue.</summary>
 public sealed class GlitchTipIssue
 {

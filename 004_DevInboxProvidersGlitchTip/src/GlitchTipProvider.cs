@@ -39,7 +39,7 @@ public sealed class GlitchTipProvider : ISourceProvider, IReadStateSource
 
     public string Id => ProviderId;
     public string DisplayName => "GlitchTip";
-    public ProviderKind Kind => ProviderKind.ErrorTracking;
+    public ProviderKind Kind => ProviderKind.Ticket;
     public FilterSchema FilterSchema => FilterSchema.Ticket;
     public bool IsConfigured => _client is not null;
 
@@ -251,7 +251,7 @@ public sealed class GlitchTipProvider : ISourceProvider, IReadStateSource
     /// </summary>
     internal static Badge? LevelBadge(string? level) => level?.ToLowerInvariant() switch
     {
-        "fatal" => new Badge("Fatal", BadgeKind.Danger, "Level: fatal"),
+        "fatal" => new Badge("Fatal", BadgeKind.Error, "Level: fatal"),
         "warning" => new Badge(UiText.Pick("Warnung", "Warning"), BadgeKind.Warning, "Level: warning"),
         "info" => new Badge("Info", BadgeKind.Info, "Level: info"),
         "debug" => new Badge("Debug", BadgeKind.Neutral, "Level: debug"),

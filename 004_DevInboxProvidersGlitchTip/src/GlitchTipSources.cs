@@ -1,5 +1,3 @@
-using DevInbox.Core;
-
 namespace DevInbox.Providers.GlitchTip;
 
 /// <summary>

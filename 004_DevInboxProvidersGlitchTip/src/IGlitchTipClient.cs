@@ -18,5 +18,5 @@ public interface IGlitchTipClientFactory
     /// The token comes as a delegate, so a client can fetch a current value when needed rather than
     /// one fixed at creation.
     /// </summary>
-    IGlitchTipClient Create(GlitchTipOptions options, Func<string> token);
+    IGlitchTipClient Create(GlitchTipOptions options, Func<string?> token);
 }
