@@ -25,9 +25,9 @@ public sealed class LayoutInitializer : ILayoutUpdateStrategy
         }
 
         var panel = anchorableToShow.Content as PanelViewModel;
-        // Publisher panels go to the left column. All other content goes to the right, including
+        // Feed panels go to the left column. All other content goes to the right, including
         // content that is not a PanelViewModel, because its Kind is then null.
-        var targetName = panel?.Kind == DevInbox.Core.Models.ProviderKind.Publisher ? "LeftPane" : "RightPane";
+        var targetName = panel?.Kind == DevInbox.Core.Models.ProviderKind.Feed ? "LeftPane" : "RightPane";
 
         // Columns are found by the names the XAML gives them. A restored or rearranged layout may
         // lack one, so it is recreated.

@@ -3,7 +3,6 @@ using AvalonDock.Core;
 using AvalonDock.Layout;
 using AvalonDock.Serializer.Xml;
 using AvalonDock.Themes;
-using DevInbox.Core.Providers;
 using DevInbox.Shell.Controls;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Settings;
