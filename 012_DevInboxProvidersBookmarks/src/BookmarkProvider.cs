@@ -20,7 +20,7 @@ public sealed partial class BookmarkProvider : ISourceProvider
     public string DisplayName => UiText.Pick("Lesezeichen", "Bookmarks");
 
     /// <inheritdoc />
-    public ProviderKind Kind => ProviderKind.Bookmarks;
+    public ProviderKind Kind => ProviderKind.Bookmark;
 
     /// <inheritdoc />
     public FilterSchema FilterSchema => FilterSchema.Bookmark;
@@ -66,7 +66,7 @@ public sealed partial class BookmarkProvider : ISourceProvider
             fields.Add(new DetailField("Website", item.Url));
         }
 
-        return Task.FromResult(new ItemDetail(item, fields));
+        return Task.FromResult(new ItemDetail(item, fields, null, string.Empty));
     }
 
     /// <inheritdoc />
@@ -132,7 +132,9 @@ public sealed partial class BookmarkProvider : ISourceProvider
             string.IsNullOrWhiteSpace(bookmark.Name) ? url.Host : bookmark.Name,
             DateTimeOffset.UnixEpoch,
             null,
-            url.AbsoluteUri)
+            url.AbsoluteUri,
+            true,
+            [])
         {
             Folder = bookmark.Folder,
             SourceName = bookmark.Folder.Count > 0 ? FolderText(bookmark.Folder) : null,
