@@ -59,7 +59,7 @@ public sealed class FolderProvider : ISourceProvider, IReadStateSource, ILocalFi
 
     public string DisplayName => UiText.Pick("Ordner", "Folders");
 
-    public ProviderKind Kind => ProviderKind.Folder;
+    public ProviderKind Kind => ProviderKind.File;
 
     public FilterSchema FilterSchema => FilterSchema.Folder;
 
@@ -298,7 +298,7 @@ public sealed class FolderProvider : ISourceProvider, IReadStateSource, ILocalFi
         // Ids trimmed from the capped read store show as unread again.
         var read = _readState.IsRead(f.Id);
         IReadOnlyList<Badge> badges = showSourceBadge
-            ? [new Badge(folder.Name, BadgeKind.Folder)]
+            ? [new Badge(folder.Name, BadgeKind.Neutral)]
             : [];
 
         // A file "logs/a.txt" of 2,048 bytes gets the preview "logs · 2.0 KB", and one at the root
@@ -309,10 +309,10 @@ public sealed class FolderProvider : ISourceProvider, IReadStateSource, ILocalFi
             f.Id,
             f.Name,
             f.Arrived,
-            repository: null,
-            branch: null,
-            isRead: read,
-            badges: badges)
+            Author: null,
+            Url: null,
+            IsRead: read,
+            Badges: badges)
         {
             // Ordering keeps using "newest file first" (Arrived), which is
             // what an inbox of dropped files means. Updated is the separate,
