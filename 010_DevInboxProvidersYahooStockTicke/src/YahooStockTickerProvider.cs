@@ -21,7 +21,7 @@ public sealed class YahooStockTickerProvider : ISourceProvider
 
     public string DisplayName => UiText.Pick("Börsenticker", "Stock ticker");
 
-    public ProviderKind Kind => ProviderKind.StockTicker;
+    public ProviderKind Kind => ProviderKind.Quote;
 
     public FilterSchema FilterSchema => FilterSchema.Quote;
 
