@@ -33,7 +33,7 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
     /// <summary>
     /// Worklogs are kept only in memory and are gone when the instance is.
     /// </summary>
-    private readonly List<(string ItemId, DateTimeOffset Started, TimeSpan Duration, string Comment)> _worklogs = [];
+    private readonly List<(string ItemId, DateTimeOffset Started, TimeSpan Duration, string? Comment)> _worklogs = [];
 
     public DemoJiraProvider(TimeProvider time)
     {
@@ -54,12 +54,12 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
         DateTimeOffset now = time.GetUtcNow();
         _tickets =
         [
-            new("OPS-412", de ? "Zertifikat für api-gateway erneuern" : "Renew the certificate for api-gateway", doing, BadgeKind.Attention, de ? "Hoch" : "High", "Anna Berger", now.AddMinutes(-12), InitiallyRead: true, DueInDays: 0),
-            new("DEV-231", de ? "Retry-Logik im Exporter" : "Retry logic in the exporter", review, BadgeKind.Attention, de ? "Mittel" : "Medium", "Jonas Weber", now.AddMinutes(-48), InitiallyRead: false),
+            new("OPS-412", de ? "Zertifikat für api-gateway erneuern" : "Renew the certificate for api-gateway", doing, BadgeKind.Info, de ? "Hoch" : "High", "Anna Berger", now.AddMinutes(-12), InitiallyRead: true, DueInDays: 0),
+            new("DEV-231", de ? "Retry-Logik im Exporter" : "Retry logic in the exporter", review, BadgeKind.Info, de ? "Mittel" : "Medium", "Jonas Weber", now.AddMinutes(-48), InitiallyRead: false),
             new("OPS-419", de ? "Login-Fehler nach Update" : "Login error after update", open, BadgeKind.Error, de ? "Höchste" : "Highest", null, now.AddHours(-2), InitiallyRead: false, DueInDays: 1),
-            new("DEV-198", de ? "Build auf .NET 10 umstellen" : "Move the build to .NET 10", doing, BadgeKind.Attention, de ? "Mittel" : "Medium", "Lea Hoffmann", now.AddHours(-5), InitiallyRead: true),
+            new("DEV-198", de ? "Build auf .NET 10 umstellen" : "Move the build to .NET 10", doing, BadgeKind.Info, de ? "Mittel" : "Medium", "Lea Hoffmann", now.AddHours(-5), InitiallyRead: true),
             new("DEV-245", de ? "Dunkles Design: Kontrast der Badges" : "Dark theme: contrast of badges", toDo, BadgeKind.Error, de ? "Niedrig" : "Low", "Jonas Weber", now.AddHours(-26), InitiallyRead: true),
-            new("OPS-402", de ? "Monitoring-Alarm für Plattenplatz" : "Monitoring alert for disk space", doing, BadgeKind.Attention, de ? "Mittel" : "Medium", "Tobias Schulz", now.AddHours(-30), InitiallyRead: true),
+            new("OPS-402", de ? "Monitoring-Alarm für Plattenplatz" : "Monitoring alert for disk space", doing, BadgeKind.Info, de ? "Mittel" : "Medium", "Tobias Schulz", now.AddHours(-30), InitiallyRead: true),
             new("DEV-260", de ? "Feed-Panel: OPML-Import" : "Feed panel: OPML import", toDo, BadgeKind.Error, de ? "Niedrig" : "Low", null, now.AddDays(-3), InitiallyRead: true),
             new("OPS-377", de ? "Passwörter der Servicekonten rotieren" : "Rotate the service account passwords", toDo, BadgeKind.Error, de ? "Hoch" : "High", "Anna Berger", now.AddDays(-4), InitiallyRead: true, DueInDays: -2),
         ];
@@ -67,7 +67,7 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
 
     public string Id => ProviderId;
     public string DisplayName => "Demo-Jira";
-    public ProviderKind Kind => ProviderKind.Jira;
+    public ProviderKind Kind => ProviderKind.Ticket;
     public FilterSchema FilterSchema => FilterSchema.Ticket;
 
     public Task<QueryResult> QueryAsync(PanelSource source, FilterDefinition filter, CancellationToken ct)
@@ -91,7 +91,7 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
             new("Status", ticket.Status, null),
             new("Priority", ticket.Priority, null),
             new("Assignee", ticket.Assignee ?? UiText.Pick("Nicht zugewiesen", "Unassigned"), null),
-            DetailField.ForDate("Updated", ticket.Updated, editableMarker: false),
+            DetailField.ForDate("Updated", ticket.Updated),
         };
         string text = UiText.Pick(
             $"Demo-Ticket {ticket.Key}. Mit dem Timer (T) die Zeit erfassen und über „Zeiten buchen …“ als Worklog buchen.",
@@ -116,7 +116,7 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
         return Task.CompletedTask;
     }
 
-    public Task AddWorklogAsync(string itemId, DateTimeOffset started, TimeSpan duration, string comment, CancellationToken ct)
+    public Task AddWorklogAsync(string itemId, DateTimeOffset started, TimeSpan duration, string? comment, CancellationToken ct)
     {
         _ = Find(itemId); // throws if the ticket is unknown
         lock (_lock)

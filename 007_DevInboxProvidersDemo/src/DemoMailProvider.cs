@@ -23,7 +23,7 @@ public sealed class DemoMailProvider : ISourceProvider, IMessageSource, IDeletab
 
     public string Id => ProviderId;
     public string DisplayName => "Demo-Mail";
-    public ProviderKind Kind => ProviderKind.Mail;
+    public ProviderKind Kind => ProviderKind.Message;
     public FilterSchema FilterSchema => FilterSchema.Mail;
 
     public Task<QueryResult> QueryAsync(PanelSource source, FilterDefinition filter, CancellationToken ct)
@@ -100,15 +100,15 @@ public sealed class DemoMailProvider : ISourceProvider, IMessageSource, IDeletab
     public event EventHandler<SourceChangedEventArgs>? SourcesChanged;
 
     private WorkItem ToWorkItem(DemoMail m, string folderName) => new(
-        providerId: ProviderId,
-        sourceId: m.Folder,
-        id: m.Id,
-        title: m.Subject,
-        timestamp: m.Date,
-        sender: SenderName(m.From),
-        url: null,
-        isRead: m.Seen,
-        badges: [])
+        ProviderId: ProviderId,
+        SourceId: m.Folder,
+        Id: m.Id,
+        Title: m.Subject,
+        Timestamp: m.Date,
+        Author: SenderName(m.From),
+        Url: null,
+        IsRead: m.Seen,
+        Badges: [])
     {
         SeenKey = m.MessageId,
         Preview = HtmlText.FirstLine(m.Body.Replace(_store.Greeting, "", StringComparison.Ordinal), 200),
@@ -128,23 +128,23 @@ public sealed class DemoMailProvider : ISourceProvider, IMessageSource, IDeletab
                 new DetailField("To", m.To, null),
                 DetailField.ForDate("Date", m.Date),
             ],
-            url: null,
-            body: m.Body)
+            HtmlBody: null,
+            TextBody: m.Body)
         {
             Envelope = new MessageEnvelope(
-                sender: m.From,
-                recipients: [m.To],
-                ccRecipients: [],
-                subject: m.Subject,
-                sentAt: m.Date),
+                From: m.From,
+                To: [m.To],
+                Cc: [],
+                Subject: m.Subject,
+                Date: m.Date),
         };
 
         // At most one attachment is ever listed, so OpenAttachmentAsync returns the same text
         // whichever attachment it is given.
-        detail.Attachments = m.HasAttachment
+        detail = detail with { Attachments = m.HasAttachment
             ? [new AttachmentInfo("1",
                 UiText.Pick("Bericht.txt", "Report.txt"), 64, "text/plain")]
-            : [];
+            : [] };
 
         return detail;
     }

@@ -21,7 +21,7 @@ public sealed class DemoTodoistProvider : ISourceProvider, IReadStateSource,
 
     public string Id => ProviderId;
     public string DisplayName => "Demo-Todoist";
-    public ProviderKind Kind => ProviderKind.Task;
+    public ProviderKind Kind => ProviderKind.Ticket;
     public FilterSchema FilterSchema => FilterSchema.Ticket;
 
     public Task<QueryResult> QueryAsync(PanelSource source, FilterDefinition filter, CancellationToken ct)
@@ -80,10 +80,10 @@ public sealed class DemoTodoistProvider : ISourceProvider, IReadStateSource,
 
     private static WorkItem ToWorkItem(DemoTask t) => new(
         ProviderId, t.ProjectId, t.Id, t.Title, t.Created,
-        sender: null,
-        url: $"https://todoist.com/app/task/{t.Id}",
-        isRead: t.Read,
-        badges: PriorityBadges(t.Priority))
+        Author: null,
+        Url: $"https://todoist.com/app/task/{t.Id}",
+        IsRead: t.Read,
+        Badges: PriorityBadges(t.Priority))
     {
         Preview = t.Description,
         Due = t.DueDate is { } d ? WorkItem.AllDayDue(DateOnly.FromDateTime(d.DateTime)) : null,
@@ -98,21 +98,21 @@ public sealed class DemoTodoistProvider : ISourceProvider, IReadStateSource,
             new("Project", t.ProjectName, null),
         };
         // Priority 1 is the default and gets neither a field nor a badge (see PriorityBadges);
-        // from 2 upward it shows as "P2" and so on.
+        // as in Todoist, 4 (urgent) shows as "P1", 3 as "P2" and 2 as "P3".
         if (t.Priority > 1)
-            fields.Add(new DetailField("Priority", $"P{t.Priority}", null));
+            fields.Add(new DetailField("Priority", $"P{5 - t.Priority}", null));
         if (t.DueDate is not null)
             fields.Add(DetailField.ForDate("Due", t.DueDate.Value));
 
         return new ItemDetail(item, fields,
-            url: null,
-            body: t.Description ?? string.Empty);
+            HtmlBody: null,
+            TextBody: t.Description ?? string.Empty);
     }
 
     private static IReadOnlyList<Badge> PriorityBadges(int priority) =>
         priority <= 1
             ? []
-            : [new Badge($"P{priority}", BadgeKind.Priority)];
+            : [new Badge($"P{5 - priority}", BadgeKind.Warning)];
 
     private DemoTask Find(WorkItem item)
     {
