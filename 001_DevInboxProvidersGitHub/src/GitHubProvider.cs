@@ -62,7 +62,7 @@ public sealed class GitHubProvider : ISourceProvider, IReadStateSource
 
     public string Id => ProviderId;
     public string DisplayName => "GitHub";
-    public ProviderKind Kind => ProviderKind.GitHub;
+    public ProviderKind Kind => ProviderKind.Ticket;
     public FilterSchema FilterSchema => FilterSchema.Ticket;
 
     // ------------------------------------------------------------------
@@ -314,8 +314,7 @@ public sealed class GitHubProvider : ISourceProvider, IReadStateSource
         }, PullRequestFields(pr), prHtml, HtmlText.ToPlainText(prHtml));
 
         // The body is rendered GitHub HTML; images in it need remote content on.
-        detail.HasRemoteContent = HtmlText.HasRemoteResources(prHtml);
-        return detail;
+        return detail with { HasRemoteContent = HtmlText.HasRemoteResources(prHtml) };
     }
 
     // ------------------------------------------------------------------
@@ -659,12 +658,12 @@ public sealed class GitHubProvider : ISourceProvider, IReadStateSource
 
         if (pr.Mergeable == "CONFLICTING")
         {
-            return new Badge(UiText.Pick("Konflikt", "Conflict"), BadgeKind.Conflict, UiText.Pick("Merge-Konflikt mit dem Ziel-Branch", "Merge conflict with the target branch"));
+            return new Badge(UiText.Pick("Konflikt", "Conflict"), BadgeKind.Warning, UiText.Pick("Merge-Konflikt mit dem Ziel-Branch", "Merge conflict with the target branch"));
         }
 
         if (pr.ReviewDecision == "CHANGES_REQUESTED")
         {
-            return new Badge(UiText.Pick("Änderungen", "Changes"), BadgeKind.Conflict, UiText.Pick("Änderungen angefragt", "Changes requested"));
+            return new Badge(UiText.Pick("Änderungen", "Changes"), BadgeKind.Warning, UiText.Pick("Änderungen angefragt", "Changes requested"));
         }
 
         if (pr.IsDraft)
@@ -674,7 +673,7 @@ public sealed class GitHubProvider : ISourceProvider, IReadStateSource
 
         if (IsReadyToMerge(pr))
         {
-            return new Badge(UiText.Pick("Bereit", "Ready"), BadgeKind.OK, UiText.Pick("Freigegeben, Checks grün, keine Konflikte", "Approved, checks green, no conflicts"));
+            return new Badge(UiText.Pick("Bereit", "Ready"), BadgeKind.Success, UiText.Pick("Freigegeben, Checks grün, keine Konflikte", "Approved, checks green, no conflicts"));
         }
 
         return pr.ChecksState is "PENDING" or "EXPECTED"
