@@ -230,6 +230,14 @@ public class DockingManager : ContentControl
         header.Children.Add(close);
         tab = new TabItem { Header = header, Content = new ContentPresenter { Content = content.Content }, Tag = content };
         tab.SetBinding(VisibilityProperty, new Binding(nameof(LayoutItem.IsVisible)) { Source = item, Converter = new BooleanToVisibilityConverter() });
+        // A hidden tab's content would stay on show while it is selected: its pane moves to the first tab still shown.
+        tab.IsVisibleChanged += (_, _) =>
+        {
+            if (tab.Visibility != Visibility.Visible && tab.IsSelected && tab.Parent is TabControl tabs)
+            {
+                tabs.SelectedItem = tabs.Items.OfType<TabItem>().FirstOrDefault(t => t.Visibility == Visibility.Visible);
+            }
+        };
         _tabs[content] = tab;
         return tab;
     }
