@@ -6,26 +6,9 @@ using DevInbox.Providers.Bookmarks;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Settings;
 using DevInbox.Shell.ViewModels;
-using DevInbox.Shell.Views;
-using DevInbox.Shell.Views.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DevInbox.Shell.Modules;
-
-/// <summary>The seam the shell offers on the bookmarks panel's behalf.</summary>
-internal interface IBookmarkDialogs
-{
-    bool EditPanel(BookmarkPanelSettings panel, bool isNew);
-}
-
-internal sealed class BookmarkDialogs(IDialogService dialogs) : IBookmarkDialogs
-{
-    public bool EditPanel(BookmarkPanelSettings panel, bool isNew)
-    {
-        BookmarkPanelDialog dialog = new(new BookmarkPanelDialogViewModel(panel, dialogs, isNew));
-        return DialogService.ShowModal(dialog);
-    }
-}
 
 /// <summary>The bookmarks module.</summary>
 public sealed class BookmarkModule(IBookmarkDialogs dialogs) : ISourceModule
@@ -87,7 +70,7 @@ public sealed class BookmarkModule(IBookmarkDialogs dialogs) : ISourceModule
         => settings.BookmarkPanels().Select(panel => new PanelDefinition(
             panel.Id,
             panel.Name,
-            ProviderKind.Bookmarks,
+            ProviderKind.Bookmark,
             Id,
             panel.Sources(),
             TimeSpan.FromHours(1),
@@ -113,7 +96,7 @@ public sealed class BookmarkModule(IBookmarkDialogs dialogs) : ISourceModule
         [],
         null);
 
-    public void Add(string accountId, IModuleHost host)
+    public void Add(string? accountId, IModuleHost host)
     {
         ArgumentNullException.ThrowIfNull(host);
 

@@ -52,7 +52,7 @@ public sealed class FolderModule(IFolderDialogs dialogs) : ISourceModule
         return demo ? [] : settings.FolderPanels().Select(panel => new PanelDefinition(
             panel.Id,
             panel.Name,
-            ProviderKind.Files,
+            ProviderKind.File,
             "folder",
             [.. panel.Folders.Select(f => new SourceRef(
                 f.Id,

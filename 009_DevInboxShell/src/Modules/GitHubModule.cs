@@ -10,7 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http.Resilience;
 using Microsoft.Extensions.Options;
-using Polly.Retry;
+using Polly;
 
 public static class GitHubSettingsExtensions
 {
@@ -27,32 +27,6 @@ public static class GitHubSettingsExtensions
     {
         return settings.GitHubConnections()
             .Find(g => g.Panels.Exists(p => p.Id == panelId));
-    }
-}
-
-internal sealed class GitHubDialogs : IGitHubDialogs
-{
-    private readonly IServiceProvider _services;
-    private readonly ICredentialStore _credentials;
-
-    public GitHubDialogs(IServiceProvider services, ICredentialStore credentials)
-    {
-        _services = services;
-        _credentials = credentials;
-    }
-
-    public bool EditConnection(GitHubSettings github)
-    {
-        var testConnection = _services.GetRequiredService<IGitHubConnector>();
-        var dialog = new Views.Dialogs.GitHubConnectionDialog(new GitHubConnectionDialogViewModel(github, testConnection, _credentials));
-        return Views.DialogService.ShowModal(dialog);
-    }
-
-    public bool EditPanel(GitHubPanelSettings panel, string connectionId, bool isNew)
-    {
-        var lookups = _services.GetRequiredService<IGitHubConnector>();
-        var dialog = new Views.Dialogs.GitHubPanelDialog(new GitHubPanelDialogViewModel(panel, lookups, connectionId, isNew));
-        return Views.DialogService.ShowModal(dialog);
     }
 }
 
@@ -209,7 +183,7 @@ public sealed class GitHubModule : ConnectionModule<GitHubSettings, GitHubPanelS
             .SelectMany(connection => connection.Panels, (connection, panel) => (connection, panel))
             .Select(a => (a.connection, a.panel, sources: a.panel.Sources()))
             .Where(a => a.sources.Count > 0)
-            .Select(a => new PanelDefinition(a.panel.Id, a.panel.Name, ProviderKind.Host, "github", a.sources,
+            .Select(a => new PanelDefinition(a.panel.Id, a.panel.Name, ProviderKind.Ticket, "github", a.sources,
                 TimeSpan.FromMinutes(Math.Max(1, a.panel.RefreshMinutes)),
                 Math.Clamp(a.panel.MaxItems, 10, 1000), a.panel.FlashTaskbar, a.panel.Notifications, FeedDisplay.FeedText)
             {

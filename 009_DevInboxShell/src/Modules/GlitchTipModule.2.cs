@@ -113,14 +113,14 @@ public sealed class GlitchTipModule : ConnectionModule<GlitchTipSettings, Glitch
             .SelectMany(connection => connection.Panels, (connection, panel) => new PanelDefinition(
                 panel.Id,
                 panel.Name,
-                DevInbox.Core.Models.ProviderKind.Bug,
+                DevInbox.Core.Models.ProviderKind.Ticket,
                 ProviderId: "glitchtip",
                 panel.Sources(),
                 TimeSpan.FromMinutes(Math.Max(1, panel.RefreshMinutes)),
                 Math.Clamp(panel.MaxItems, 10, 1000),
                 panel.FlashTaskbar,
                 panel.Notifications,
-                InitialDisplay: FeedDisplay.FeedText)
+                FeedDisplay: FeedDisplay.FeedText)
             {
                 // Ties the panel to the provider synced under the connection's Id.
                 AccountId = connection.Id,

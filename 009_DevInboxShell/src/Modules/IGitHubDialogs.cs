@@ -23,7 +23,7 @@ public interface IGitHubConnector
     /// CountAsync works from a stored connection id, while TestAsync takes a raw host and an
     /// optional token.
     /// </summary>
-    Task<int> CountAsync(string connectionId, string address, CancellationToken ct);
+    Task<int> CountAsync(string connectionId, string address, CancellationToken ct = default);
 
     /// <summary>
     /// 从 gh 自己的登录态读令牌（没有读到则为 <c>null</c>）。

@@ -8,9 +8,9 @@ public interface IGlitchTipConnector
     /// <summary>
     /// Takes URL and token directly, unlike the calls keyed by connection id.
     /// </summary>
-    Task<IReadOnlyList<GlitchTipOrganization>> TestAsync(string baseUrl, string token, CancellationToken ct);
+    Task<IReadOnlyList<GlitchTipOrganization>> TestAsync(string baseUrl, string token, CancellationToken ct = default);
 
-    Task<IReadOnlyList<GlitchTipProject>> GetProjectsAsync(string connectionId, CancellationToken ct);
+    Task<IReadOnlyList<GlitchTipProject>> GetProjectsAsync(string connectionId, CancellationToken ct = default);
 
-    Task<int> CountAsync(string connectionId, string address, CancellationToken ct);
+    Task<int> CountAsync(string connectionId, string address, CancellationToken ct = default);
 }

@@ -65,7 +65,7 @@ public interface ISourceModule
     /// The labelled account this module's source belongs to, for the panel menu position label, or
     /// null for a source without one (configs and file feeds). Defaults to null.
     /// </summary>
-    string? AccountLabel(UserSettings settings, string providerId, string accountId) => null;
+    string? AccountLabel(UserSettings settings, string providerId, string? accountId) => null;
 
     /// <summary>
     /// The commands this module exposes to the shell, in the order they should be listed. Empty by
@@ -83,21 +83,21 @@ public interface ISourceModule
     IEnumerable<PanelDefinition> BuildPanels(UserSettings settings, bool demo);
 
     /// <summary>The panel's filter tabs from its settings section, the default default when none.</summary>
-    List<FilterTabSettings> FilterTabsOf(UserSettings settings, string panelId);
+    List<FilterTabSettings>? FilterTabsOf(UserSettings settings, string panelId);
 
     /// <summary>
     /// This module's data source: null when no settings apply (demo mode or an unknown kind),
     /// <see cref="DataSourceChoice.Empty"/> when settings apply but no connection is configured, or
     /// a real choice whose provider is built on demand.
     /// </summary>
-    DataSourceChoice DataSource(UserSettings settings);
+    DataSourceChoice? DataSource(UserSettings settings);
 
     /// <summary>
     /// Adds a panel/connection of this kind, shared so the panels menu and the kind's hosting area
     /// (the mail host's account ribbon) run the same flow and agree on config. If an existing
     /// connection is chosen, the panel joins it and nothing further is asked.
     /// </summary>
-    void Add(string accountId, IModuleHost host);
+    void Add(string? accountId, IModuleHost host);
 
     /// <summary>
     /// Edits the panel(s) of this kind: one panel alone, or the whole connection for the mail host's

@@ -122,14 +122,14 @@ public sealed class ImapModule : ISourceModule
             .Select(mail => new Settings.PanelDefinition(
                 mail.Id,
                 mail.DisplayName,
-                DevInbox.Core.Models.ProviderKind.Mail,
+                DevInbox.Core.Models.ProviderKind.Message,
                 ProviderId: demo ? "demo-mail" : ProviderId,
                 Sources: [.. mail.Folders.Select(f => new DevInbox.Core.Models.SourceRef(f, f, f))],
-                Interval: TimeSpan.FromSeconds(Math.Max(15, mail.PollingSeconds)),
+                RefreshInterval: TimeSpan.FromSeconds(Math.Max(15, mail.PollingSeconds)),
                 MaxItems: _defaults.MaxMessagesPerFolder,
                 FlashTaskbar: mail.FlashTaskbar,
                 Notifications: mail.Notifications,
-                InitialDisplay: FeedDisplay.FeedText)
+                FeedDisplay: FeedDisplay.FeedText)
             {
                 AccountId = mail.Id,
                 CanEditSettings = !demo,
@@ -163,12 +163,12 @@ public sealed class ImapModule : ISourceModule
         [],
         null);
 
-    public void Add(string accountId, IModuleHost host)
+    public void Add(string? accountId, IModuleHost host)
     {
         ArgumentNullException.ThrowIfNull(host);
 
         // The new account is stored only when the dialog is confirmed.
-        var mail = new MailSettings { Enabled = true, ImapHost = _defaults.ImapHost, ImapPort = _defaults.ImapPort, PollingSeconds = _defaults.PollingSeconds };
+        var mail = new MailSettings { Id = "mail-" + Guid.NewGuid().ToString("N")[..8], Enabled = true, ImapHost = _defaults.ImapHost, ImapPort = _defaults.ImapPort, PollingSeconds = _defaults.PollingSeconds };
         if (_dialogs.EditAccount(mail))
         {
             host.Settings.MailAccounts().Add(mail);
@@ -231,7 +231,7 @@ public sealed class ImapModule : ISourceModule
         {
             ImapHost = mail.ImapHost.Trim(),
             ImapPort = mail.ImapPort,
-            ImapTls = mail.ImapTls == TlsMode.StartTls ? MailTls.StartTls : MailTls.ImplicitTls,
+            ImapTls = mail.ImapTls == TlsMode.StartTls ? MailTls.StartTls : MailTls.SslOnConnect,
             Username = mail.Username.Trim(),
             UseIdle = mail.UseIdle,
             ThreadView = mail.ThreadView,

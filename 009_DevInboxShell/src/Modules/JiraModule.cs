@@ -2,6 +2,7 @@ using DevInbox.Core.Models;
 using DevInbox.Providers.Jira;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Settings;
+using DevInbox.Shell.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
@@ -95,7 +96,7 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
                 JiraAuth.Basic => JiraAuthMode.Basic,
                 JiraAuth.ApiToken => JiraAuthMode.ApiToken,
                 JiraAuth.Anonymous => JiraAuthMode.Anonymous,
-                _ => JiraAuthMode.PersonalAccessToken,
+                _ => JiraAuthMode.Token,
             },
             Username = jira.Username.Trim(),
             Timeout = TimeSpan.FromSeconds(Math.Max(5, defaults.TimeoutSeconds)),
@@ -152,16 +153,16 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
             .Where(c => demo ? c.Id == "demo-jira-conn" : c.IsConfigured)
             .SelectMany(connection => connection.Panels.Where(p => p.EffectiveJql.Length > 0)
                 .Select(panel => new PanelDefinition(
-                    id: panel.Id,
-                    name: panel.Name,
-                    kind: ProviderKind.Search,
-                    providerId: demo ? "demo-jira" : ProviderId,
-                    sources: [new SourceRef("query", panel.FilterName ?? "JQL", panel.EffectiveJql)],
-                    refresh: TimeSpan.FromMinutes(Math.Max(1, panel.RefreshMinutes)),
-                    maxItems: Math.Clamp(panel.MaxItems, 10, 1000),
-                    flashTaskbar: panel.FlashTaskbar,
-                    notifications: panel.Notifications,
-                    display: FeedDisplay.FeedText)
+                    Id: panel.Id,
+                    Name: panel.Name,
+                    Kind: ProviderKind.Ticket,
+                    ProviderId: demo ? "demo-jira" : ProviderId,
+                    Sources: [new SourceRef("query", panel.FilterName ?? "JQL", panel.EffectiveJql)],
+                    RefreshInterval: TimeSpan.FromMinutes(Math.Max(1, panel.RefreshMinutes)),
+                    MaxItems: Math.Clamp(panel.MaxItems, 10, 1000),
+                    FlashTaskbar: panel.FlashTaskbar,
+                    Notifications: panel.Notifications,
+                    FeedDisplay: FeedDisplay.FeedText)
                 {
                     // Ties the panel to its connection; AccountLabel looks it up by this id.
                     AccountId = connection.Id,
@@ -178,7 +179,7 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
             settings.JiraConnections().Where(c => c.IsConfigured), c => c.Id, Apply, p => p.Configure(null));
     }
 
-    public override string? AccountLabel(UserSettings settings, string providerId, string accountId)
+    public override string? AccountLabel(UserSettings settings, string providerId, string? accountId)
     {
         var connections = settings.JiraConnections();
         // A label is given only when there is more than one connection, for both the real and the
@@ -191,12 +192,12 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
     public override DataSourceChoice? DataSource(UserSettings settings)
         => ConnectionChoice(settings,
             glyph: "\uE8FD",
-            providerName: L.T("DataSource_Jira"),
-            providerHint: L.T("DataSource_JiraHint"),
-            connectionDisplay: c => c.DisplayName,
-            connectionDetail: c => L.F("DataSource_JiraExistingHint", PanelNames(c)),
-            freshAccount: new DataSourceAccount(null, L.T("DataSource_JiraNew"), L.T("DataSource_JiraNewHint")),
-            accountLabelDisplay: L.T("DataSource_JiraAccountLabel"));
+            title: L.T("DataSource_Jira"),
+            description: L.T("DataSource_JiraHint"),
+            existingName: c => c.DisplayName,
+            existingDescription: c => L.F("DataSource_JiraExistingHint", PanelNames(c)),
+            create: new DataSourceAccount(null, L.T("DataSource_JiraNew"), L.T("DataSource_JiraNewHint")),
+            accountLabel: L.T("DataSource_JiraAccountLabel"));
 
     protected override List<JiraSettings> Connections(UserSettings settings) => settings.JiraConnections();
 

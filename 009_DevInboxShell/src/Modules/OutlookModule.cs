@@ -3,8 +3,6 @@ using DevInbox.Providers.Outlook;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.ViewModels;
 using DevInbox.Shell.Settings;
-using DevInbox.Shell.Views;
-using DevInbox.Shell.Views.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System;
@@ -73,16 +71,16 @@ public sealed class OutlookModule : ISourceModule
         // One panel per mailbox. Each folder is both the source key and its value. Polling is at
         // least 15 s: 5 gives 15 s. A negative mark-read delay becomes 0.
         return settings.OutlookMailboxes().Select(mailbox => new PanelDefinition(
-            id: mailbox.Id,
-            name: mailbox.DisplayName,
-            kind: ProviderKind.Mail,
-            providerId: "outlook",
-            sources: mailbox.Folders.Select(f => new SourceRef(f, OutlookProvider.FolderDisplayName(f), f)).ToList(),
-            refresh: TimeSpan.FromSeconds(Math.Max(15, mailbox.PollingSeconds)),
-            maxItems: _defaults.MaxMessagesPerFolder,
-            flashTaskbar: mailbox.FlashTaskbar,
-            notifications: mailbox.Notifications,
-            display: FeedDisplay.FeedText)
+            Id: mailbox.Id,
+            Name: mailbox.DisplayName,
+            Kind: ProviderKind.Message,
+            ProviderId: "outlook",
+            Sources: mailbox.Folders.Select(f => new SourceRef(f, OutlookProvider.FolderDisplayName(f), f)).ToList(),
+            RefreshInterval: TimeSpan.FromSeconds(Math.Max(15, mailbox.PollingSeconds)),
+            MaxItems: _defaults.MaxMessagesPerFolder,
+            FlashTaskbar: mailbox.FlashTaskbar,
+            Notifications: mailbox.Notifications,
+            FeedDisplay: FeedDisplay.FeedText)
         {
             AccountId = mailbox.Id,
             MarkReadDelay = TimeSpan.FromSeconds(Math.Max(0, mailbox.MarkReadDelaySeconds)),
@@ -113,7 +111,7 @@ public sealed class OutlookModule : ISourceModule
             return;
         }
         // A new mailbox starts at the configured default polling interval.
-        var mailbox = new OutlookSettings { PollingSeconds = _defaults.PollingSeconds };
+        var mailbox = new OutlookSettings { Id = "outlook-" + Guid.NewGuid().ToString("N")[..8], Folders = [], FilterTabs = [], PollingSeconds = _defaults.PollingSeconds };
         if (_dialogs.EditMailbox(mailbox, isNew: true))
         {
             host.Settings.OutlookMailboxes().Add(mailbox);
@@ -163,15 +161,4 @@ public sealed class OutlookModule : ISourceModule
             MaxMessagesPerFolder = defaults.MaxMessagesPerFolder,
         };
     }
-}
-
-/// <summary>What the Outlook module asks of the host: its one dialog.</summary>
-internal sealed class OutlookDialogs : IOutlookDialogs
-{
-    private readonly IServiceProvider _services;
-    public OutlookDialogs(IServiceProvider services) => _services = services;
-
-    public bool EditMailbox(OutlookSettings mailbox, bool isNew)
-        => DialogService.ShowModal(new OutlookMailboxDialog(new OutlookMailboxDialogViewModel(
-            mailbox, _services.GetService<IOutlookConnection>(), isNew)));
 }

@@ -187,7 +187,7 @@ public sealed class RssModule : ISourceModule
         settings.FeedPanels().Select(panel => new PanelDefinition(
             panel.Id,
             panel.Name,
-            ProviderKind.Rss,
+            ProviderKind.Feed,
             demo ? "demo-feed" : ProviderId,
             [.. panel.Feeds.Select(f => new SourceRef(FeedIdFor(f), string.IsNullOrWhiteSpace(f.Name) ? f.Url : f.Name, f.Url))],
             TimeSpan.FromMinutes(Math.Max(_defaults.MinRefreshMinutes, panel.RefreshMinutes)),
@@ -203,10 +203,10 @@ public sealed class RssModule : ISourceModule
         settings.FeedPanels().Find(p => p.Id == panelId)?.FilterTabs;
 
     public DataSourceChoice? DataSource(UserSettings settings) => new(
-        Id, Glyph: "\uE8A1", Name: L.T("DataSource_Feed"), Hint: L.T("DataSource_FeedHint"),
-        Accounts: [], Tooltip: null);
+        Id, Glyph: "\uE8A1", Title: L.T("DataSource_Feed"), Description: L.T("DataSource_FeedHint"),
+        Accounts: [], AccountLabel: null);
 
-    public void Add(string accountId, IModuleHost host)
+    public void Add(string? accountId, IModuleHost host)
     {
         ArgumentNullException.ThrowIfNull(host);
 

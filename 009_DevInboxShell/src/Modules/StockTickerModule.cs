@@ -5,8 +5,6 @@ using DevInbox.Providers.YahooStockTicker;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Settings;
 using DevInbox.Shell.ViewModels;
-using DevInbox.Shell.Views;
-using DevInbox.Shell.Views.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http.Resilience;
 using Polly;
@@ -123,12 +121,12 @@ public sealed class StockTickerModule : ISourceModule
         settings.StockTickerPanels().Select(panel =>
         {
             return new PanelDefinition(
-                panel.Id, panel.Name, ProviderKind.StockTicker, Id,
+                panel.Id, panel.Name, ProviderKind.Quote, Id,
                 Sources: [.. panel.Symbols.Select(s => new SourceRef(s, s, s))],
                 RefreshInterval: TimeSpan.FromSeconds(Math.Max(MinRefreshSeconds, panel.RefreshSeconds)),
                 MaxItems: Math.Max(1, panel.Symbols.Count),
                 FlashTaskbar: false, Notifications: false,
-                Display: FeedDisplay.FeedText)
+                FeedDisplay: FeedDisplay.FeedText)
             {
                 Glyph = Glyph,
                 TickerSpeed = Math.Clamp(panel.Speed, 10, 400)
@@ -142,10 +140,10 @@ public sealed class StockTickerModule : ISourceModule
         settings.StockTickerPanels().Find(p => p.Id == panelId)?.FilterTabs;
 
     public DataSourceChoice? DataSource(UserSettings settings) => new(
-        Id, Glyph, Name: L.T("DataSource_StockTicker"), Hint: L.T("DataSource_StockTickerHint"),
-        Accounts: [], Tooltip: null);
+        Id, Glyph, Title: L.T("DataSource_StockTicker"), Description: L.T("DataSource_StockTickerHint"),
+        Accounts: [], AccountLabel: null);
 
-    public void Add(string accountId, IModuleHost host)
+    public void Add(string? accountId, IModuleHost host)
     {
         ArgumentNullException.ThrowIfNull(host);
 
@@ -197,16 +195,4 @@ public static class StockTickerSettingsExtensions
         ArgumentNullException.ThrowIfNull(settings);
         return settings.Section<List<StockTickerPanelSettings>>("StockTickerPanels");
     }
-}
-
-/// <summary>Ticker-panel editing dialog, shown modally from the shell.</summary>
-internal sealed class StockTickerDialogs : IStockTickerDialogs
-{
-    private readonly IServiceProvider _services;
-
-    public StockTickerDialogs(IServiceProvider services) => _services = services;
-
-    public bool EditPanel(StockTickerPanelSettings panel, bool isNew) =>
-        DialogService.ShowModal(new StockTickerPanelDialog(
-            new StockTickerPanelDialogViewModel(panel, _services.GetService<YahooStockTickerProvider>(), isNew)));
 }

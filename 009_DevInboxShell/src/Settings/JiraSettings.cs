@@ -36,7 +36,7 @@ public sealed class JiraSettings : IConnectionSettings<JiraPanelSettings>
     /// </summary>
     public string Username { get; set; } = string.Empty;
 
-    public JiraAuth Auth { get; set; } = JiraAuth.BearerPat;
+    public JiraAuth Auth { get; set; } = JiraAuth.Token;
 
     /// <summary>Every JQL view of this instance.</summary>
     public List<JiraPanelSettings> Panels { get; set; } = [];

@@ -32,7 +32,7 @@ public sealed class MailSettings
     /// change the two together.
     /// </summary>
     public int ImapPort { get; set; } = 993;
-    public TlsMode ImapTls { get; set; } = TlsMode.Implicit;
+    public TlsMode ImapTls { get; set; } = TlsMode.SslOnConnect;
 
     /// <summary>E-mail address.</summary>
     public string Username { get; set; } = string.Empty;

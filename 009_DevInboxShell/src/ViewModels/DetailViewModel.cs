@@ -85,15 +85,14 @@ public sealed partial class DetailViewModel : ObservableObject, IDisposable
     public bool CanSwitchToArticle => CanShowArticle && (ShowingWebPage || !ShowingArticle);
 
     /// <summary>Switching back to the normalized feed text is offered.</summary>
-    public bool CanSwitchToFeedText => Kind != ProviderKind.YouTube && (ShowingWebPage || ShowingArticle);
+    public bool CanSwitchToFeedText => ShowingWebPage || ShowingArticle;
 
     /// <summary>The panel's web page can be embedded in the detail (REQ-DET-02).</summary>
     public bool CanShowWebPage
     {
         get
         {
-            // A YouTube item is a video page: that is exactly what this opens
-            if (Panel.Kind != ProviderKind.Rss && Panel.Kind != ProviderKind.YouTube)
+            if (Panel.Kind != ProviderKind.Feed)
             {
                 return false;
             }

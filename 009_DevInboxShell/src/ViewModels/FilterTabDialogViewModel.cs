@@ -64,14 +64,14 @@ public sealed partial class FilterTabDialogViewModel : ObservableObject
     public FilterSchema Schema { get; }
 
     /// <summary>La case source n’est utile qu’avec plus d’une source.</summary>
-    public bool ShowSources => Schema.Supports(FilterFields.SourceIds) && Sources.Count > 1;
+    public bool ShowSources => Schema.Supports(FilterFields.Sources) && Sources.Count > 1;
 
     public string SourcesLabel => L.Field(Schema.SourcesLabel);
     public bool ShowSender => Schema.Supports(FilterFields.SenderContains);
     public bool ShowSubject => Schema.Supports(FilterFields.SubjectContains);
     public bool ShowKeywords => Schema.Supports(FilterFields.Keywords);
     public bool ShowAttachment => Schema.Supports(FilterFields.HasAttachment);
-    public bool ShowDates => Schema.Supports(FilterFields.Dates);
+    public bool ShowDates => Schema.Supports(FilterFields.DateRange);
 
     /// <summary>Définitif après <see cref="Apply"/> réussi.</summary>
     public FilterTabSettings? Result { get; private set; }

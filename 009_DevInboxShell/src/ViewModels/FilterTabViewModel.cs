@@ -9,7 +9,7 @@ public sealed partial class FilterTabViewModel : ObservableObject
     /// <summary>
     /// The name and the filter can be replaced later. Whether the tab is built in is fixed here.
     /// </summary>
-    public FilterTabViewModel(string name, FilterDefinition filter, bool isBuiltIn)
+    public FilterTabViewModel(string name, FilterDefinition filter, bool isBuiltIn = false)
     {
         _name = name;
         _filter = filter;

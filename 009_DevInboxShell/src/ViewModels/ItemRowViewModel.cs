@@ -72,7 +72,7 @@ public sealed partial class ItemRowViewModel : ObservableObject
     public string TimeText => Kind switch
     {
         ProviderKind.Calendar     => FormatAppointment(Item, DateTimeOffset.Now),
-        ProviderKind.Rss          => string.Empty,
+        ProviderKind.Feed         => string.Empty,
         _                         => FormatTime(Item.Timestamp, DateTimeOffset.Now),
     };
 
@@ -81,13 +81,11 @@ public sealed partial class ItemRowViewModel : ObservableObject
     /// </summary>
     public string ToolTip => Kind switch
     {
-        ProviderKind.Rss          => Join(Item.Title, Item.Url, Item.SourceName),
-        ProviderKind.YahooStockTicker => Join(Item.Author, Item.Quote?.PriceWithCurrency, Item.Quote?.ChangeText,
+        ProviderKind.Feed         => Join(Item.Title, Item.Url, Item.SourceName),
+        ProviderKind.Quote        => Join(Item.Author, Item.Quote?.PriceWithCurrency, Item.Quote?.ChangeText,
                                        Join(Item.SourceName, TimeText).Replace(Environment.NewLine, " · ",
                                            StringComparison.Ordinal)),
-        ProviderKind.GitHub       => Join(Item.Author, Item.Preview),
-        ProviderKind.GitLab       => Join(Item.Title, Item.Preview),
-        ProviderKind.InternetSpeed => Join(Item.Title, Item.SourceName, Item.Preview),
+        ProviderKind.Ticket       => Join(Item.Author, Item.Preview),
         ProviderKind.Calendar     => Join(Item.Title, FormatAppointmentRange(Item), Item.Preview, Item.SourceName),
         _                         => Join(Item.Author, Item.SourceName, Item.Preview),
     };
@@ -99,7 +97,7 @@ public sealed partial class ItemRowViewModel : ObservableObject
     internal void SetNew(NewState state, bool animate)
     {
         // Changed also counts as new. IsNew must be set before JustArrived, which reads it.
-        IsNew         = state != NewState.Seen;
+        IsNew         = state != NewState.None;
         IsChanged     = state == NewState.Changed;
         VisibleTime   = TimeSpan.Zero;
         JustArrived   = animate && IsNew;

@@ -46,7 +46,7 @@ public sealed partial class JiraConnectionDialogViewModel : ObservableObject
         _baseUrl = settings.BaseUrl;
         // Atlassian Cloud only accepts API tokens: opening the dialog on a cloud
         // account means the token is what the user needs.
-        _auth = settings.Auth == JiraAuth.Account && IsCloudUrl(settings.BaseUrl)
+        _auth = settings.Auth == JiraAuth.Basic && IsCloudUrl(settings.BaseUrl)
             ? JiraAuth.ApiToken
             : settings.Auth;
         _username = settings.Username;
@@ -97,7 +97,7 @@ public sealed partial class JiraConnectionDialogViewModel : ObservableObject
     partial void OnBaseUrlChanged(string value)
     {
         // This mirrors the constructor: typing a cloud URL moves Account sign-in to an API token.
-        if (Auth == JiraAuth.Account && IsCloudUrl(value))
+        if (Auth == JiraAuth.Basic && IsCloudUrl(value))
         {
             Auth = JiraAuth.ApiToken;
         }
@@ -196,7 +196,7 @@ public sealed partial class JiraConnectionDialogViewModel : ObservableObject
         if (Auth == JiraAuth.ApiToken && !Username.Contains('@', StringComparison.Ordinal))
             return L.T("Jira_EmailRequired");
         // Writing never records Account sign-in for a cloud URL, whatever set Auth.
-        if (Auth == JiraAuth.Account && JiraOptions.IsCloudUrl(normalized!))
+        if (Auth == JiraAuth.Basic && JiraOptions.IsCloudUrl(normalized!))
             return L.T("Jira_CloudNeedsApiToken");
         target.BaseUrl = normalized!.ToString();
         target.Auth = Auth;

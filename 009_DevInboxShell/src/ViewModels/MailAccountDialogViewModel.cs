@@ -170,7 +170,7 @@ public sealed partial class MailAccountDialogViewModel : ObservableObject
         target.Name = string.IsNullOrWhiteSpace(DisplayName) ? null : DisplayName.Trim();
         target.ImapHost = ImapHost.Trim();
         target.ImapPort = port;
-        target.ImapTls = ImapStartTls ? TlsMode.StartTls : TlsMode.Ssl;
+        target.ImapTls = ImapStartTls ? TlsMode.StartTls : TlsMode.SslOnConnect;
         target.Username = Username.Trim();
         target.Folders = folders.Count > 0 ? folders : ["INBOX"];
         target.UseIdle = UseIdle;

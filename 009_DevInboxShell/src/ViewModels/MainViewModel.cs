@@ -9,6 +9,7 @@ using DevInbox.Core.Models;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Modules;
 using DevInbox.Shell.Settings;
+using SourceChangedEventArgs = DevInbox.Core.Abstractions.SourceChangedEventArgs;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

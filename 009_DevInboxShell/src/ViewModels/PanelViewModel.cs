@@ -95,7 +95,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
 
         // All is always at index 0 and built in. MoveTab, EditTab and DeleteTab rely on that
         // position.
-        Tabs.Add(new FilterTabViewModel(L.T("Filter_All"), FilterDefinition.All, builtIn: true));
+        Tabs.Add(new FilterTabViewModel(L.T("Filter_All"), FilterDefinition.All, isBuiltIn: true));
         foreach (var t in tabs ?? [])
             Tabs.Add(new FilterTabViewModel(t.Name, t.Filter));
         // The field is set directly, so OnSelectedTabChanged does not run before any rows exist.
@@ -116,8 +116,8 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     private string KindGlyph => Kind switch
     {
         ProviderKind.Bookmark => "\uE8A4",  // bookmark
-        ProviderKind.Rss => "\uE715",   // globe
-        ProviderKind.Email => "\uE8FD",  // mail
+        ProviderKind.Feed => "\uE715",   // globe
+        ProviderKind.Message => "\uE8FD",  // mail
         ProviderKind.Calendar => "\uE787",  // calendar
         _ => "\uE8A1",  // incoming
     };
@@ -125,13 +125,13 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     /// <summary>Shown under the panel name; lists the configured sources.</summary>
     public string ContextText => Kind switch
     {
-        ProviderKind.Rss
+        ProviderKind.Feed
             => string.Join(", ", Definition.Sources.Select(s => s.Name)),
-        ProviderKind.Email or ProviderKind.Calendar or ProviderKind.Jira
+        ProviderKind.Message or ProviderKind.Calendar or ProviderKind.Ticket
             => string.Join(", ", Definition.Sources.Select(s => s.Name).Distinct()),
         ProviderKind.Bookmark
             => L.F(Definition.Sources.Count == 1 ? "Panel_BookmarkCountOne" : "Panel_BookmarkCount", Definition.Sources.Count),
-        ProviderKind.Ticker
+        ProviderKind.Quote
             => L.F(Definition.Sources.Count == 1 ? "Panel_SymbolCountOne" : "Panel_SymbolCount", Definition.Sources.Count),
         _ => L.F(Definition.Sources.Count == 1 ? "Panel_FeedCountOne" : "Panel_FeedCount", Definition.Sources.Count),
     };
@@ -141,7 +141,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
 
     public BookmarkTreeViewModel? BookmarkTree { get; }
     public bool IsBookmarkPanel => BookmarkTree != null;
-    public bool IsTickerPanel => Kind == ProviderKind.Ticker;
+    public bool IsTickerPanel => Kind == ProviderKind.Quote;
 
     /// <summary>Flat item grid, used by every panel but the bookmark tree and ticker (#75).</summary>
     public bool ShowsList => !IsBookmarkPanel && !IsTickerPanel;
@@ -381,7 +381,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         // preserve the configured/discovery order after local filter changes
         // (no hardcoded dates or alphabetical resorting — #35). Keyed by Id so
         // it survives identity-preserving updates.
-        if (Kind is ProviderKind.Bookmark or ProviderKind.Ticker)
+        if (Kind is ProviderKind.Bookmark or ProviderKind.Quote)
         {
             _sourceOrder.Clear();
             foreach (var item in result.Items)
@@ -923,7 +923,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         // Meeting panels are chronological by event start (#35).
         ProviderKind.Calendar => rows.OrderBy(r => r.Timestamp).ThenBy(r => r.Id, StringComparer.Ordinal).ToList(),
         // Bookmark/Ticker panels keep the source-provided order (#35)
-        ProviderKind.Bookmark or ProviderKind.Ticker => rows
+        ProviderKind.Bookmark or ProviderKind.Quote => rows
             .OrderBy(r => _sourceOrder.GetValueOrDefault(r.Id, int.MaxValue))
             .ThenBy(r => r.Id, StringComparer.Ordinal)
             .ToList(),

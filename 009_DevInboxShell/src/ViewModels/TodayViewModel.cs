@@ -141,8 +141,7 @@ public sealed partial class TodayViewModel : ObservableObject, IDisposable
         var item = row.Item;
         switch (kind)
         {
-            case ProviderKind.Demo:
-            case ProviderKind.StockTicker:
+            case ProviderKind.Quote:
                 return null;
             case ProviderKind.Calendar:
                 return IsToday(item, day) ? TodaySection.Schedule : null;
@@ -260,7 +259,7 @@ public sealed partial class TodayViewModel : ObservableObject, IDisposable
     {
         if (entry is null) return;
         // This kind has no separate browser view: open it as usual.
-        if (entry.Panel.Kind == ProviderKind.Mail) { Open(entry); return; }
+        if (entry.Panel.Kind == ProviderKind.Message) { Open(entry); return; }
         _opened.Add(entry.Row);
         entry.Panel.OpenInBrowserCommand.Execute(entry.Row);
     }
