@@ -13,7 +13,7 @@ public interface IProviderRegistry
     /// </summary>
     ISourceProvider? Resolve(PanelDefinition definition);
     /// <summary> 按 providerId 和 accountId 查找 </summary>
-    ISourceProvider? Find(string providerId, string accountId);
+    ISourceProvider? Find(string providerId, string? accountId);
 }
 
 public interface IAccountProviders

@@ -4,6 +4,9 @@ namespace DevInbox.Shell.Modules;
 
 public interface ITodoistDialogs
 {
+    /// <summary>Edits the account's token; <c>true</c> when confirmed.</summary>
+    bool EditConnection(TodoistSettings account);
+
     /// <summary>
     /// Unlike other panel dialogs, gets the account settings object, not an id.
     /// </summary>
