@@ -32,7 +32,7 @@ public sealed class ProviderRegistry(IEnumerable<ISourceProvider> singletons,
             accounts.Apply(settings);
         }
 
-        var current = _singletons.Concat(accounts.All).OfType<IChangeNotifier>().ToHashSet(ReferenceEqualityComparer.Instance);
+        var current = _singletons.Concat(accounts.All).OfType<IChangeNotifier>().ToHashSet<IChangeNotifier>(ReferenceEqualityComparer.Instance);
         using Lock.Scope _ = _lock.EnterScope();
         foreach (var gone in _subscriptions.Keys.Where(n => !current.Contains(n)).ToList())
         {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using DevInbox.Core.Abstractions;
 using DevInbox.Core.Models;
 using DevInbox.Core.Text;

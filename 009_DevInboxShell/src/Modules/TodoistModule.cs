@@ -5,6 +5,7 @@ using DevInbox.Providers.Todoist;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Settings;
 using DevInbox.Shell.ViewModels;
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -1,6 +1,6 @@
 namespace DevInbox.Shell.ViewModels;
 
-public sealed record DataSourceAccount(string Id, string Name, string Description)
+public sealed record DataSourceAccount(string? Id, string Name, string Description)
 {
     /// <summary>
     /// Controls showing the record without a template display the account name.
