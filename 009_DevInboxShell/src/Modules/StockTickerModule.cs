@@ -8,6 +8,7 @@ using DevInbox.Shell.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http.Resilience;
 using Polly;
+using System.Net.Http;
 
 namespace DevInbox.Shell.Modules;
 
