@@ -5,10 +5,10 @@ namespace DevInbox.Providers.Outlook;
 /// </summary>
 public interface IOutlookConnection
 {
-    Task<IReadOnlyList<OutlookMailboxInfo>> ListMailboxesAsync(bool startOutlook, CancellationToken ct);
-    Task<IReadOnlyList<OutlookFolderInfo>>  ListFoldersAsync(string? mailbox, bool startOutlook, CancellationToken ct);
+    Task<IReadOnlyList<OutlookMailboxInfo>> ListMailboxesAsync(bool startOutlook, CancellationToken ct = default);
+    Task<IReadOnlyList<OutlookFolderInfo>>  ListFoldersAsync(string? mailbox, bool startOutlook, CancellationToken ct = default);
     Task<OutlookFolderSnapshot>             ReadFolderAsync(string? mailbox, string? folder, int max, bool startOutlook, CancellationToken ct);
-    Task<IReadOnlyList<OutlookFolderCheck>> TestAsync(string? mailbox, IReadOnlyList<string> folders, bool startOutlook, CancellationToken ct);
+    Task<IReadOnlyList<OutlookFolderCheck>> TestAsync(string? mailbox, IReadOnlyList<string> folders, bool startOutlook, CancellationToken ct = default);
     /// <summary>
     /// Unlike the listing calls, the per-message calls take no startOutlook flag; a message is
     /// addressed by entry id, with the store id optional.

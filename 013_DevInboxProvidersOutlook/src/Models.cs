@@ -5,6 +5,26 @@ namespace DevInbox.Providers.Outlook;
 
 public sealed record OutlookFolderInfo(string Path, string DisplayPath);
 
+/// <summary>A mailbox (store) of the Outlook profile, as the mailbox picker lists it.</summary>
+public sealed record OutlookMailboxInfo(string Name, bool IsDefault);
+
+/// <summary>
+/// One panel's mailbox settings. An empty Mailbox is the profile's default store.
+/// </summary>
+public sealed record OutlookMailboxOptions
+{
+    public string Mailbox { get; init; } = "";
+
+    /// <summary>One row per conversation instead of one per mail.</summary>
+    public bool ThreadView { get; init; }
+
+    /// <summary>Whether Outlook is started in the background when it is not running.</summary>
+    public bool StartOutlook { get; init; }
+
+    /// <summary>At most this many of the newest mails are read per folder.</summary>
+    public int MaxMessagesPerFolder { get; init; } = 2000;
+}
+
 public sealed record OutlookFolderSnapshot(
     string StoreId,
     string Name,
@@ -17,7 +37,7 @@ public sealed record OutlookFolderSnapshot(
 /// </summary>
 public sealed record OutlookHeader(
     string EntryId,
-    string MessageId,
+    string? MessageId,
     string? InReplyTo,
     IReadOnlyList<string> References,
     string? Subject,

@@ -114,8 +114,8 @@ public sealed partial class OutlookComConnection : IOutlookConnection
 
             _thread = new Thread(Run) { IsBackground = true, Name = "Outlook COM" };
             // The apartment must be set before Start. Every Outlook object lives in this STA and
-            // is only used from this thread.
-            _thread.SetApartmentState(ApartmentState.STA);
+            // is only used from this thread. Apartments exist on Windows only.
+            if (OperatingSystem.IsWindows()) _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start();
         }
     }
@@ -155,7 +155,8 @@ public sealed partial class OutlookComConnection : IOutlookConnection
             return;
         }
 
-        var type = Type.GetTypeFromProgID("Outlook.Application")
+        // A handed-in Application object (see the constructor) takes the place of the ProgID.
+        var type = _createApplication is not null ? null : Type.GetTypeFromProgID("Outlook.Application")
                    ?? throw new OutlookException(UiText.Pick("Outlook (klassisch) ist nicht installiert. Das „neue Outlook“ erlaubt keinen Zugriff durch andere Programme.", "Outlook (classic) is not installed. The \"new Outlook\" does not allow access by other programs."), null);
         // Checked before CreateInstance, because CreateInstance would start Outlook on its own.
         var wasRunning = IsOutlookRunning();
@@ -166,7 +167,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection
 
         try
         {
-            _application = Activator.CreateInstance(type)
+            _application = (_createApplication is not null ? _createApplication() : Activator.CreateInstance(type!))
                            ?? throw new OutlookException("Outlook.Application", null);
             _session = _application.GetNamespace("MAPI");
             // A running instance already has a logged-on session. Only a freshly started Outlook

@@ -10,11 +10,11 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
     /// Lookup order: blank name takes the default store, then a store whose display name matches
     /// ignoring case, then an address resolved as a recipient; otherwise it throws.
     /// </summary>
-    private Mailbox OpenMailbox(string name)
+    private Mailbox OpenMailbox(string? name)
     {
-        var ns = Namespace;
-        // Trimming first makes a whitespace-only name select the default store.
-        name = name.Trim();
+        dynamic ns = Namespace;
+        // Trimming first makes a null or whitespace-only name select the default store.
+        name = name?.Trim() ?? string.Empty;
         if (name.Length == 0)
         {
             object defaultStore = ns.DefaultStore;

@@ -6,13 +6,13 @@ namespace DevInbox.Providers.Outlook;
 
 public sealed partial class OutlookComConnection : IOutlookConnection, IDisposable
 {
-    private (dynamic Folder, FolderRef Ref) ResolveFolder(string mailbox, string path)
+    private (dynamic Folder, FolderRef Ref) ResolveFolder(string? mailbox, string? path)
     {
         dynamic ns = Namespace;
         path = OutlookFolders.Normalize(path);
         // The cache key joins the trimmed mailbox and the normalized path, so spellings of a path
         // that normalize alike share one entry.
-        var key = mailbox.Trim() + "|" + path;
+        var key = mailbox?.Trim() + "|" + path;
 
         // A cached EntryID resolves without walking the store; a stale one (folder deleted,
         // entry moved) falls through to the walk.
@@ -39,7 +39,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         // is skipped so it is not looked up as a subfolder of itself.
         if (names.Count == 0 || OutlookFolders.IsInbox(names[0]))
         {
-            folder = box.DefaultFolder(OlFolder.Inbox);
+            folder = box.DefaultFolder(OlFolderInbox);
             walk = names.Skip(1);
         }
         else
@@ -70,7 +70,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         bool? isDeletedItems = null;
         // Null where the store has no Deleted Items folder, so the flag stays null rather than
         // false.
-        object? deletedItems = Try<object>(() => box.DefaultFolder(OlFolder.DeletedItems));
+        object? deletedItems = Try<object>(() => box.DefaultFolder(OlFolderDeletedItems));
         if (deletedItems is not null)
             isDeletedItems = (bool)ns.CompareEntryIDs((string)((dynamic)deletedItems).EntryID, entry);
 
@@ -200,4 +200,16 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
         return result;
     }
+
+    /// <summary>
+    /// A table cell Outlook could not fill comes back as null, DBNull, an ErrorWrapper or a bare
+    /// MAPI error code (e.g. 0x8004010F for a property the item lacks): all of these read as
+    /// missing. Any other value is returned unchanged.
+    /// </summary>
+    internal static object? ClassifyMapiCell(object? value) => value switch
+    {
+        null or DBNull or ErrorWrapper => null,
+        int code when (uint)code >> 16 == 0x8004 => null,
+        _ => value,
+    };
 }

@@ -1,10 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using DevInbox.Core.Abstractions;
-using DevInbox.Core.Domain;
-using DevInbox.Core.Interop;
-using DevInbox.Core.Platform;
-using DevInbox.Core.Preferences;
 using DevInbox.Core.Text;
 using Microsoft.Extensions.Logging;
 
@@ -36,7 +32,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         if (contentId is not null
             && html is not null
             && html.Contains("cid:" + contentId, StringComparison.OrdinalIgnoreCase)
-            && Try<int?>(() => (int?)((dynamic)attachment).Type!) == (int)OlAttachmentType.ByValue
+            && Try<int?>(() => (int?)((dynamic)attachment).Type!) == OlByValue
             && (size is null || size <= MaxInlineImageBytes))
         {
             var mimeType = Try<string>(() => (string)((dynamic)attachment).PropertyAccessor.GetProperty(
@@ -66,7 +62,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
     {
         // By-value attachments are read directly from the property. Other types, or a missing byte
         // array, fall back to saving through a temp file.
-        if (Try<int?>(() => (int?)((dynamic)attachment).Type!) == (int)OlAttachmentType.ByValue)
+        if (Try<int?>(() => (int?)((dynamic)attachment).Type!) == OlByValue)
         {
             if (Try<object?>(() => ((dynamic)attachment).PropertyAccessor.GetProperty(
                     PrAttachDataBin)) is byte[] content)

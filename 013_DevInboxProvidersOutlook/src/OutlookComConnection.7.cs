@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using DevInbox.Core.Mail;
 using Microsoft.Extensions.Logging;
 
 namespace DevInbox.Providers.Outlook;
@@ -7,7 +6,7 @@ namespace DevInbox.Providers.Outlook;
 public sealed partial class OutlookComConnection : IOutlookConnection, IDisposable
 {
     private sealed record Mailbox(
-        object Session, object? Store, object Root, object? Recipient)
+        object Session, object? Store, object? Root, object? Recipient)
     {
         public dynamic DefaultFolder(int kind) =>
             Store is null
@@ -15,11 +14,11 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
                 : ((dynamic)Store).GetDefaultFolder(kind);
     }
 
-    public IReadOnlyList<OutlookFolderInfo> ListFolders(
+    private IReadOnlyList<OutlookFolderInfo> ListFolders(
         bool startOutlook, string? mailbox)
     {
         Connect(startOutlook);
-        var session = Namespace;
+        dynamic session = Namespace;
         var box = OpenMailbox(mailbox);
         var inbox = Try(() => box.DefaultFolder(6));
         var inboxId = inbox is not null

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 
 using System.Runtime.InteropServices;
 
-using DevInbox.Core.Extensions;
-
 using Microsoft.CSharp.RuntimeBinder;
 
 using Microsoft.Extensions.Logging;
@@ -196,11 +194,15 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-    private object? _application;
+    private readonly Func<object>? _createApplication;
 
 
 
-    private object? _session;
+    private dynamic? _application;
+
+
+
+    private dynamic? _session;
 
 
 
@@ -208,7 +210,11 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-    public OutlookComConnection(string tempDirectory, ILogger<OutlookComConnection> logger)
+    /// <summary>
+    /// Without <paramref name="application"/> Outlook is reached through its ProgID; with it, the
+    /// delegate hands over the Outlook Application object in place of creating one.
+    /// </summary>
+    public OutlookComConnection(string tempDirectory, ILogger<OutlookComConnection> logger, Func<object>? application = null)
 
 
 
@@ -221,6 +227,8 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
         _logger = logger;
+
+        _createApplication = application;
 
 
 
@@ -407,162 +415,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-        return RunAsync(() =>
-
-
-
-        {
-
-
-
-            Connect(startOutlook);
-
-
-
-            (dynamic root, FolderRef baseRef) = ResolveMailbox(mailbox);
-
-
-
-            List<OutlookFolderInfo> result = [];
-
-
-
-            void Walk(object folder, int depth, string path)
-
-
-
-            {
-
-
-
-                // Limits are checked on entry. The root is depth 0, so folders down to depth 8 are
-                // listed, and the walk stops adding once the count exceeds MaxFolders.
-                if (depth > MaxFolderDepth || result.Count > MaxFolders)
-
-
-
-                {
-
-
-
-                    return;
-
-
-
-                }
-
-
-
-                dynamic f = folder;
-
-
-
-                // An unreadable or missing value gives an empty list instead of aborting the walk.
-                IReadOnlyList<string> contentClasses = Try(() =>
-
-
-
-                    ((string)f.DefaultItemType).Split(';', StringSplitOptions.RemoveEmptyEntries)) ?? [];
-
-
-
-                string storeId;
-
-
-
-                try
-
-
-
-                {
-
-
-
-                    storeId = (string)f.StoreID;
-
-
-
-                }
-
-
-
-                catch (COMException)
-
-
-
-                {
-
-
-
-                    // Returning here also skips every subfolder below this one, because the
-                    // recursion below is never reached.
-                    return; // skip folder without usable store id
-
-
-
-                }
-
-
-
-                result.Add(new OutlookFolderInfo(
-
-
-
-                    (string)f.EntryID, storeId, (string)f.Name, path,
-
-
-
-                    (int)f.UnReadItemCount, (int)f.Items.Count, contentClasses));
-
-
-
-                dynamic folders = f.Folders;
-
-
-
-                int count = folders.Count;
-
-
-
-                for (int i = 1; i <= count; i++)
-
-
-
-                {
-
-
-
-                    // Outlook collections are 1-based, so the loop runs from 1 to Count inclusive.
-                    // Child paths join names with "/", giving paths like "Mailbox/Inbox/Sub".
-                    Walk(folders[i], depth + 1, path + "/" + (string)folders[i].Name);
-
-
-
-                }
-
-
-
-            }
-
-
-
-            Walk(root, 0, baseRef.Name);
-
-
-
-            List<OutlookFolderInfo> sorted = [];
-
-
-
-            sorted.AddRange(result.OrderBy(static f => f.Path, StringComparer.OrdinalIgnoreCase));
-
-
-
-            return (IReadOnlyList<OutlookFolderInfo>)sorted;
-
-
-
-        }, ct, "list folders");
+        return RunAsync(() => ListFolders(startOutlook, mailbox), ct, "list folders");
 
 
 
@@ -578,7 +431,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-        string? mailbox, string folder, int max, bool startOutlook, CancellationToken ct)
+        string? mailbox, string? folder, int max, bool startOutlook, CancellationToken ct)
 
 
 
@@ -697,7 +550,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-    public Task<OutlookMessage> GetMessageAsync(string entryId, string storeId, CancellationToken ct)
+    public Task<OutlookMessage> GetMessageAsync(string entryId, string? storeId, CancellationToken ct)
 
 
 
@@ -717,7 +570,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-    public Task SetUnreadAsync(string entryId, string storeId, bool unread, CancellationToken ct)
+    public Task SetUnreadAsync(string entryId, string? storeId, bool unread, CancellationToken ct)
 
 
 
@@ -779,7 +632,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
 
 
-    public Task DeleteAsync(string entryId, string storeId, CancellationToken ct)
+    public Task DeleteAsync(string entryId, string? storeId, CancellationToken ct)
 
 
 

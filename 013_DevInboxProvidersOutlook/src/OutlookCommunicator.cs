@@ -4,7 +4,7 @@ namespace DevInbox.Providers.Outlook;
 public sealed record OutlookInlineImage(string MimeType, byte[] Content);
 
 /// <summary>A mail folder's path, item count, and any problem reported while checking it.</summary>
-public sealed record OutlookFolderCheck(string Folder, int? ItemCount, string Error);
+public sealed record OutlookFolderCheck(string Folder, int? ItemCount, string? Error);
 
 /// <summary>Raised for Outlook communicator failures.</summary>
 public sealed class OutlookException : Exception

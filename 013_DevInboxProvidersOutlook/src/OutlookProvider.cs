@@ -48,7 +48,7 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
 
     public string DisplayName => "Outlook";
 
-    public ProviderKind Kind => ProviderKind.Email;
+    public ProviderKind Kind => ProviderKind.Message;
 
     public FilterSchema FilterSchema => FilterSchema.Mail;
 
@@ -171,7 +171,7 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A failure of the whole test means unreachable, unlike per-folder errors.
-            return new ProviderHealth(HealthStatus.Unreachable, ex.Message);
+            return new ProviderHealth(HealthStatus.Error, ex.Message);
         }
     }
 
@@ -218,7 +218,7 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
         }
         // Reports permanent removal only when the folder is known to be a deleted-items folder.
         DeleteOutcome outcome = cache.IsDeletedItems == true
-            ? DeleteOutcome.RemovedPermanently
+            ? DeleteOutcome.DeletedPermanently
             : DeleteOutcome.MovedToTrash;
         _logger.LogInformation("Outlook message deleted ({Outcome})", outcome);
         return outcome;
@@ -272,8 +272,8 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
             Id: id,
             Title: string.IsNullOrWhiteSpace(h.Subject) ? UiText.Pick("(kein Betreff)", "(no subject)") : h.Subject.Trim(),
             Timestamp: h.Date,
-            Actor: Sender(h.SenderName, h.SenderAddress),
-            State: null,
+            Author: Sender(h.SenderName, h.SenderAddress),
+            Url: null,
             IsRead: !h.Unread,
             Badges: Array.Empty<Badge>())
         {
@@ -303,11 +303,11 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
             {
                 IsRead = group.All(h => !h.Header.Unread),
                 HasAttachments = group.Any(h => h.Header.HasAttachments),
+                // The badge appears only for two or more messages.
+                Badges = count <= 1
+                    ? []
+                    : [new Badge(count.ToString(System.Globalization.CultureInfo.InvariantCulture), BadgeKind.Neutral, UiText.Pick("Nachrichten im Thread", "Messages in the thread"))],
             };
-            // The badge appears only for two or more messages.
-            item.Badges = count <= 1
-                ? []
-                : [new Badge(count.ToString(System.Globalization.CultureInfo.InvariantCulture), BadgeKind.Neutral, UiText.Pick("Nachrichten im Thread", "Messages in the thread"))];
             items.Add(item);
         }
         return items;
