@@ -147,12 +147,13 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
     };
 
     // An attachment without a real stream raises on most properties that exist anyway, so every
-    // optional read in here has to be able to come back empty.
+    // optional read in here has to be able to come back empty. A read through InvokeMember gets
+    // the COM error wrapped in a TargetInvocationException.
     private static T? Try<T>(Func<T?> read)
     {
         try { return read(); }
         catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
-            or InvalidCastException)
+            or InvalidCastException or System.Reflection.TargetInvocationException { InnerException: COMException })
         {
             return default;
         }
