@@ -8,7 +8,7 @@ namespace DevInbox.Providers.Outlook;
 /// RPC_E_CALL_REJECTED, which Translate reports as "busy". Off Windows there is no COM, and
 /// nothing is registered.
 /// </summary>
-internal sealed class MessageFilter : MessageFilter.IOleMessageFilter
+internal sealed class MessageFilter : IOleMessageFilter
 {
     private const int ServerCallIsHandled = 0;
     private const int ServerCallRetryLater = 2;
@@ -37,19 +37,20 @@ internal sealed class MessageFilter : MessageFilter.IOleMessageFilter
 
     [DllImport("ole32.dll")]
     private static extern int CoRegisterMessageFilter(IOleMessageFilter? newFilter, out IOleMessageFilter? oldFilter);
+}
 
-    [ComImport]
-    [Guid("00000016-0000-0000-C000-000000000046")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IOleMessageFilter
-    {
-        [PreserveSig]
-        int HandleInComingCall(int dwCallType, IntPtr hTaskCaller, int dwTickCount, IntPtr lpInterfaceInfo);
+/// <summary>OLE's IMessageFilter, through which COM asks how to handle a call the server rejected.</summary>
+[ComImport]
+[Guid("00000016-0000-0000-C000-000000000046")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IOleMessageFilter
+{
+    [PreserveSig]
+    int HandleInComingCall(int dwCallType, IntPtr hTaskCaller, int dwTickCount, IntPtr lpInterfaceInfo);
 
-        [PreserveSig]
-        int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType);
+    [PreserveSig]
+    int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType);
 
-        [PreserveSig]
-        int MessagePending(IntPtr hTaskCallee, int dwTickCount, int dwPendingType);
-    }
+    [PreserveSig]
+    int MessagePending(IntPtr hTaskCallee, int dwTickCount, int dwPendingType);
 }

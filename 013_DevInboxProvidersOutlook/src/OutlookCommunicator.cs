@@ -22,7 +22,7 @@ public static class OutlookFolders
     public const string Inbox = "INBOX";
 
     /// <summary>Splits a dev-inbox path into its non-empty, separator-normalised segments.</summary>
-    public static IReadOnlyList<string> Split(string path)
+    public static IReadOnlyList<string> Split(string? path)
         => (path ?? string.Empty).Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     /// <summary>Matches the well-known inbox name case-insensitively.</summary>
@@ -33,7 +33,7 @@ public static class OutlookFolders
     /// Renders a path the way Outlook's folder routines accept it: segments joined by "\" with the
     /// first segment spelled "INBOX" when it names the inbox.
     /// </summary>
-    public static string Normalize(string path)
+    public static string Normalize(string? path)
     {
         // Both separators are accepted, and blank or whitespace-only segments are dropped, so "
         // inbox/ Work//Sub " gives ["inbox", "Work", "Sub"].
