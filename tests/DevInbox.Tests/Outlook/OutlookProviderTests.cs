@@ -18,8 +18,7 @@ public sealed class OutlookProviderTests : IDisposable
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
 
     private readonly Store _work = new("Work");
-    private readonly Folder _projects;
-    private readonly MailItem _question, _answer, _build, _plan, _old;
+    private readonly MailItem _build;
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "devinbox-outlook-" + Guid.NewGuid().ToString("N"));
     private readonly OutlookComConnection _connection;
     private readonly OutlookProvider _provider;
@@ -30,23 +29,23 @@ public sealed class OutlookProviderTests : IDisposable
         archive.Inbox.Items.Add(Mail("Archived", 0));
         _work.Inbox.Folders.Add("Builds");
         _work.GetRootFolder().Folders.Add("Calendar", defaultItemType: 1);
-        _projects = _work.GetRootFolder().Folders.Add("Projects");
-        _projects.Folders.Add("Sub");
+        var projects = _work.GetRootFolder().Folders.Add("Projects");
+        projects.Folders.Add("Sub");
 
-        _question = _work.Inbox.Items.Add(Mail("Release date?", 1, id: "<q@example.org>"));
-        _answer = _work.Inbox.Items.Add(new MailItem
+        _work.Inbox.Items.Add(Mail("Release date?", 1, id: "<q@example.org>"));
+        var answer = _work.Inbox.Items.Add(new MailItem
         {
             Subject = "RE: Release date?", SenderName = "Bob", SenderSmtpAddress = "bob@example.org",
             SenderEmailAddress = "/o=Example/cn=bob", ReceivedTime = Day.AddHours(2), To = "Ann; Carl", CC = "Dora",
             InternetMessageId = "<a@example.org>", InReplyTo = "<q@example.org>", References = "<q@example.org>",
             HTMLBody = "<p>Friday.</p><img src=\"cid:chart@1\">", Body = "Friday.", UnRead = true,
         });
-        _answer.Attachments.Add(new Attachment("chart.png", Png, contentId: "<chart@1>", mimeType: "image/png"));
-        _answer.Attachments.Add(new Attachment("plan.pdf", [1, 2, 3]));
-        _answer.Attachments.Add(new Attachment("note.msg", [4, 5, 6], type: 5));
+        answer.Attachments.Add(new Attachment("chart.png", Png, contentId: "<chart@1>", mimeType: "image/png"));
+        answer.Attachments.Add(new Attachment("plan.pdf", [1, 2, 3]));
+        answer.Attachments.Add(new Attachment("note.msg", [4, 5, 6], type: 5));
         _build = _work.Inbox.Items.Add(Mail("Build failed", 3));
-        _plan = _projects.Items.Add(Mail("Plan", 4));
-        _old = _work.DeletedItems.Items.Add(Mail("Old", 0));
+        projects.Items.Add(Mail("Plan", 4));
+        _work.DeletedItems.Items.Add(Mail("Old", 0));
 
         var session = new NameSpace([archive, new Store("Public Folders", exchangeStoreType: 2), _work], _work);
         _connection = new OutlookComConnection(_temp, NullLogger<OutlookComConnection>.Instance, () => new Application(session));
