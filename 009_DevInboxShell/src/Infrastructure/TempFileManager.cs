@@ -15,8 +15,8 @@ public sealed class TempFileManager(AppPaths paths, IFileLauncher launcher)
         ".appref-ms", ".iso", ".img", ".vhd", ".vhdx", ".docm", ".xlsm", ".pptm",
     };
 
-    /// <summary>Whether opening a file of this name could run code.</summary>
-    public static bool IsRisky(string fileName) => RiskyExtensions.Contains(Path.GetExtension(fileName).TrimEnd('.', ' '));
+    /// <summary>Whether opening a file of this name could run code (Windows drops trailing dots and spaces).</summary>
+    public static bool IsRisky(string fileName) => RiskyExtensions.Contains(Path.GetExtension(fileName.TrimEnd('.', ' ')));
 
     /// <summary>
     /// Copies <paramref name="content"/> into a folder of its own under the temp directory, so the
