@@ -10,7 +10,7 @@ public interface IMailConnectionFactory
     /// <summary>接続を確立してログインしたストアを返す。</summary>
     /// <param name="options">サーバー名・TLS モード・ユーザー名など (パスワード以外)。</param>
     /// <param name="password">資格情報解決済みのパスワード (資格情報ストアからの取得は IMAP 依存を避けるためソース側で行う)。</param>
-    /// <exception cref="ImapCredentialException">認証失敗。</exception>
-    /// <exception cref="ImapTransientException">ネットワーク等の一時障害。</exception>
-    IMailStore CreateStore(ImapAccountOptions options, Func<string> password);
+    /// <exception cref="MailAuthenticationException">認証失敗。</exception>
+    /// <exception cref="System.IO.IOException">ネットワーク等の一時障害。</exception>
+    IMailStore CreateStore(ImapAccountOptions options, Func<string?> password);
 }

@@ -27,7 +27,7 @@ public interface IMailStore : IAsyncDisposable
     Task<IReadOnlyDictionary<uint, bool>> FetchSeenFlagsAsync(string folder, IReadOnlyList<uint> uids, ulong? changedSince, CancellationToken ct);
 
     /// <summary>単一 UID のフルメッセージを取得する (asyncio の get_parsed_message)。</summary>
-    /// <exception cref="ImapMessageNotFoundException">サーバーが当該 UID を返せなかった場合。</exception>
+    /// <exception cref="MailKit.MessageNotFoundException">サーバーが当該 UID を返せなかった場合。</exception>
     Task<MimeMessage> GetMessageAsync(string folder, uint uid, CancellationToken ct);
 
     /// <summary>既読 (+\Seen) / 未読 (-\Seen) にする (asyncio の set_seen)。</summary>

@@ -60,7 +60,7 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
     public string DisplayName => "IMAP";
 
     /// <inheritdoc />
-    public ProviderKind Kind => ProviderKind.Push;
+    public ProviderKind Kind => ProviderKind.Message;
 
     /// <inheritdoc />
     public FilterSchema FilterSchema => FilterSchema.Mail;
@@ -355,7 +355,7 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
         else
         {
             await store.DeletePermanentlyAsync(header.Folder, header.Uid, ct).ConfigureAwait(false);
-            outcome = DeleteOutcome.Deleted;
+            outcome = DeleteOutcome.DeletedPermanently;
         }
 
         lock (_lock)
@@ -459,7 +459,7 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
                 IsRead = g.All(h => h.Seen),
                 HasAttachments = g.Any(h => h.HasAttachments),
                 Badges = count > 1
-                    ? [new Badge(count.ToString(System.Globalization.CultureInfo.InvariantCulture), BadgeKind.Count, "Nachrichten im Thread")]
+                    ? [new Badge(count.ToString(System.Globalization.CultureInfo.InvariantCulture), BadgeKind.Neutral, UiText.Pick("Nachrichten im Thread", "Messages in the thread"))]
                     : [],
             };
         }).ToList();
@@ -475,7 +475,7 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
         if (message.To.Count > 0) fields.Add(new DetailField("To", message.To.ToString()));
         if (message.Cc.Count > 0) fields.Add(new DetailField("Cc", message.Cc.ToString()));
         // A message without a Date header falls back to the envelope date from the header cache.
-        fields.Add(DetailField.ForDate("Date", message.Date == default ? header.Date : message.Date, relative: false));
+        fields.Add(DetailField.ForDate("Date", message.Date == default ? header.Date : message.Date));
         fields.Add(new DetailField("Folder", header.Folder));
 
         var attachments = message.Attachments.Select((a, i) => new AttachmentInfo(

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DevInbox.Core;
 
 namespace DevInbox.Providers.Imap;
 
@@ -12,16 +11,16 @@ public sealed record MailHeader(
     string Folder,
     uint UidValidity,
     uint Uid,
-    string MessageId,
-    string InReplyTo,
+    string? MessageId,
+    string? InReplyTo,
     IReadOnlyList<string> References,
     string Subject,
     string FromAddress,
-    string FromName,
+    string? FromName,
     DateTimeOffset Date,
     bool Seen,
     bool HasAttachments,
-    string Preview)
+    string? Preview)
 {
     /// <summary>Identifier built from folder + uidvalidity + uid.</summary>
     public string ItemId => $"{Folder}:{UidValidity}:{Uid}";

@@ -30,14 +30,14 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
   private const int FetchBatchSize = 500;
 
   private readonly ImapAccountOptions _options;
-  private readonly Func<string> _password;
+  private readonly Func<string?> _password;
   private readonly ILogger<MailKitStore> _logger;
   private readonly SemaphoreSlim _gate = new(1, 1);
   private readonly Dictionary<string, IMailFolder> _folders = new(StringComparer.Ordinal);
   private ImapClient? _client;
   private bool _disposed;
 
-  public MailKitStore(ImapAccountOptions options, Func<string> password, ILogger<MailKitStore> logger)
+  public MailKitStore(ImapAccountOptions options, Func<string?> password, ILogger<MailKitStore> logger)
   {
     _options = options;
     _password = password;
@@ -83,7 +83,7 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
           .ConfigureAwait(false);
         result.AddRange(summaries.Select(s => ToHeader(folder, mailFolder.UidValidity, s)));
       }
-      return result;
+      return (IReadOnlyList<MailHeader>)result;
     }, ct);
 
   public Task<IReadOnlyDictionary<uint, string>> FetchPreviewsAsync(string folder, IReadOnlyList<uint> uids, CancellationToken ct) =>
