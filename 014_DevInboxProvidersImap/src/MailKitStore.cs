@@ -1,3 +1,4 @@
+using System.Net.Security;
 using System.Net.Sockets;
 using MailKit;
 using MailKit.Net.Imap;
@@ -43,6 +44,12 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
     _password = password;
     _logger = logger;
   }
+
+  /// <summary>
+  /// Checks the server certificate on every connection this store opens; null keeps MailKit's
+  /// default, which accepts only a certificate without errors.
+  /// </summary>
+  public RemoteCertificateValidationCallback? ServerCertificateValidationCallback { get; init; }
 
   public Task<FolderStatus> OpenFolderAsync(string folder, CancellationToken ct) =>
     RunAsync(async (client, token) =>
@@ -400,6 +407,7 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
     var secure = _options.ImapTls == MailTls.StartTls
       ? SecureSocketOptions.StartTls
       : SecureSocketOptions.SslOnConnect;
+    client.ServerCertificateValidationCallback = ServerCertificateValidationCallback;
     await client.ConnectAsync(_options.ImapHost, _options.ImapPort, secure, ct).ConfigureAwait(false);
     var password = _password();
     // Checked after connecting, so a missing password surfaces as an authentication error. Callers
