@@ -35,7 +35,7 @@ public sealed class DovecotFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var root = _root.FullName;
-        // The login (dovenull) and mail (nobody) processes must reach their folders.
+        // 0755 and 0777: the login (dovenull) and mail (nobody) processes must reach their folders.
         File.SetUnixFileMode(root, (UnixFileMode)0b111_101_101);
         var home = Directory.CreateDirectory(Path.Combine(root, "home")).FullName;
         File.SetUnixFileMode(home, (UnixFileMode)0b111_111_111);
