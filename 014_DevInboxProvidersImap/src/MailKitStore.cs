@@ -1,3 +1,4 @@
+using System.Net.Security;
 using System.Net.Sockets;
 using MailKit;
 using MailKit.Net.Imap;
@@ -30,19 +31,25 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
   private const int FetchBatchSize = 500;
 
   private readonly ImapAccountOptions _options;
-  private readonly Func<string> _password;
+  private readonly Func<string?> _password;
   private readonly ILogger<MailKitStore> _logger;
   private readonly SemaphoreSlim _gate = new(1, 1);
   private readonly Dictionary<string, IMailFolder> _folders = new(StringComparer.Ordinal);
   private ImapClient? _client;
   private bool _disposed;
 
-  public MailKitStore(ImapAccountOptions options, Func<string> password, ILogger<MailKitStore> logger)
+  public MailKitStore(ImapAccountOptions options, Func<string?> password, ILogger<MailKitStore> logger)
   {
     _options = options;
     _password = password;
     _logger = logger;
   }
+
+  /// <summary>
+  /// Checks the server certificate on every connection this store opens; null keeps MailKit's
+  /// default, which accepts only a certificate without errors.
+  /// </summary>
+  public RemoteCertificateValidationCallback? ServerCertificateValidationCallback { get; init; }
 
   public Task<FolderStatus> OpenFolderAsync(string folder, CancellationToken ct) =>
     RunAsync(async (client, token) =>
@@ -83,7 +90,7 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
           .ConfigureAwait(false);
         result.AddRange(summaries.Select(s => ToHeader(folder, mailFolder.UidValidity, s)));
       }
-      return result;
+      return (IReadOnlyList<MailHeader>)result;
     }, ct);
 
   public Task<IReadOnlyDictionary<uint, string>> FetchPreviewsAsync(string folder, IReadOnlyList<uint> uids, CancellationToken ct) =>
@@ -400,6 +407,7 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
     var secure = _options.ImapTls == MailTls.StartTls
       ? SecureSocketOptions.StartTls
       : SecureSocketOptions.SslOnConnect;
+    client.ServerCertificateValidationCallback = ServerCertificateValidationCallback;
     await client.ConnectAsync(_options.ImapHost, _options.ImapPort, secure, ct).ConfigureAwait(false);
     var password = _password();
     // Checked after connecting, so a missing password surfaces as an authentication error. Callers
