@@ -339,7 +339,7 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
 
         if (!int.TryParse(RefreshMinutes.ToString(), out var refreshMinutes) || refreshMinutes < 1)
         {
-            return L.T("FeedPanel_RefreshInvalid");
+            return L.F("FeedPanel_RefreshInvalid", 1);
         }
 
         if (!int.TryParse(MaxItems.ToString(), out var maxItems) || maxItems < 1)

@@ -172,7 +172,7 @@ public sealed partial class TodoistPanelDialogViewModel : ObservableObject
         // fails, 1 passes.
         if (!int.TryParse(RefreshMinutes.ToString(), out int refresh) || refresh < 1)
         {
-            return Infrastructure.L.T("FeedPanel_RefreshInvalid");
+            return Infrastructure.L.F("FeedPanel_RefreshInvalid", 1);
         }
 
         if (!int.TryParse(MaxItems.ToString(), out int max) || max < 1)
