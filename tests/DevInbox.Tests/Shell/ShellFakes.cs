@@ -31,6 +31,23 @@ internal sealed class FakeDialogs : IMailDialogs, IOutlookDialogs, IFeedDialogs,
     public string? OpenFile { get; set; }
     public string? SaveFile { get; set; }
 
+    /// <summary>What Confirm answers; every question asked is kept.</summary>
+    public bool ConfirmAnswer { get; set; } = true;
+    public List<string> Asked { get; } = [];
+
+    /// <summary>The source picker's answer; the choices it was offered.</summary>
+    public DataSourcePick? Pick { get; set; }
+    public IReadOnlyList<DataSourceChoice> Offered { get; private set; } = [];
+
+    /// <summary>The settings dialog and the filter tab dialog: null cancels.</summary>
+    public Func<UserSettings, bool>? SettingsDialog { get; set; }
+    public Func<FilterTabSettings, FilterTabSettings?>? TabDialog { get; set; }
+
+    /// <summary>The last worklog and statistics shown, and the connections edited.</summary>
+    public WorklogDialogViewModel? Worklog { get; private set; }
+    public TimeStatsViewModel? Stats { get; private set; }
+    public List<object> EditedConnections { get; } = [];
+
     public bool EditAccount(MailSettings mail)
     {
         mail.Username = $"user{++_count}@example.com";
@@ -77,6 +94,7 @@ internal sealed class FakeDialogs : IMailDialogs, IOutlookDialogs, IFeedDialogs,
 
     public bool EditConnection(TodoistSettings account)
     {
+        EditedConnections.Add(account);
         account.Enabled = true;
         return true;
     }
@@ -95,13 +113,24 @@ internal sealed class FakeDialogs : IMailDialogs, IOutlookDialogs, IFeedDialogs,
 
     public string? PickOpenFile(string filter) => OpenFile;
     public string? PickSaveFile(string filter, string defaultName) => SaveFile;
-    public bool Confirm(string message) => true;
+    public bool Confirm(string message)
+    {
+        Asked.Add(message);
+        return ConfirmAnswer;
+    }
+
     public void ShowError(string message) => throw new InvalidOperationException(message);
-    public DataSourcePick? PickDataSource(IReadOnlyList<DataSourceChoice> choices) => throw new NotSupportedException();
-    public void BookTime(WorklogDialogViewModel worklogs) => throw new NotSupportedException();
-    public void ShowTimeStats(TimeStatsViewModel stats) => throw new NotSupportedException();
-    public bool EditSettings(UserSettings settings) => throw new NotSupportedException();
-    public FilterTabSettings? EditFilterTab(FilterSchema schema, IReadOnlyList<SourceRef> sources, FilterTabSettings tab) => throw new NotSupportedException();
+
+    public DataSourcePick? PickDataSource(IReadOnlyList<DataSourceChoice> choices)
+    {
+        Offered = choices;
+        return Pick;
+    }
+
+    public void BookTime(WorklogDialogViewModel worklogs) => Worklog = worklogs;
+    public void ShowTimeStats(TimeStatsViewModel stats) => Stats = stats;
+    public bool EditSettings(UserSettings settings) => SettingsDialog?.Invoke(settings) ?? false;
+    public FilterTabSettings? EditFilterTab(FilterSchema schema, IReadOnlyList<SourceRef> sources, FilterTabSettings tab) => TabDialog?.Invoke(tab);
     public void ShowAbout() => throw new NotSupportedException();
     public string? PickFolder(string? initialFolder) => throw new NotSupportedException();
 }
@@ -123,10 +152,13 @@ internal sealed class FakeCredentials : ICredentialStore
     }
 }
 
+/// <summary>Remembers what the browser or the system was asked to open.</summary>
 internal sealed class FakeLaunchers : IBrowserLauncher, IFileLauncher
 {
-    public void Open(string path) => throw new NotSupportedException();
-    public void ShowInFolder(string path) => throw new NotSupportedException();
+    public List<string> Opened { get; } = [];
+
+    public void Open(string path) => Opened.Add(path);
+    public void ShowInFolder(string path) => Opened.Add("folder:" + path);
 }
 
 /// <summary>A folder of its own for one test, gone afterwards.</summary>
@@ -147,12 +179,14 @@ internal sealed class ShellFolder : IDisposable
 
 /// <summary>
 /// The shell as the program joins it, minus the windows: the real modules (in catalog order) over fake dialogs,
-/// the settings service on a folder, and the main view model as the modules' host. Its provider registry builds
-/// no providers, so no panel starts refreshing against the network.
+/// the settings service on a folder, and the main view model as the modules' host. Its provider registry holds
+/// the given singleton providers and builds account providers from <paramref name="services"/> (none by default),
+/// so no panel refreshes against the network.
 /// </summary>
 internal sealed class ShellUnderTest : IDisposable
 {
-    public ShellUnderTest(AppPaths paths)
+    public ShellUnderTest(AppPaths paths, bool demo = false, Func<ShellUnderTest, IEnumerable<ISourceProvider>>? providers = null,
+        Func<ShellUnderTest, IServiceProvider>? services = null)
     {
         Modules =
         [
@@ -168,14 +202,21 @@ internal sealed class ShellUnderTest : IDisposable
             new GlitchTipModule(Dialogs, Options.Create(new GlitchTipDefaults())),
             new TodoistModule(Dialogs),
         ];
-        Settings = LoadSettings(paths, Modules);
-        var profile = new ShellProfile(false);
-        var registry = new ProviderRegistry([], new AccountProviders(new ServiceCollection().BuildServiceProvider(), []), profile);
-        var state = new InMemoryStateStore();
-        Host = new MainViewModel(Settings, Modules, registry, new SeenItemTracker(state), Time, NullLoggerFactory.Instance,
+        Paths = paths;
+        Settings = LoadSettings(paths, Modules, demo);
+        var profile = new ShellProfile(demo);
+        Providers = [.. providers?.Invoke(this) ?? []];
+        var registry = new ProviderRegistry(Providers, services is null
+            ? new AccountProviders(new ServiceCollection().BuildServiceProvider(), [])
+            : new AccountProviders(services(this), Modules), profile);
+        Host = new MainViewModel(Settings, Modules, registry, new SeenItemTracker(State), Time, NullLoggerFactory.Instance,
             Dialogs, Launchers, Launchers, new TempFileManager(paths, Launchers), Options.Create(new AppOptions()), Credentials,
-            new TimeTracker(state, Time));
+            new TimeTracker(State, Time));
     }
+
+    public AppPaths Paths { get; }
+    public InMemoryStateStore State { get; } = new();
+    public IReadOnlyList<ISourceProvider> Providers { get; }
 
     public FakeDialogs Dialogs { get; } = new();
     public FakeCredentials Credentials { get; } = new();
