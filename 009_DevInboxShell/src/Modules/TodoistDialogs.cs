@@ -17,7 +17,7 @@ internal sealed class TodoistDialogs(IServiceProvider services, ICredentialStore
 
     public bool EditPanel(TodoistPanelSettings panel, TodoistSettings account, bool isNew)
         => DialogService.ShowModal(new TodoistConfigDialog(new TodoistConfigDialogViewModel(
-            panel, ApiClients(), credentials, account)));
+            panel, ApiClients(), credentials, account, isNew)));
 
     /// <summary>Resolved when a dialog opens: the API client factory exists outside the demo only.</summary>
     private Func<string, TodoistApiClient> ApiClients() => services.GetRequiredService<Func<string, TodoistApiClient>>();

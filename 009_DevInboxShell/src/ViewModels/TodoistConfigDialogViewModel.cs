@@ -21,7 +21,8 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
         TodoistPanelSettings panelSettings,
         Func<string, TodoistApiClient> apiClientFactory,
         ICredentialStore credentials,
-        TodoistSettings todoistSettings)
+        TodoistSettings todoistSettings,
+        bool isNew)
     {
         ArgumentNullException.ThrowIfNull(panelSettings);
         ArgumentNullException.ThrowIfNull(todoistSettings);
@@ -40,9 +41,9 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
         _projects = new ObservableCollection<SelectableProject>();
         _filters = new ObservableCollection<SelectableProject>();
 
-        // An empty Id marks a panel that has not been saved yet, so the dialog shows the "new
-        // panel" heading instead of the "edit panel" heading.
-        _heading = panelSettings.Id.Length == 0
+        // A panel that has not been saved yet shows the "new panel" heading instead of the "edit
+        // panel" heading.
+        _heading = isNew
             ? L.T("TodoistPanel_NewPanel")
             : L.T("TodoistPanel_EditPanel");
 
@@ -295,6 +296,11 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
             FiltersStatus = "❌ " + (ex.Message ?? "Error loading filters");
             Projects.Clear();
             Filters.Clear();
+        }
+        finally
+        {
+            // CanTest reads the list counts, which change here.
+            TestCommand.NotifyCanExecuteChanged();
         }
     }
 

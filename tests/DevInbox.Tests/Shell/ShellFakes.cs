@@ -30,6 +30,7 @@ internal sealed class FakeDialogs : IMailDialogs, IOutlookDialogs, IFeedDialogs,
 
     public string? OpenFile { get; set; }
     public string? SaveFile { get; set; }
+    public string? Folder { get; set; }
 
     /// <summary>What Confirm answers; every question asked is kept.</summary>
     public bool ConfirmAnswer { get; set; } = true;
@@ -132,7 +133,7 @@ internal sealed class FakeDialogs : IMailDialogs, IOutlookDialogs, IFeedDialogs,
     public bool EditSettings(UserSettings settings) => SettingsDialog?.Invoke(settings) ?? false;
     public FilterTabSettings? EditFilterTab(FilterSchema schema, IReadOnlyList<SourceRef> sources, FilterTabSettings tab) => TabDialog?.Invoke(tab);
     public void ShowAbout() => throw new NotSupportedException();
-    public string? PickFolder(string? initialFolder) => throw new NotSupportedException();
+    public string? PickFolder(string? initialFolder) => Folder;
 }
 
 /// <summary>Secrets in memory; remembers what was deleted.</summary>

@@ -5,7 +5,10 @@ using DevInbox.Providers.Demo;
 using DevInbox.Shell.Modules;
 using DevInbox.Shell.Settings;
 using DevInbox.Shell.ViewModels;
+using DevInbox.Providers.Rss;
 using DevInbox.Tests.Jira;
+using DevInbox.Tests.Rss;
+using Microsoft.Extensions.Logging.Abstractions;
 using static DevInbox.Tests.Shell.ViewModels.DemoRun;
 
 namespace DevInbox.Tests.Shell.ViewModels;
@@ -177,6 +180,44 @@ public sealed class MainViewModelTests
         detail.CloseCommand.Execute(null);
         Assert.Empty(run.Host.Documents);
         Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task A_feed_entry_opens_as_the_article_the_panel_asks_for_switches_to_web_page_or_feed_text_and_opens_in_the_browser()
+    {
+        using var folder = new ShellFolder();
+        var http = new RssHttp();
+        http.Routes["https://blog.example.com/feed"] = _ => RssHttp.Text("""
+            <rss version="2.0"><channel><title>Blog</title><item><guid>p1</guid><title>Post</title>
+            <link>https://blog.example.com/post</link><description>Feed summary.</description>
+            <pubDate>Mon, 02 Mar 2026 08:00:00 GMT</pubDate></item></channel></rss>
+            """);
+        var paragraph = string.Concat(Enumerable.Repeat("The long article text explains the change in detail, step by step. ", 12));
+        http.Routes["https://blog.example.com/post"] = _ => RssHttp.Text(
+            $"<html><head><title>Post</title></head><body><nav>Menu</nav><article><h1>Post</h1><p>{paragraph}</p><p>{paragraph}</p></article></body></html>", "text/html");
+        using var shell = new ShellUnderTest(folder.Paths, providers: s => [new RssProvider(new FeedFetcher(http, new RssOptions(), s.Time),
+            new FeedCacheStore(s.State), new FeedReadStore(s.State, 2000), s.Time, NullLogger<RssProvider>.Instance)]);
+        shell.Settings.Current.FeedPanels().Add(new FeedPanelSettings
+        {
+            Name = "News", Display = FeedDisplay.Article, Feeds = [new() { Name = "Blog", Url = "https://blog.example.com/feed" }],
+        });
+        shell.Host.Initialize();
+        var panel = shell.Host.Panels.Single();
+        await Until(() => panel.AllRows.Count == 1);
+        var row = panel.AllRows[0];
+
+        panel.OpenCommand.Execute(row);
+        var detail = Assert.Single(shell.Host.Documents);
+        await Until(() => detail.ShowingArticle);
+        Assert.Contains("long article text", detail.PlainText);
+        detail.ShowWebPageCommand.Execute(null);
+        Assert.Equal("https://blog.example.com/post", detail.WebPageUrl);
+        detail.ShowFeedTextCommand.Execute(null);
+        Assert.Equal((false, null), (detail.ShowingArticle, detail.WebPageUrl));
+        Assert.Contains("Feed summary", detail.PlainText);
+
+        panel.OpenInBrowserCommand.Execute(row);
+        Assert.Equal(["https://blog.example.com/post"], shell.Launchers.Opened);
     }
 
     [Fact]
