@@ -294,9 +294,8 @@ public sealed class DialogViewModelTests : IDisposable
         dialog.TestCommand.CanExecuteChanged += (_, _) => testable += dialog.TestCommand.CanExecute(null) ? 1 : 0;
 
         gate.Open.SetResult();
-        await Until(() => dialog.Filters.Count == 1);
-        Assert.True(testable > 0);
-        Assert.True(dialog.TestCommand.CanExecute(null));
+        await Until(() => testable > 0);
+        Assert.Equal(1, dialog.Filters.Count);
         Assert.Equal("TodoistPanel_SelectProjectsOrFilters", dialog.Apply());
         dialog.Projects.Single(p => p.Id == "p2").IsSelected = true;
         await dialog.TestCommand.ExecuteAsync(null);

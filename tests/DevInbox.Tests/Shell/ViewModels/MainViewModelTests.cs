@@ -129,7 +129,7 @@ public sealed class MainViewModelTests
         run.Host.IsAppActive = false;
 
         run.Simulator.Tick();
-        await Until(() => flashes == 1);
+        await Until(() => flashes == 1 && !mail.IsLoading);
         var arrived = Assert.Single(mail.AllRows, r => r.IsNew);
         Assert.Equal("(1) App_TitleDemo", run.Host.WindowTitle);
         run.Host.Tick(TimeSpan.FromSeconds(10));
@@ -301,7 +301,7 @@ public sealed class MainViewModelTests
         Assert.Equal("Filter_All", mail.Tabs[0].Name);
 
         run.Simulator.Tick();
-        await Until(() => mail.Tabs[0].NewCount == 1);
+        await Until(() => mail.Tabs[0].NewCount == 1 && !mail.IsLoading);
         mail.DeleteTabCommand.Execute(jenkins);
         Assert.Same(mail.Tabs[0], mail.SelectedTab);
         Assert.Equal(2, Saved().Count);

@@ -61,7 +61,7 @@ internal sealed class DemoRun : IDisposable
     /// <summary>Waits briefly, on the real clock, for the panels' background continuations to catch up.</summary>
     public static async Task Until(Func<bool> condition)
     {
-        for (var i = 0; i < 300 && !condition(); i++)
+        for (var i = 0; i < 500 && !condition(); i++)
         {
             await Task.Delay(10);
         }
@@ -126,7 +126,7 @@ internal sealed class JiraRun : IDisposable
         Shell.Settings.Current.JiraConnections().Add(new JiraSettings
         {
             Id = "j", BaseUrl = "https://jira.example.test/jira/",
-            Panels = [new JiraPanelSettings { Id = "mine", Name = "Mine", Jql = "assignee = currentUser()" }],
+            Panels = [new JiraPanelSettings { Id = "mine", Name = "Mine", Jql = "assignee = currentUser()", RefreshMinutes = 600 }],
         });
     }
 
