@@ -26,6 +26,8 @@ namespace DevInbox.Shell.Controls
         {
             private TickerStrip _owner;
 
+            public TickerStripAutomationPeer(TickerStrip owner) : base(owner) => _owner = owner;
+
             protected override List<AutomationPeer> GetChildrenCore()
             {
                 // 只暴露第一份：第二份是视觉复制，让读屏程序念两遍没有意义。

@@ -113,7 +113,7 @@ public sealed class WebPageView : ContentControl
         }
     }
 
-    private static Task<CoreWebView2Environment?> GetEnvironmentAsync()
+    internal static Task<CoreWebView2Environment?> GetEnvironmentAsync()
     {
         // The first call's task is cached for the process, including a null result. Once creation
         // fails, every later view shows the unavailable message.
