@@ -218,13 +218,8 @@ public partial class PanelView : UserControl
         if (_vm is null || (sender as FrameworkElement)?.DataContext is not ItemRowViewModel row) return;
         if (e.ClickCount == 2 || Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            // Break panels have no browser target, so their double-clicks and Ctrl-clicks fall
-            // through to Open.
-            if (_vm.Kind != ProviderKind.Break)
-            {
-                _vm.OpenInBrowserCommand.Execute(row);
-                return;
-            }
+            _vm.OpenInBrowserCommand.Execute(row);
+            return;
         }
         _vm.Open(row);
     }
