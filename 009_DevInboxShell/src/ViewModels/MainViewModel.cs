@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -9,6 +10,7 @@ using DevInbox.Core.Models;
 using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Modules;
 using DevInbox.Shell.Settings;
+using SourceChangedEventArgs = DevInbox.Core.Abstractions.SourceChangedEventArgs;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
