@@ -1,6 +1,6 @@
 // Compile-only stand-ins for the shell's *Dialogs classes (009_DevInboxShell/src/Modules/<Name>Dialogs.cs), which open
 // WPF windows and are not compiled here: the modules' Register methods name them. Tests hand the modules fakes instead;
-// these are never called. The shell links this file too until its views are built.
+// these are never called.
 using DevInbox.Shell.Settings;
 
 namespace DevInbox.Shell.Modules;
