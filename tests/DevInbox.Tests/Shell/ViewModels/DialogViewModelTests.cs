@@ -60,7 +60,7 @@ public sealed class DialogViewModelTests : IDisposable
         shell.Dialogs.SettingsDialog = settings =>
         {
             var dialog = new SettingsDialogViewModel(settings) { ClearAfterSeconds = "0" };
-            Assert.Equal("Settings_HighlightInvalid", dialog.Apply());
+            Assert.Equal(L.T("Settings_HighlightInvalid"), dialog.Apply());
             dialog.ClearAfterSeconds = "7";
             dialog.IsDarkTheme = true;
             dialog.Animate = false;
@@ -83,7 +83,7 @@ public sealed class DialogViewModelTests : IDisposable
     {
         var tab = new FilterTabSettings { Name = "Tab" };
         var dialog = new FilterTabDialogViewModel(FilterSchema.Mail, [new SourceRef("INBOX", "Inbox", "INBOX")], tab) { LastDays = "0" };
-        Assert.Equal("Filter_LastDaysInvalid", dialog.Apply());
+        Assert.Equal(L.T("Filter_LastDaysInvalid"), dialog.Apply());
 
         dialog.LastDays = "3";
         dialog.SenderContains = "ci@";
@@ -105,7 +105,7 @@ public sealed class DialogViewModelTests : IDisposable
         await dialog.AddFeedCommand.ExecuteAsync(null);
         dialog.Name = "News";
         dialog.RefreshMinutes = "4";
-        Assert.Equal("FeedPanel_RefreshInvalid", dialog.Apply());
+        Assert.Equal(L.F("FeedPanel_RefreshInvalid", 5), dialog.Apply());
         dialog.RefreshMinutes = "5";
         Assert.Null(dialog.Apply());
         Assert.Equal(("News", 5), (panel.Name, panel.RefreshMinutes));
@@ -117,7 +117,7 @@ public sealed class DialogViewModelTests : IDisposable
     {
         var panel = new CalendarPanelSettings { Name = "Team", Calendars = [new CalendarSettings { Id = "old", Name = "Old" }] };
         var dialog = new CalendarPanelDialogViewModel(panel, null, _credentials, isNew: false);
-        Assert.Equal("CalendarPanel_UrlMissing", dialog.Apply());
+        Assert.Equal(L.T("CalendarPanel_UrlMissing"), dialog.Apply());
 
         dialog.RemoveCalendarCommand.Execute(dialog.Calendars[0]);
         dialog.NewUrl = "https://cal.example.com/team.ics";
@@ -134,7 +134,7 @@ public sealed class DialogViewModelTests : IDisposable
         using var folder = new ShellFolder();
         var panel = new FolderPanelSettings { Name = "Drops" };
         var dialog = new FolderPanelDialogViewModel(panel, new FakeDialogs { Folder = folder.Path }, isNew: true);
-        Assert.Equal("FolderPanel_FolderRequired", dialog.Apply());
+        Assert.Equal(L.T("FolderPanel_FolderRequired"), dialog.Apply());
 
         await dialog.BrowseFolderCommand.ExecuteAsync(null);
         Assert.Null(dialog.Apply());
@@ -146,7 +146,7 @@ public sealed class DialogViewModelTests : IDisposable
     {
         var panel = new BookmarkPanelSettings { Name = "Links", Items = [BookmarkNode.Folder("Docs", BookmarkNode.Link("Bad", "::"))] };
         var dialog = new BookmarkPanelDialogViewModel(panel, new FakeDialogs(), isNew: false);
-        Assert.Equal("BookmarkPanel_InvalidUrl", dialog.Apply());
+        Assert.Equal(L.F("BookmarkPanel_InvalidUrl", "Bad"), dialog.Apply());
 
         dialog.Selected!.Url = "example.com/docs";
         Assert.Null(dialog.Apply());
@@ -158,7 +158,7 @@ public sealed class DialogViewModelTests : IDisposable
     {
         var connection = new GitHubSettings();
         var dialog = new GitHubConnectionDialogViewModel(connection, Get<IGitHubConnector>(), _credentials) { Host = "not a host" };
-        Assert.Equal("GitHub_HostInvalid", dialog.Apply());
+        Assert.Equal(L.T("GitHub_HostInvalid"), dialog.Apply());
         dialog.Host = "https://GHE.example.com/";
         dialog.Token = " ghp_1 ";
         Assert.Null(dialog.Apply());
@@ -167,7 +167,7 @@ public sealed class DialogViewModelTests : IDisposable
         var panel = new GitHubPanelSettings();
         var panelDialog = new GitHubPanelDialogViewModel(panel, Get<IGitHubConnector>(), connection.Id, isNew: true)
             { Name = "Runs", Type = GitHubPanelType.FailedRuns, Repositories = "bare" };
-        Assert.Equal("GitHubPanel_RepositoryInvalid", panelDialog.Apply());
+        Assert.Equal(L.T("GitHubPanel_RepositoryInvalid"), panelDialog.Apply());
         panelDialog.Repositories = "acme/api\nacme/web";
         Assert.Null(panelDialog.Apply());
         Assert.Equal(["acme/api", "acme/web"], panel.Repositories);
@@ -179,7 +179,7 @@ public sealed class DialogViewModelTests : IDisposable
         var connection = new GlitchTipSettings();
         var dialog = new GlitchTipConnectionDialogViewModel(connection, Get<IGlitchTipConnector>(), _credentials)
             { BaseUrl = "http://errors.example.com", Organization = "acme", Token = "t1" };
-        Assert.Equal("GlitchTip_UrlInvalid", dialog.Apply());
+        Assert.Equal(L.T("GlitchTip_UrlInvalid"), dialog.Apply());
         dialog.BaseUrl = "https://errors.example.com/";
         Assert.Null(dialog.Apply());
         Assert.Equal(("https://errors.example.com", "acme"), (connection.BaseUrl, connection.Organization));
@@ -188,7 +188,7 @@ public sealed class DialogViewModelTests : IDisposable
         var panel = new GlitchTipPanelSettings();
         var panelDialog = new GlitchTipPanelDialogViewModel(panel, Get<IGlitchTipConnector>(), connection.Id, isNew: true)
             { Name = "Errors", MaxItems = "5" };
-        Assert.Equal("JiraPanel_MaxItemsInvalid", panelDialog.Apply());
+        Assert.Equal(L.T("JiraPanel_MaxItemsInvalid"), panelDialog.Apply());
         panelDialog.MaxItems = "50";
         Assert.Null(panelDialog.Apply());
         Assert.Equal(("Errors", 50), (panel.Name, panel.MaxItems));
@@ -202,7 +202,7 @@ public sealed class DialogViewModelTests : IDisposable
         var dialog = new JiraConnectionDialogViewModel(connection, connector, _credentials) { BaseUrl = "https://acme.atlassian.net" };
         dialog.Auth = JiraAuth.Basic;
         dialog.Username = "ann";
-        Assert.Equal("Jira_CloudNeedsApiToken", dialog.Apply());
+        Assert.Equal(L.T("Jira_CloudNeedsApiToken"), dialog.Apply());
         dialog.Auth = JiraAuth.ApiToken;
         dialog.Username = "ann@acme.test";
         dialog.Secret = "s3cret";
@@ -212,7 +212,7 @@ public sealed class DialogViewModelTests : IDisposable
 
         var panel = new JiraPanelSettings();
         var panelDialog = new JiraPanelDialogViewModel(panel, connector, connection.Id, isNew: true) { Name = "Mine", UseJql = true };
-        Assert.Equal("JiraPanel_JqlRequired", panelDialog.Apply());
+        Assert.Equal(L.T("JiraPanel_JqlRequired"), panelDialog.Apply());
         panelDialog.Jql = " assignee = currentUser() ";
         Assert.Null(panelDialog.Apply());
         Assert.Equal(("assignee = currentUser()", null), (panel.Jql, panel.FilterId));
@@ -225,7 +225,7 @@ public sealed class DialogViewModelTests : IDisposable
         var mail = new MailSettings();
         var dialog = new MailAccountDialogViewModel(mail, tester, _credentials)
             { ImapHost = "imap.example.com", Username = "me@example.com", Folders = "INBOX, Archive" };
-        Assert.Equal("Mail_PasswordRequired", dialog.Apply());
+        Assert.Equal(L.T("Mail_PasswordRequired"), dialog.Apply());
 
         dialog.Password = "pw";
         Assert.Null(dialog.Apply());
@@ -240,7 +240,7 @@ public sealed class DialogViewModelTests : IDisposable
         var mailbox = new OutlookSettings { Mailbox = "me@example.com", PollingSeconds = 60, Folders = ["Inbox"], FilterTabs = [] };
         var dialog = new OutlookMailboxDialogViewModel(mailbox, null, isNew: false) { DisplayName = " Work " };
         dialog.Folders[0].IsChecked = false;
-        Assert.Equal("Outlook_FolderRequired", dialog.Apply());
+        Assert.Equal(L.T("Outlook_FolderRequired"), dialog.Apply());
 
         dialog.Folders[0].IsChecked = true;
         dialog.PollingSeconds = "30";
@@ -252,8 +252,8 @@ public sealed class DialogViewModelTests : IDisposable
     public void Stock_ticker_dialog_refuses_invalid_symbols_and_stores_the_list()
     {
         var panel = new StockTickerPanelSettings { Name = "Markets" };
-        var dialog = new StockTickerPanelDialogViewModel(panel, null, isNew: true) { SymbolsText = "msft, no such!" };
-        Assert.Equal("StockTicker_InvalidSymbols", dialog.Apply());
+        var dialog = new StockTickerPanelDialogViewModel(panel, null, isNew: true) { SymbolsText = "msft, bad!" };
+        Assert.Equal(L.F("StockTicker_InvalidSymbols", "BAD!"), dialog.Apply());
 
         dialog.SymbolsText = "msft; ^GDAXI";
         Assert.Null(dialog.Apply());
@@ -265,7 +265,7 @@ public sealed class DialogViewModelTests : IDisposable
     {
         var account = TodoistSettings.CreateNew();
         var dialog = new TodoistSettingsDialogViewModel(account, Get<Func<string, TodoistApiClient>>(), _credentials);
-        Assert.Equal("Todoist_TokenEmpty", dialog.Apply());
+        Assert.Equal(L.T("Todoist_TokenEmpty"), dialog.Apply());
 
         dialog.Token = "tok";
         Assert.Null(dialog.Apply());
@@ -288,7 +288,7 @@ public sealed class DialogViewModelTests : IDisposable
         var gate = new GatedHandler(server);
         var dialog = new TodoistConfigDialogViewModel(panel, token => new TodoistApiClient(new HttpClient(gate), token, NullLogger<TodoistApiClient>.Instance),
             _credentials, account, isNew: true);
-        Assert.Equal("TodoistPanel_NewPanel", dialog.Heading);
+        Assert.Equal(L.T("TodoistPanel_NewPanel"), dialog.Heading);
         Assert.False(dialog.TestCommand.CanExecute(null));
         var testable = 0;
         dialog.TestCommand.CanExecuteChanged += (_, _) => testable += dialog.TestCommand.CanExecute(null) ? 1 : 0;
@@ -296,7 +296,7 @@ public sealed class DialogViewModelTests : IDisposable
         gate.Open.SetResult();
         await Until(() => testable > 0);
         Assert.Equal(1, dialog.Filters.Count);
-        Assert.Equal("TodoistPanel_SelectProjectsOrFilters", dialog.Apply());
+        Assert.Equal(L.T("TodoistPanel_SelectProjectsOrFilters"), dialog.Apply());
         dialog.Projects.Single(p => p.Id == "p2").IsSelected = true;
         await dialog.TestCommand.ExecuteAsync(null);
         Assert.Contains(": 1 tasks", dialog.TestMessage);

@@ -2,6 +2,7 @@ using DevInbox.Core.Filtering;
 using DevInbox.Core.Models;
 using DevInbox.Providers.Bookmarks;
 using DevInbox.Providers.Demo;
+using DevInbox.Shell.Infrastructure;
 using DevInbox.Shell.Modules;
 using DevInbox.Shell.Settings;
 using DevInbox.Shell.ViewModels;
@@ -29,10 +30,10 @@ public sealed class MainViewModelTests
         await Until(() => run.Host.Panels.All(p => p.AllRows.Count > 0 && p.Status == HealthStatus.Ok));
         Assert.Equal(0, run.Host.TotalNewCount);
         Assert.DoesNotContain(run.Host.Panels.SelectMany(p => p.AllRows), r => r.IsNew);
-        Assert.Equal("App_TitleDemo", run.Host.WindowTitle);
+        Assert.Equal(L.T("App_TitleDemo"), run.Host.WindowTitle);
         Assert.Same(run.Host.Today, run.Host.DockItems[0]);
         Assert.False(run.Host.IsWelcomeVisible);
-        Assert.Equal(["Filter_All", "Unread", "Build"], run.Panel(DemoCatalog.MailPanelId).Tabs.Select(t => t.Name).Select(n => n == "Ungelesen" ? "Unread" : n));
+        Assert.Equal([L.T("Filter_All"), "Unread", "Build"], run.Panel(DemoCatalog.MailPanelId).Tabs.Select(t => t.Name).Select(n => n == "Ungelesen" ? "Unread" : n));
     }
 
     [Fact]
@@ -131,7 +132,7 @@ public sealed class MainViewModelTests
         run.Simulator.Tick();
         await Until(() => flashes == 1 && !mail.IsLoading);
         var arrived = Assert.Single(mail.AllRows, r => r.IsNew);
-        Assert.Equal("(1) App_TitleDemo", run.Host.WindowTitle);
+        Assert.Equal("(1) " + L.T("App_TitleDemo"), run.Host.WindowTitle);
         run.Host.Tick(TimeSpan.FromSeconds(10));
         Assert.True(arrived.IsNew);
         run.Host.IsAppActive = true;
@@ -139,7 +140,7 @@ public sealed class MainViewModelTests
         Assert.True(arrived.IsNew);
         run.Host.Tick(TimeSpan.FromSeconds(1));
         Assert.False(arrived.IsNew);
-        Assert.Equal("App_TitleDemo", run.Host.WindowTitle);
+        Assert.Equal(L.T("App_TitleDemo"), run.Host.WindowTitle);
 
         run.Simulator.Tick();
         var todo = run.Panel(DemoCatalog.TodoistPanelId);
@@ -250,7 +251,7 @@ public sealed class MainViewModelTests
         await run.Provider<DemoMailProvider>().DeleteAsync(m4.Item with { SourceId = "Trash" }, default);
         await mail.DeleteCommand.ExecuteAsync(m4);
         Assert.Contains(m4, mail.AllRows);
-        Assert.StartsWith("Panel_DeleteFailed", mail.StatusMessage);
+        Assert.StartsWith(L.T("Panel_DeleteFailed").Split('{')[0], mail.StatusMessage);
     }
 
     [Fact]
@@ -298,7 +299,7 @@ public sealed class MainViewModelTests
         mail.MoveTabLeftCommand.Execute(jenkins);
         Assert.Equal("CI", Saved()[1]);
         mail.MoveTabLeftCommand.Execute(mail.Tabs[0]);
-        Assert.Equal("Filter_All", mail.Tabs[0].Name);
+        Assert.Equal(L.T("Filter_All"), mail.Tabs[0].Name);
 
         run.Simulator.Tick();
         await Until(() => mail.Tabs[0].NewCount == 1 && !mail.IsLoading);
