@@ -351,10 +351,10 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
             {
                 row.Update(item);
                 // An existing row turns New again when the tracker classifies its
-                // updated content as New.
-                if (HasItemStates && !row.IsNew && _tracker.Classify(Id, item) == NewState.New)
+                // updated content as New or Changed.
+                if (HasItemStates && !row.IsNew && _tracker.Classify(Id, item) is var state and not NewState.None)
                 {
-                    row.SetNew(NewState.New, animate: animateNews);
+                    row.SetNew(state, animate: animateNews);
                     rowsForSorting.Add(row);
                 }
             }

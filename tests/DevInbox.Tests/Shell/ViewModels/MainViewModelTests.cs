@@ -151,6 +151,25 @@ public sealed class MainViewModelTests
     }
 
     [Fact]
+    public async Task A_shown_ticket_updated_at_the_source_is_highlighted_as_changed_until_seen()
+    {
+        using var run = new JiraRun();
+        run.Host.Initialize();
+        var panel = run.Host.Panels.Single();
+        await Until(() => panel.AllRows.Count == 2 && !panel.IsLoading);
+        var row = panel.AllRows.Single(r => r.Id == "P-1");
+
+        run.Kit.Server.On("POST /jira/rest/api/2/search", $$"""{"total":2,"issues":[{{JiraTestKit.Issue("P-1", "2026-03-02T08:50:00.000+0000")}},{{JiraTestKit.Issue("P-2", "2026-03-02T08:10:00.000+0000")}}]}""");
+        panel.RequestRefresh();
+        await Until(() => row.IsChanged && !panel.IsLoading);
+        Assert.Equal((true, 1), (row.IsNew, run.Host.TotalNewCount));
+
+        panel.MarkAllSeenCommand.Execute(null);
+        Assert.False(row.IsChanged);
+        Assert.Equal(0, run.Host.TotalNewCount);
+    }
+
+    [Fact]
     public async Task A_mail_opens_with_fields_thread_and_attachments_risky_ones_asked_first_and_is_read_after_the_delay()
     {
         using var run = new DemoRun().Start();
