@@ -46,7 +46,7 @@ public static class ShellServices
         services.AddSingleton<AccountProviders>();
         services.AddSingleton<IAccountProviders>(sp => sp.GetRequiredService<AccountProviders>());
         services.AddSingleton<IProviderRegistry, ProviderRegistry>();
-        services.AddSingleton<TimeTracker>();
+        services.AddSingleton(sp => WithDemoSessions(ActivatorUtilities.CreateInstance<TimeTracker>(sp), profile));
         services.AddSingleton<MainViewModel>();
 
         var context = new ModuleContext(configuration, profile.IsDemo);
@@ -76,6 +76,28 @@ public static class ShellServices
         AddDemoProvider<DemoTodoistProvider>(services);
         AddDemoProvider<DemoCalendarProvider>(services);
         services.AddSingleton<DemoSimulator>();
+    }
+
+    /// <summary>
+    /// In the demo, a timer with nothing recorded yet starts out with the catalog's session
+    /// history on the demo Jira tickets.
+    /// </summary>
+    private static TimeTracker WithDemoSessions(TimeTracker tracker, ShellProfile profile)
+    {
+        if (!profile.IsDemo || tracker.Stopped.Count > 0)
+        {
+            return tracker;
+        }
+
+        foreach (var (ticket, minutesAgo, durationMinutes) in DemoCatalog.JiraSessions)
+        {
+            tracker.Toggle(DemoJiraProvider.ProviderId, DemoCatalog.JiraConnectionId, ticket, ticket);
+            tracker.Stop();
+            var start = tracker.Now.AddMinutes(-minutesAgo);
+            tracker.Update(tracker.Stopped[^1].Id, start, start.AddMinutes(durationMinutes), null);
+        }
+
+        return tracker;
     }
 
     private static void AddDemoProvider<T>(IServiceCollection services) where T : class, ISourceProvider

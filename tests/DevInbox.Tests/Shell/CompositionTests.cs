@@ -63,9 +63,12 @@ public sealed class CompositionTests
                 new HashSet<string> { "demo-mail", "demo-feed", "demo-jira", "demo-todoist", "demo-calendar" },
                 panels.Select(p => p.ProviderId).ToHashSet());
             Assert.NotNull(provider.GetRequiredService<DemoSimulator>());
+            // The demo's timer starts out with the catalog's session history.
+            Assert.Equal(DemoCatalog.JiraSessions.Count, provider.GetRequiredService<TimeTracker>().Stopped.Count);
         }
         else
         {
+            Assert.Empty(provider.GetRequiredService<TimeTracker>().Stopped);
             // Every module's panel, the account ones on a provider of their own.
             Assert.Equal(modules.Select(m => m.Id).Order(), panels.Select(p => p.ModuleId).Distinct().Order());
         }
