@@ -119,8 +119,8 @@ public class DockingManager : ContentControl
             var source = content is LayoutDocument ? documents : anchorables;
             if (content.Content is null || !source.Contains(content.Content))
             {
-                (content.Parent as LayoutAnchorablePane)?.Children.Remove((LayoutAnchorable)content);
-                (content.Parent as LayoutDocumentPane)?.Children.Remove(content as LayoutDocument ?? new LayoutDocument());
+                if (content is LayoutAnchorable anchorable) (content.Parent as LayoutAnchorablePane)?.Children.Remove(anchorable);
+                if (content is LayoutDocument document) (content.Parent as LayoutDocumentPane)?.Children.Remove(document);
                 if (content.Content is not null) _items.Remove(content.Content);
             }
         }
