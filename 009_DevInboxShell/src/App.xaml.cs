@@ -112,7 +112,8 @@ public partial class App : Application
     /// </summary>
     private async void OnMainWindowClosed(object? sender, EventArgs e)
     {
-        _services?.Dispose();
+        // Some singletons (the IMAP provider) are only asynchronously disposable.
+        if (_services is not null) await _services.DisposeAsync();
         await WebPageView.ClearBrowsingDataAsync();
         WebPageView.DeleteUserDataFolder();
 

@@ -159,7 +159,7 @@ public class DockingManager : ContentControl
     }
 
     /// <summary>The item the container style is applied to, its DataContext the content object.</summary>
-    private LayoutItem ApplyItem(LayoutContent content)
+    internal LayoutItem ApplyItem(LayoutContent content)
     {
         if (content.Content is null) return new LayoutItem(content);
         if (_items.TryGetValue(content.Content, out var existing) && existing.Model == content) return existing;
@@ -223,7 +223,7 @@ public class DockingManager : ContentControl
         close.Click += (_, _) =>
         {
             if (content is LayoutDocument && item.CloseCommand is { } command) command.Execute(null);
-            else item.IsVisible = false;
+            else item.SetCurrentValue(LayoutItem.IsVisibleProperty, false); // keeps the two-way binding to the panel
         };
         var header = new StackPanel { Orientation = Orientation.Horizontal };
         header.Children.Add(title);

@@ -1,5 +1,5 @@
 // Stand-in for AvalonDock's layout serialization (AvalonDock.Core and AvalonDock.Serializer.Xml): writes
-// the panes and the ids of their contents to XML and reads them back, asking the host for each content.
+// the panes and the ids and hidden state of their contents to XML and reads them back, asking the host for each content.
 using System.IO;
 using System.Windows;
 using System.Xml.Linq;
@@ -58,8 +58,8 @@ namespace AvalonDock.Serializer.Xml
                         LayoutAnchorablePane pane => new XElement("LayoutAnchorablePane",
                             pane.Name is null ? null : new XAttribute("Name", pane.Name),
                             new XAttribute("DockWidth", Lengths.ConvertToInvariantString(pane.DockWidth)!),
-                            pane.Children.Select(c => Content("LayoutAnchorable", c))),
-                        LayoutDocumentPane pane => new XElement("LayoutDocumentPane", pane.Children.Select(c => Content("LayoutDocument", c))),
+                            pane.Children.Select(c => Content("LayoutAnchorable", c, !manager.ApplyItem(c).IsVisible))),
+                        LayoutDocumentPane pane => new XElement("LayoutDocumentPane", pane.Children.Select(c => Content("LayoutDocument", c, false))),
                         _ => null,
                     })));
             new XDocument(root).Save(writer);
@@ -67,7 +67,10 @@ namespace AvalonDock.Serializer.Xml
 
         public void Deserialize(string path)
         {
-            var document = XDocument.Load(path);
+            // The reader goes by the file's bytes, not by the encoding its declaration names.
+            using var reader = new StreamReader(path);
+            var document = XDocument.Load(reader);
+            List<LayoutContent> hidden = [];
             var source = document.Root?.Element("LayoutPanel") ?? throw new InvalidOperationException("The file holds no layout.");
             var panel = new LayoutPanel
             {
@@ -82,25 +85,28 @@ namespace AvalonDock.Serializer.Xml
                         Name = (string?)element.Attribute("Name"),
                         DockWidth = (GridLength)Lengths.ConvertFromInvariantString((string?)element.Attribute("DockWidth") ?? "*")!,
                     };
-                    foreach (var restored in Restore<LayoutAnchorable>(element)) pane.Children.Add(restored);
+                    foreach (var restored in Restore<LayoutAnchorable>(element, hidden)) pane.Children.Add(restored);
                     panel.Children.Add(pane);
                 }
                 else if (element.Name == "LayoutDocumentPane")
                 {
                     var pane = new LayoutDocumentPane();
-                    foreach (var restored in Restore<LayoutDocument>(element)) pane.Children.Add(restored);
+                    foreach (var restored in Restore<LayoutDocument>(element, hidden)) pane.Children.Add(restored);
                     panel.Children.Add(pane);
                 }
             }
 
             manager.Layout = new LayoutRoot { RootPanel = panel };
+            // SetCurrentValue keeps the item's two-way binding, which hands the hidden state to the content.
+            foreach (var content in hidden) manager.ApplyItem(content).SetCurrentValue(LayoutItem.IsVisibleProperty, false);
         }
 
-        private static XElement Content(string name, LayoutContent content) =>
-            new(name, new XAttribute("ContentId", content.ContentId ?? string.Empty), new XAttribute("Title", content.Title ?? string.Empty));
+        private static XElement Content(string name, LayoutContent content, bool isHidden) =>
+            new(name, new XAttribute("ContentId", content.ContentId ?? string.Empty), new XAttribute("Title", content.Title ?? string.Empty),
+                isHidden ? new XAttribute("IsHidden", true) : null);
 
-        /// <summary>The contents the host resolves; unresolved ones are discarded.</summary>
-        private IEnumerable<T> Restore<T>(XElement pane) where T : LayoutContent, new()
+        /// <summary>The contents the host resolves, the hidden ones also added to <paramref name="hidden"/>; unresolved ones are discarded.</summary>
+        private IEnumerable<T> Restore<T>(XElement pane, List<LayoutContent> hidden) where T : LayoutContent, new()
         {
             foreach (var element in pane.Elements())
             {
@@ -109,6 +115,7 @@ namespace AvalonDock.Serializer.Xml
                 LayoutSerializationCallback?.Invoke(this, args);
                 if (args.Content is null) continue;
                 model.Content = args.Content;
+                if ((bool?)element.Attribute("IsHidden") == true) hidden.Add(model);
                 yield return model;
             }
         }

@@ -32,7 +32,7 @@ public sealed class CompositionTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Container_builds_and_every_panel_gets_a_provider(bool demo)
+    public async Task Container_builds_and_every_panel_gets_a_provider(bool demo)
     {
         using var folder = new ShellFolder();
         var paths = folder.Paths;
@@ -45,9 +45,11 @@ public sealed class CompositionTests
             .AddShellServices(new ConfigurationBuilder().Build(), new ShellProfile(demo), paths)
             .AddSingleton<ICredentialStore, FakeCredentials>()
             .AddSingleton<IDialogService, FakeDialogs>();
-        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
+        // Disposed as App disposes it on close: the IMAP provider behind the mail account test is only IAsyncDisposable.
+        await using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
 
         Assert.NotNull(provider.GetRequiredService<MainViewModel>());
+        _ = provider.GetService<IMailAccountTester>(); // as the mail account dialog resolves it
         var modules = provider.GetServices<ISourceModule>().ToList();
         Assert.Equal(ModuleCatalog.Public.Count, modules.Count);
         var settings = provider.GetRequiredService<ISettingsService>().Current;
