@@ -131,8 +131,8 @@ public sealed class TimeTracker
     }
 
     /// <summary>
-    /// A duration as the worklog reads it back: "1h 30m", "45m", "2h" (zero parts hidden), or
-    /// "1h 05m" with <paramref name="hideZero"/> off; a running clock "0:12:07" with seconds.
+    /// A duration as the worklog reads it back: "1h 30m", "45m", "2h" (zero parts hidden), or a
+    /// clock "1:05" with <paramref name="hideZero"/> off; a running clock "0:12:07" with seconds.
     /// </summary>
     public static string Format(TimeSpan duration, bool withSeconds = false, bool hideZero = true)
     {
@@ -150,7 +150,7 @@ public sealed class TimeTracker
 
         if (!hideZero)
         {
-            return string.Create(CultureInfo.InvariantCulture, $"{hours}h {minutes:00}m");
+            return string.Create(CultureInfo.InvariantCulture, $"{hours}:{minutes:00}");
         }
 
         return hours == 0

@@ -129,6 +129,13 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
         try
         {
             var client = _apiClientFactory(Token);
+            // GetProjectsAsync gives an empty list on any failure, so the token is checked first.
+            if (await client.TestConnectionAsync(CancellationToken.None) is { } error)
+            {
+                ConnectionStatus = "❌ " + error;
+                return;
+            }
+
             var projects = await client.GetProjectsAsync();
             // For example, a count of 1 reads "1 project" and a count of 3 reads "3 projects".
             ConnectionStatus = $"✓ {L.T("Todoist_Connected")}: {projects.Count} {(projects.Count == 1 ? "project" : "projects")}";

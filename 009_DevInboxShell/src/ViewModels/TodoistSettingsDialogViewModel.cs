@@ -64,8 +64,15 @@ public sealed partial class TodoistSettingsDialogViewModel : ObservableObject
         TestResult = null;
         try
         {
-            IReadOnlyList<TodoistProject> projects =
-                await _apiClientFactory(token).GetProjectsAsync(CancellationToken.None);
+            var client = _apiClientFactory(token);
+            // GetProjectsAsync gives an empty list on any failure, so the token is checked first.
+            if (await client.TestConnectionAsync(CancellationToken.None) is { } error)
+            {
+                TestResult = "❌ " + error;
+                return;
+            }
+
+            IReadOnlyList<TodoistProject> projects = await client.GetProjectsAsync(CancellationToken.None);
             TestResult = $"✓ {Infrastructure.L.T("Todoist_Connected")}: {projects.Count} {(projects.Count == 1 ? "project" : "projects")}";
         }
         catch (Exception ex)

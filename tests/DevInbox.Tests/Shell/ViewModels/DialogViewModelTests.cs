@@ -261,13 +261,16 @@ public sealed class DialogViewModelTests : IDisposable
     }
 
     [Fact]
-    public void Todoist_token_dialog_needs_a_token_and_stores_it_enabling_the_account()
+    public async Task Todoist_token_dialog_needs_a_token_fails_a_rejected_one_and_stores_it_enabling_the_account()
     {
         var account = TodoistSettings.CreateNew();
-        var dialog = new TodoistSettingsDialogViewModel(account, Get<Func<string, TodoistApiClient>>(), _credentials);
+        var server = new TodoistFakeHandler(new() { ["GET /api/v1/projects"] = "401" });
+        var dialog = new TodoistSettingsDialogViewModel(account, token => new TodoistApiClient(new HttpClient(server), token, NullLogger<TodoistApiClient>.Instance), _credentials);
         Assert.Equal(L.T("Todoist_TokenEmpty"), dialog.Apply());
 
         dialog.Token = "tok";
+        await dialog.TestCommand.ExecuteAsync(null);
+        Assert.Equal("❌ Invalid API token", dialog.TestResult);
         Assert.Null(dialog.Apply());
         Assert.True(account.Enabled);
         Assert.Equal("tok", _credentials.GetPassword(account.CredentialManagerKey));

@@ -390,8 +390,8 @@ public sealed class MainViewModelTests
 
         run.Host.ShowTimeStats();
         var stats = run.Shell.Dialogs.Stats!;
-        Assert.Equal([("P-1 Sum P-1", "0h 30m"), ("P-2 Sum P-2", "0h 15m")], stats.Tickets.Select(t => (t.Label, t.TotalText)));
-        Assert.Equal(("0h 45m", 1), (stats.TotalText, stats.Days.Count));
+        Assert.Equal([("P-1 Sum P-1", "0:30"), ("P-2 Sum P-2", "0:15")], stats.Tickets.Select(t => (t.Label, t.TotalText)));
+        Assert.Equal(("0:45", 1), (stats.TotalText, stats.Days.Count));
 
         run.Host.BookTime();
         var worklog = run.Shell.Dialogs.Worklog!;
