@@ -325,7 +325,8 @@ public sealed class GitHubProvider : ISourceProvider, IReadStateSource
     {
         try
         {
-            await LoginAsync(ct).ConfigureAwait(false);
+            // Asked every time: the login cached by a first check says nothing of the token now.
+            _login = (await Client.GetViewerAsync(ct).ConfigureAwait(false)).Login;
             return ProviderHealth.Ok;
         }
         catch (Exception error) when (error is GitHubException or GitHubAuthenticationException or InvalidOperationException)

@@ -52,7 +52,7 @@ public sealed class TodoistApiClient
     private async Task<IReadOnlyList<TodoistProject>> GetProjectPagesAsync(string? cursor, int page, CancellationToken ct)
     {
         // Every failure path returns an empty list, so callers cannot tell a failed request from a
-        // user with no projects.
+        // user with no projects. A cancelled token throws.
         try
         {
             var url = $"{ApiBaseUrl}/projects" + (cursor == null ? "" : $"?cursor={Uri.EscapeDataString(cursor)}");
@@ -121,7 +121,7 @@ public sealed class TodoistApiClient
                         }
                     }
                 }
-                catch (Exception wrapEx)
+                catch (Exception wrapEx) when (!ct.IsCancellationRequested)
                 {
                     _logger.LogWarning(wrapEx, "Failed to deserialize wrapped formats");
                 }
@@ -133,7 +133,7 @@ public sealed class TodoistApiClient
 
             return Array.Empty<TodoistProject>();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogError(ex, "Exception fetching projects from Todoist");
             return Array.Empty<TodoistProject>();
@@ -210,7 +210,7 @@ public sealed class TodoistApiClient
                 string.Join(", ", root.EnumerateObject().Select(p => p.Name)));
             return Array.Empty<TodoistFilter>();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogError(ex, "Exception fetching filters from Todoist Sync API: {Error}", ex.Message);
             return Array.Empty<TodoistFilter>();

@@ -224,7 +224,7 @@ public sealed class TodoistProvider : ISourceProvider, IReadStateSource, IComple
             // MaxItems is applied after the unread filter, so it counts only items that are kept.
             return new QueryResult(items.Take(source.MaxItems).ToList(), errors);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogError(ex, "Error querying Todoist tasks");
             // Failures outside the per-source handlers are reported against the provider as a

@@ -86,6 +86,10 @@ public sealed class TodoistReadStore
             {
                 taskSet.Remove(id);
             }
+            // A new set, filled from a list (a set copied whole keeps its free slots), keeps the
+            // rest in the order read: the freed slots would take the next ids first, and the next
+            // trim would drop them at once.
+            ReadTasks[key] = new HashSet<string>(taskSet.ToList());
         }
     }
 

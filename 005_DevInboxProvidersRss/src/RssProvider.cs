@@ -109,7 +109,8 @@ public sealed partial class RssProvider(
         var fields = new List<DetailField>();
         fields.Add(new("Feed", item.SourceName ?? string.Empty));
         fields.Add(new("Website", finalUrl.Host));
-        var author = string.IsNullOrWhiteSpace(article.Author) ? article.Byline : article.Author;
+        var author = !string.IsNullOrWhiteSpace(article.Author) ? article.Author
+            : string.IsNullOrWhiteSpace(article.Byline) ? null : article.Byline;
         if (!string.IsNullOrWhiteSpace(author ?? item.Author))
             fields.Add(new("Author", (author ?? item.Author)!.Trim()));
         // The dates come from the feed item, not from the page

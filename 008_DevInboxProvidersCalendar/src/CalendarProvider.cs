@@ -243,7 +243,7 @@ public sealed class CalendarProvider : ISourceProvider, ICalendarTester
             Preview = a.Location,
             // Matched against the values actually shown: the venue is the main reason
             // people search a calendar, and hidden notes are usually meeting links.
-            SearchText = string.Join(' ', new[] { a.Location, a.Organizer, a.Description }
+            SearchText = string.Join(' ', new[] { a.Location, a.Organizer }
                 .Where(s => s is not null)),
         };
 

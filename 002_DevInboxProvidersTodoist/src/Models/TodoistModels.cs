@@ -108,15 +108,17 @@ public sealed class TodoistProjectConverter : JsonConverter<TodoistProject>
         var viewStyle = root.TryGetProperty("view_style", out var viewProp) ? viewProp.GetString() : null;
 
         DateTimeOffset? createdAt = null;
-        // Timestamps stay null when missing or unparsable, unlike tasks, which fall back to the
-        // current time.
-        if (root.TryGetProperty("created_at", out var createdProp) && createdProp.TryGetDateTimeOffset(out var created))
+        // Timestamps stay null when missing, null or unparsable, unlike tasks, which fall back to
+        // the current time.
+        if (root.TryGetProperty("created_at", out var createdProp) && createdProp.ValueKind == JsonValueKind.String
+            && createdProp.TryGetDateTimeOffset(out var created))
         {
             createdAt = created;
         }
 
         DateTimeOffset? updatedAt = null;
-        if (root.TryGetProperty("updated_at", out var updatedProp) && updatedProp.TryGetDateTimeOffset(out var updated))
+        if (root.TryGetProperty("updated_at", out var updatedProp) && updatedProp.ValueKind == JsonValueKind.String
+            && updatedProp.TryGetDateTimeOffset(out var updated))
         {
             updatedAt = updated;
         }

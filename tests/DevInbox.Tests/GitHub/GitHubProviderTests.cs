@@ -169,4 +169,15 @@ public sealed class GitHubProviderTests
         host.Provider.Configure(host.Options);
         Assert.Equal(HealthStatus.Error, (await host.Provider.CheckHealthAsync(panel, default)).Status);
     }
+
+    [Fact]
+    public async Task Health_asks_again_after_a_first_check_so_a_revoked_token_is_an_error()
+    {
+        var revoked = false;
+        var host = new GitHubTestHost((_, _) => revoked ? Json("""{"message":"Bad credentials"}""", HttpStatusCode.Unauthorized) : Json("""{"login":"mona"}"""));
+
+        Assert.Equal(HealthStatus.Ok, (await host.Provider.CheckHealthAsync(Panel(50), default)).Status);
+        revoked = true;
+        Assert.Equal(HealthStatus.Error, (await host.Provider.CheckHealthAsync(Panel(50), default)).Status);
+    }
 }

@@ -1,10 +1,12 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using DevInbox.Core.Abstractions;
 using DevInbox.Core.Filtering;
 using DevInbox.Core.Models;
 using DevInbox.Core.Persistence;
 using DevInbox.Providers.Todoist;
+using DevInbox.Providers.Todoist.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DevInbox.Tests.Todoist;
@@ -151,5 +153,24 @@ public class TodoistProviderTests
         var unconfigured = Create().Provider;
         unconfigured.Configure(null);
         Assert.Equal(HealthStatus.Error, (await unconfigured.CheckHealthAsync(PanelA, default)).Status);
+    }
+
+    [Fact]
+    public void Project_with_null_timestamps_reads_them_as_null()
+    {
+        var project = JsonSerializer.Deserialize<TodoistProject>("""{"id":"p1","name":"Work","created_at":null,"updated_at":"2026-12-01T10:00:00Z"}""")!;
+
+        Assert.Null(project.CreatedAt);
+        Assert.Equal(new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.Zero), project.UpdatedAt);
+    }
+
+    [Fact]
+    public void Tasks_read_after_the_store_is_full_stay_read()
+    {
+        var store = new TodoistReadStore(new InMemoryStateStore(), NullLogger<TodoistReadStore>.Instance);
+        for (var i = 0; i <= 5002; i++)
+            store.MarkAsRead($"t{i}");
+
+        Assert.Equal([false, false, false, true, true, true], new[] { "t0", "t1", "t2", "t3", "t5001", "t5002" }.Select(store.IsRead));
     }
 }
