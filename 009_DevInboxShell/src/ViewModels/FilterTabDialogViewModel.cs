@@ -113,8 +113,8 @@ public sealed partial class FilterTabDialogViewModel : ObservableObject
                 UnreadOnly = UnreadOnly,
                 HasAttachment = ShowAttachment && HasAttachment,
                 LastDays = lastDays,
-                From = From is { } f ? new DateTimeOffset(f.Date) : null,
-                To = To is { } t ? new DateTimeOffset(t.Date.AddDays(1).AddTicks(-1)) : null,
+                From = ShowDates && From is { } f ? new DateTimeOffset(f.Date) : null,
+                To = ShowDates && To is { } t ? new DateTimeOffset(t.Date.AddDays(1).AddTicks(-1)) : null,
             },
         };
 

@@ -37,6 +37,13 @@ public sealed partial class GitHubConnectionDialogViewModel : ObservableObject
 
     [ObservableProperty] private string _host;
 
+    /// <summary>A gh token and a login belong to the host they were read for.</summary>
+    partial void OnHostChanged(string value)
+    {
+        CliToken = null;
+        _login = null;
+    }
+
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(TestCommand), nameof(UseGitHubCliCommand))]
     private bool _isBusy;

@@ -40,7 +40,7 @@ public sealed partial class MailAccountDialogViewModel : ObservableObject
         _mail = mail;
         _tester = tester;
         _credentials = credentials;
-        _enabled = true;
+        _enabled = mail.Enabled;
         _displayName = mail.Name ?? string.Empty;
         _imapHost = mail.ImapHost;
         _imapPort = mail.ImapPort.ToString(CultureInfo.InvariantCulture);
@@ -132,13 +132,13 @@ public sealed partial class MailAccountDialogViewModel : ObservableObject
         // The account fields are written even when the password check below then returns an error.
         var error = Write(_mail);
         if (error is not null) { return error; }
-        // Without a tester nothing is stored and HasStoredPassword is false, so an enabled account
-        // then gets the password error.
+        // Without a tester nothing is stored, so an enabled account then gets the password error.
+        // The stored password is looked up under the username just written, not the one loaded.
         if (_tester is not null && Password.Length > 0)
         {
             _credentials.SetPassword(_tester.CredentialKey(_mail.Username), _mail.Username, Password);
         }
-        else if (Enabled && !HasStoredPassword)
+        else if (Enabled && (_tester is null || _credentials.GetPassword(_tester.CredentialKey(_mail.Username)) is null))
         {
             return L.T("Mail_PasswordRequired");
         }

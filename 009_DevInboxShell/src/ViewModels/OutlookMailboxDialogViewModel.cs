@@ -142,14 +142,16 @@ public sealed partial class OutlookMailboxDialogViewModel : ObservableObject
         // Each found path is removed from this set as its row is built, so what remains is only
         // the paths not found.
         var wanted = CheckedFolders().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        bool inboxChecked = wanted.Contains("INBOX");
         if (!found.Any(f => wanted.Contains(f.Path)))
             wanted.Add("INBOX");
         Folders.Clear();
         foreach (var folder in found)
             Folders.Add(new OutlookFolderRowViewModel(folder.Path, folder.DisplayPath)
                 { IsChecked = wanted.Remove(folder.Path) });
-        // The INBOX fallback is listed as missing only when nothing at all was found.
-        foreach (var missing in wanted.Where(w => !string.Equals(w, "INBOX",
+        // The INBOX fallback is listed as missing only when nothing at all was found; an INBOX the
+        // user checked is kept like any other checked folder.
+        foreach (var missing in wanted.Where(w => inboxChecked || !string.Equals(w, "INBOX",
                      StringComparison.OrdinalIgnoreCase) || found.Count == 0))
             Folders.Add(new OutlookFolderRowViewModel(missing, missing)
                 { IsChecked = true, Note = L.T("Outlook_FolderMissing") });

@@ -132,8 +132,7 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
             // GetProjectsAsync gives an empty list on any failure, so the token is checked first.
             if (await client.TestConnectionAsync(CancellationToken.None) is { } error)
             {
-                ConnectionStatus = "❌ " + error;
-                return;
+                throw new InvalidOperationException(error);
             }
 
             var projects = await client.GetProjectsAsync();
@@ -146,10 +145,13 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Clearing Projects removes any selection loaded with an earlier token.
+            // Clearing both lists removes any selection loaded with an earlier token.
             ConnectionStatus = "❌ " + (ex.Message ?? "Unknown error");
             ProjectsStatus = L.T("Todoist_ConnectionFailed");
+            FiltersStatus = L.T("Todoist_ConnectionFailed");
             Projects.Clear();
+            Filters.Clear();
+            TestCommand.NotifyCanExecuteChanged();
         }
         finally
         {
@@ -245,6 +247,7 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
             if (apiProjects.Count == 0)
             {
                 ProjectsStatus = L.T("Todoist_NoProjects");
+                Projects.Clear();
             }
             else
             {
@@ -275,6 +278,7 @@ public sealed partial class TodoistConfigDialogViewModel : ObservableObject
             if (apiFilters.Count == 0)
             {
                 FiltersStatus = L.T("Todoist_NoFilters");
+                Filters.Clear();
                 return;
             }
 

@@ -128,6 +128,13 @@ public sealed partial class TodoistPanelDialogViewModel : ObservableObject
                 return;
             }
 
+            // GetProjectsAsync gives an empty list on any failure, so the token is checked first.
+            if (await _apiClientFactory(token).TestConnectionAsync(CancellationToken.None) is { } error)
+            {
+                Message = "❌ " + error;
+                return;
+            }
+
             IReadOnlyList<TodoistProject> allProjects =
                 await _apiClientFactory(token).GetProjectsAsync(CancellationToken.None);
 
@@ -148,9 +155,10 @@ public sealed partial class TodoistPanelDialogViewModel : ObservableObject
                 Projects.Add(p);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Silent failure — the list stays empty but the dialog can still be cancelled.
+            // The list stays empty, so the message tells why Apply asks for projects.
+            Message = "❌ " + (ex.Message ?? "Unknown error");
         }
     }
 

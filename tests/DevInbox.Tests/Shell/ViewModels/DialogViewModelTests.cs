@@ -92,6 +92,15 @@ public sealed class DialogViewModelTests : IDisposable
     }
 
     [Fact]
+    public void Filter_tab_dialog_drops_saved_dates_its_schema_hides()
+    {
+        var tab = new FilterTabSettings { Name = "Team", Filter = new FilterDefinition { From = DateTimeOffset.Now.AddDays(-3), To = DateTimeOffset.Now } };
+        var dialog = new FilterTabDialogViewModel(FilterSchema.Calendar, [], tab);
+        Assert.Null(dialog.Apply());
+        Assert.Equal((null, null), (dialog.Result!.Filter.From, dialog.Result.Filter.To));
+    }
+
+    [Fact]
     public async Task Feed_dialog_adds_a_discovered_feed_refuses_a_too_short_refresh_and_stores_the_feeds()
     {
         var http = new RssHttp();
@@ -174,6 +183,24 @@ public sealed class DialogViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task GitHub_dialog_forgets_the_gh_token_and_the_login_of_a_host_edited_away()
+    {
+        var connector = new FakeGitHubConnector();
+        var connection = new GitHubSettings { Login = "old" };
+        var dialog = new GitHubConnectionDialogViewModel(connection, connector, _credentials);
+        await dialog.UseGitHubCliCommand.ExecuteAsync(null);
+        dialog.Host = "ghe.example.com";
+        await dialog.TestCommand.ExecuteAsync(null);
+        Assert.Equal(("ghe.example.com", null), connector.Tested[^1]);
+        Assert.Equal(L.T("Jira_TokenRequired"), dialog.Apply());
+        Assert.Null(_credentials.GetPassword(GitHubOptions.CredentialKeyFor("ghe.example.com")));
+
+        var edited = new GitHubConnectionDialogViewModel(connection, connector, _credentials) { Host = "ghe.example.com", Token = "ghp_2" };
+        Assert.Null(edited.Apply());
+        Assert.Equal(("ghe.example.com", null), (connection.Host, connection.Login));
+    }
+
+    [Fact]
     public void GlitchTip_dialogs_refuse_a_bad_address_and_a_bad_item_cap_and_store_token_and_panel()
     {
         var connection = new GlitchTipSettings();
@@ -222,7 +249,7 @@ public sealed class DialogViewModelTests : IDisposable
     public void Mail_account_dialog_needs_a_password_and_stores_it_with_the_account()
     {
         var tester = Get<IMailAccountTester>();
-        var mail = new MailSettings();
+        var mail = new MailSettings { Enabled = true };
         var dialog = new MailAccountDialogViewModel(mail, tester, _credentials)
             { ImapHost = "imap.example.com", Username = "me@example.com", Folders = "INBOX, Archive" };
         Assert.Equal(L.T("Mail_PasswordRequired"), dialog.Apply());
@@ -232,6 +259,16 @@ public sealed class DialogViewModelTests : IDisposable
         Assert.Equal("imap.example.com", mail.ImapHost);
         Assert.Equal(["INBOX", "Archive"], mail.Folders);
         Assert.Equal("pw", _credentials.GetPassword(tester.CredentialKey("me@example.com")));
+    }
+
+    [Fact]
+    public void Mail_account_dialog_keeps_a_disabled_account_disabled()
+    {
+        var mail = new MailSettings { ImapHost = "imap.example.com", Username = "me@example.com", Folders = ["INBOX"] };
+        var dialog = new MailAccountDialogViewModel(mail, Get<IMailAccountTester>(), _credentials);
+        Assert.False(dialog.Enabled);
+        Assert.Null(dialog.Apply());
+        Assert.False(mail.Enabled);
     }
 
     [Fact]
@@ -306,6 +343,48 @@ public sealed class DialogViewModelTests : IDisposable
         Assert.Null(dialog.Apply());
         Assert.Equal(["p2"], panel.ProjectIds);
     }
+
+    [Fact]
+    public async Task Todoist_panel_dialog_drops_the_filters_of_the_old_account_when_a_new_token_has_none()
+    {
+        var stored = new TodoistFakeHandler(new()
+        {
+            ["GET /api/v1/projects"] = """{"results":[{"id":"p1","name":"Work"}],"next_cursor":null}""",
+            ["POST /api/v1/sync"] = """{"user":{"lang":"en"},"filters":[{"id":7,"name":"Urgent","query":"p1"}]}""",
+        });
+        var other = new TodoistFakeHandler(new()
+        {
+            ["GET /api/v1/projects"] = """{"results":[{"id":"p9","name":"Home"}],"next_cursor":null}""",
+            ["POST /api/v1/sync"] = """{"user":{"lang":"en"},"filters":[]}""",
+        });
+        var account = TodoistSettings.CreateNew();
+        _credentials.SetPassword(account.CredentialManagerKey, "user", "tok");
+        var panel = new TodoistPanelSettings { Name = "Tasks", FilterIds = ["7"] };
+        var dialog = new TodoistConfigDialogViewModel(panel, token => new TodoistApiClient(new HttpClient(token == "tok" ? stored : other), token, NullLogger<TodoistApiClient>.Instance),
+            _credentials, account, isNew: false);
+        await Until(() => dialog.Filters.Count > 0);
+
+        dialog.Token = "new";
+        await dialog.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Empty(dialog.Filters);
+        Assert.Equal(L.T("TodoistPanel_SelectProjectsOrFilters"), dialog.Apply());
+    }
+}
+
+/// <summary>Hands out a gh token for github.com only, and signs in "ann" with any token but none.</summary>
+internal sealed class FakeGitHubConnector : IGitHubConnector
+{
+    public List<(string Host, string? Token)> Tested { get; } = [];
+
+    public Task<GitHubConnectionInfo> TestAsync(string host, string? token, CancellationToken ct)
+    {
+        Tested.Add((host, token));
+        return token is null ? Task.FromException<GitHubConnectionInfo>(new InvalidOperationException("401")) : Task.FromResult(new GitHubConnectionInfo("ann", null));
+    }
+
+    public Task<int> CountAsync(string connectionId, string address, CancellationToken ct = default) => Task.FromResult(0);
+
+    public Task<string?> TokenFromGitHubCliAsync(string? host, CancellationToken ct) => Task.FromResult(host == "github.com" ? "gho_cli" : null);
 }
 
 /// <summary>Holds every request until the test opens the gate, so work started in a constructor finishes later.</summary>
