@@ -137,6 +137,7 @@ public sealed class WebPageView : ContentControl
         // building a second WebView2.
         if (_webView != null || _initializing || !IsWebUrl(Source)) return;
         _initializing = true;
+        WebView2? webView = null;
         try
         {
             var environment = await GetEnvironmentAsync();
@@ -147,9 +148,16 @@ public sealed class WebPageView : ContentControl
                 return;
             }
 
-            var webView = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.White };
+            webView = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.White };
             Content = BuildLayout(webView);
             await webView.EnsureCoreWebView2Async(environment);
+            // Unloaded during setup: this engine is released, and the next Loaded builds a fresh one.
+            if (!IsLoaded)
+            {
+                webView.Dispose();
+                return;
+            }
+
             // Handlers are installed before _webView is set and before the first navigation.
             // Navigate reads Source afterwards, so a change during setup is still honoured.
             Configure(webView.CoreWebView2);
@@ -160,7 +168,8 @@ public sealed class WebPageView : ContentControl
         catch (Exception)
         {
             // Any failure, including one inside EnsureCoreWebView2Async, replaces the content with
-            // the unavailable message.
+            // the unavailable message and releases the view it had built.
+            webView?.Dispose();
             ShowUnavailable();
         }
         finally

@@ -133,7 +133,7 @@ public sealed class GitHubPanelSettings : IPanelSettings
     private IEnumerable<SourceRef> RunSources() =>
         Repositories
             .Where(r => !string.IsNullOrWhiteSpace(r))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .DistinctBy(r => r.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(r => new SourceRef("runs:" + r.Trim().ToLowerInvariant(), r.Trim(),
                 GitHubSources.Runs(r, RunBranch, OnlyMyRuns)));
 

@@ -43,8 +43,10 @@ public sealed class SettingsService : ISettingsService
         {
             using var stream = File.OpenRead(userSettingsFile);
             using var document = JsonDocument.Parse(stream);
-            // A non-string Language, e.g. a number, counts as unset.
-            return document.RootElement.TryGetProperty("Language", out var value)
+            // A non-string Language, e.g. a number, counts as unset, and so does a file of JSON null
+            // or an array, which Load also reads as no settings.
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("Language", out var value)
                 && value.ValueKind == JsonValueKind.String
                     ? value.GetString()
                     : null;

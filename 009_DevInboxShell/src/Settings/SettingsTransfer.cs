@@ -92,10 +92,10 @@ public static class SettingsTransfer
             throw new InvalidDataException(L.T("SettingsTransfer_NotSettings"));
         }
 
-        // A missing or non-numeric version also gets the newer-format message. Any version up to
-        // FormatVersion passes, so today 1 is accepted and 2 is rejected.
+        // A missing, non-numeric or non-integer version also gets the newer-format message. Any
+        // version up to FormatVersion passes, so today 1 is accepted and 2 is rejected.
         if (root["FormatVersion"] is not { } ver || ver.GetValueKind() != JsonValueKind.Number ||
-            root["FormatVersion"]!.GetValue<int>() > FormatVersion)
+            !ver.AsValue().TryGetValue<int>(out var version) || version > FormatVersion)
         {
             throw new InvalidDataException(L.T("SettingsTransfer_NewerFormat"));
         }

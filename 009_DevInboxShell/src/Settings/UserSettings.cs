@@ -94,7 +94,8 @@ public sealed class UserSettings
     public T? TakeSection<T>(string name) where T : class
     {
         // The entry is removed before deserialising. If it then fails to parse, or holds an
-        // unrelated type, the caller gets null, the same as when nothing was stored.
+        // unrelated type, the caller gets null, the same as when nothing was stored; unreadable
+        // content is kept aside as Section does, so it is not lost on the next save.
         if (!Sections.Remove(name, out var stored))
             return null;
 
@@ -109,6 +110,7 @@ public sealed class UserSettings
         }
         catch (JsonException)
         {
+            Sections[name + ".unreadable"] = stored;
             return null;
         }
     }

@@ -132,7 +132,7 @@ public sealed partial class BookmarkTreeViewModel : ObservableObject
 	/// <summary>Opens every folder leading to a row and returns the row's node.</summary>
 	public BookmarkLinkNode? Reveal(ItemRowViewModel row)
 	{
-		if (!_links.TryGetValue(row, out var node))
+		if (!_rows.Contains(row))
 			return null;
 
 		var path = row.Item.Folder;
@@ -141,8 +141,9 @@ public sealed partial class BookmarkTreeViewModel : ObservableObject
 		for (var i = 1; i <= path.Count; i++)
 			_expanded.Add(KeyOf(path.Take(i)));
 
+		// A row under a closed folder was never listed, so its node exists only after this rebuild.
 		Rebuild();
-		return node;
+		return _links.GetValueOrDefault(row);
 	}
 
 	void SetAllExpanded(bool expanded)

@@ -688,7 +688,8 @@ public sealed partial class MainViewModel : ObservableObject, IPanelHost, IDetai
                     items = await ((ISearchableSource)panel.Provider).SearchAsync(
                         text, _options.Search.MaxRemoteResults, ct);
                 }
-                catch (OperationCanceledException)
+                // Only this search's own cancellation ends it; a provider's timeout counts as its failure.
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw;
                 }

@@ -57,7 +57,7 @@ public sealed class TimeStatsViewModel
             .GroupBy(e => e.Start.ToLocalTime().Date)
             .OrderBy(g => g.Key)
             .Select(g => (Name: g.Key.ToString("ddd, dd.MM.", CultureInfo.CurrentCulture),
-                          Detail: L.F("Stats_Tickets", g.Select(e => e.ItemId).Distinct().Count()),
+                          Detail: L.F("Stats_Tickets", g.Select(e => (e.ProviderId, e.AccountId, e.ItemId)).Distinct().Count()),
                           Time: Sum(g, now)))
             .ToList();
         Days = Bars(days);

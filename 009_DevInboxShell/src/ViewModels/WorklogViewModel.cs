@@ -104,12 +104,23 @@ public sealed partial class WorklogRowViewModel : ObservableObject
     public TimeSpan Duration => TryParseDuration(DurationText, out TimeSpan duration) ? duration : TimeSpan.Zero;
 
     internal static bool TryParseStart(string? text, out TimeOnly time)
-        => TimeOnly.TryParseExact((text ?? string.Empty).Trim(), StartFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out time);
+    {
+        string clean = (text ?? string.Empty).Trim();
+        // A single H would take two of three bare digits ("93" of "930"), so they get the
+        // leading zero of "HHmm" instead.
+        if (clean.Length == 3 && clean.All(char.IsAsciiDigit))
+        {
+            clean = "0" + clean;
+        }
+
+        return TimeOnly.TryParseExact(clean, StartFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out time);
+    }
 
     /// <summary>
-    /// "H" takes a bare hour ("9" is 09:00). "Hmm" takes three digits ("930" is 09:30).
+    /// "%H" takes a bare hour ("9" is 09:00); a lone "H" would be read as a standard format and
+    /// throw. Three digits are read as "HHmm" ("930" is 09:30).
     /// </summary>
-    private static readonly string[] StartFormats = ["H:mm", "HH:mm", "H.mm", "HH.mm", "HHmm", "Hmm", "H"];
+    private static readonly string[] StartFormats = ["H:mm", "HH:mm", "H.mm", "HH.mm", "HHmm", "Hmm", "%H"];
 
     internal static bool TryParseDuration(string? text, out TimeSpan duration)
     {

@@ -51,6 +51,8 @@ public partial class PanelView : UserControl
         {
             _vm.Items.CollectionChanged -= OnItemsChanged;
             _vm.PropertyChanged -= OnPanelPropertyChanged;
+            // This view no longer shows the old panel.
+            _vm.IsShown = false;
         }
 
         _vm = vm;

@@ -12,8 +12,9 @@ public partial class TodayView : UserControl
     public TodayView()
     {
         InitializeComponent();
-        // A new DataContext replaces the view model and refreshes its shown state right away.
-        DataContextChanged += (_, _) => { _vm = DataContext as TodayViewModel; UpdateShown(); };
+        // A new DataContext replaces the view model, which is no longer shown, and refreshes the
+        // new one's shown state right away.
+        DataContextChanged += (_, _) => { if (_vm is not null) _vm.IsShown = false; _vm = DataContext as TodayViewModel; UpdateShown(); };
         IsVisibleChanged += (_, _) => UpdateShown();
         Loaded += (_, _) => UpdateShown();
         Unloaded += (_, _) => UpdateShown();

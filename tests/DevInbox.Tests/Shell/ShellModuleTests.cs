@@ -51,6 +51,17 @@ public sealed class ShellModuleTests
         Assert.Equal(["INBOX"], reloaded.MailAccounts().Single().Folders);
     }
 
+    [Theory]
+    [InlineData("null")]
+    [InlineData("[]")]
+    public void A_settings_file_holding_no_object_has_no_language(string json)
+    {
+        using var folder = new ShellFolder();
+        File.WriteAllText(folder.Paths.UserSettingsFile, json);
+
+        Assert.Null(SettingsService.ReadLanguage(folder.Paths.UserSettingsFile));
+    }
+
     [Fact]
     public void Exported_settings_and_layout_restore_elsewhere_while_a_settings_file_is_no_export()
     {

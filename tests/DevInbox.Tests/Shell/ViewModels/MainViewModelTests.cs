@@ -1,3 +1,4 @@
+using System.Globalization;
 using DevInbox.Core.Filtering;
 using DevInbox.Core.Models;
 using DevInbox.Providers.Bookmarks;
@@ -335,6 +336,9 @@ public sealed class MainViewModelTests
         var tree = run.Panel(BookmarkModule.DemoPanelId).BookmarkTree!;
 
         Assert.DoesNotContain(tree.Lines, line => line is BookmarkLinkNode { Row.Title: "MailKit" });
+        // Revealing a row under closed folders opens them.
+        Assert.Contains(tree.Reveal(run.Panel(BookmarkModule.DemoPanelId).AllRows.Single(r => r.Title == "MailKit")), tree.Lines);
+        tree.CollapseAllCommand.Execute(null);
         tree.ExpandAllCommand.Execute(null);
         Assert.Contains(tree.Lines, line => line is BookmarkLinkNode { Row.Title: "MailKit" });
         tree.CollapseAllCommand.Execute(null);
@@ -400,6 +404,10 @@ public sealed class MainViewModelTests
         var failed = Assert.Single(worklog.Rows);
         Assert.Equal("P-2", failed.ItemId);
         Assert.StartsWith("⚠", failed.Status);
+        failed.StartText = "930";
+        Assert.Equal((true, "09:30"), (failed.IsStartValid, failed.Started.ToString("HH:mm", CultureInfo.InvariantCulture)));
+        failed.StartText = "9";
+        Assert.Equal("09:00", failed.Started.ToString("HH:mm", CultureInfo.InvariantCulture));
         Assert.Equal("P-2", Assert.Single(run.Host.TimeTracker.Stopped).ItemId);
         Assert.Contains(run.Kit.Server.Requests, r => r.Route == "POST /jira/rest/api/2/issue/P-1/worklog");
     }
