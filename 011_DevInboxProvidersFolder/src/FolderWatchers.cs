@@ -77,13 +77,16 @@ internal sealed class FolderWatchers : IDisposable
         return _panels.TryGetValue(panelId, out PanelWatch? panel) ? panel.Count : 0;
     }
 
-    /// <summary>A file event: only matters when the file passes the patterns.</summary>
-    internal void OnEvent(string panelId, string? name, IReadOnlyList<string> patterns)
+    /// <summary>
+    /// A file event: only matters when the file passes the patterns. A subfolder's event always
+    /// matters, since the files under it may be listed.
+    /// </summary>
+    internal void OnEvent(string panelId, string? name, IReadOnlyList<string> patterns, bool folder = false)
     {
         // Filtered before taking the lock, so unlisted events add no contention. A null name
         // passes and always schedules. With subdirectories watched the name can carry a relative
         // path, hence GetFileName.
-        if (name is not null && !FolderScanner.IsListed(Path.GetFileName(name), patterns))
+        if (!folder && name is not null && !FolderScanner.IsListed(Path.GetFileName(name), patterns))
         {
             return;
         }
@@ -210,10 +213,18 @@ internal sealed class FolderWatchers : IDisposable
                     InternalBufferSize = 64 * 1024     // the default overflows on a project copy
                 };
 
-                watcher.Created += (_, e) => _owner.OnEvent(_panelId, e.Name, patterns);
+                // With subdirectories watched, a folder arriving or leaving carries listed files. A
+                // deleted one can no longer be told from a file, so every deletion counts then.
+                watcher.Created += (_, e) =>
+                    _owner.OnEvent(_panelId, e.Name, patterns, source.Recursive && Directory.Exists(e.FullPath));
                 watcher.Changed += (_, e) => _owner.OnEvent(_panelId, e.Name, patterns);
-                watcher.Deleted += (_, e) => _owner.OnEvent(_panelId, e.Name, patterns);
-                watcher.Renamed += (_, e) => _owner.OnEvent(_panelId, e.Name, patterns);
+                watcher.Deleted += (_, e) => _owner.OnEvent(_panelId, e.Name, patterns, source.Recursive);
+                // A listed file renamed to an unlisted name leaves the listing, so the old name counts too.
+                watcher.Renamed += (_, e) =>
+                {
+                    _owner.OnEvent(_panelId, e.OldName, patterns);
+                    _owner.OnEvent(_panelId, e.Name, patterns, source.Recursive && Directory.Exists(e.FullPath));
+                };
                 watcher.Error += (_, e) => OnError(source.Id, e.GetException());
                 // Enabled only after every handler is attached, so no event arrives unhandled.
                 watcher.EnableRaisingEvents = true;

@@ -426,7 +426,12 @@ public sealed partial class OutlookProvider : ISourceProvider, IMessageSource, I
         IReadOnlyDictionary<string, string> threads = MessageThreading.AssignThreads(
             all.Select(t => Threading(t.Folder, t.Header)));
         string id = ItemId(folder, header.EntryId);
-        string thread = threads[id];
+        // A concurrent query or Configure may have dropped the item from the cache since
+        // FindHeader; it then has no thread to show.
+        if (!threads.TryGetValue(id, out string? thread))
+        {
+            return [];
+        }
         return all.Where(t => ItemId(t.Folder, t.Header.EntryId) != id
             && threads[ItemId(t.Folder, t.Header.EntryId)] == thread);
     }

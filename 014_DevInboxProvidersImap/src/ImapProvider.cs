@@ -212,11 +212,16 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
         }
         else
         {
-            newUids = uids.Where(u => !cache.Headers.ContainsKey(u)).ToList();
-            // Cached messages that left the window or were expunged are not carried over.
-            var cached = cache.Headers.Keys.Where(uids.Contains).ToList();
-            headers = new Dictionary<uint, MailHeader>(cached.Count + newUids.Count);
-            foreach (var uid in cached) headers[uid] = cache.Headers[uid];
+            List<uint> cached;
+            // Read under the lock: a concurrent mark or delete changes the cached headers in place.
+            lock (_lock)
+            {
+                newUids = uids.Where(u => !cache.Headers.ContainsKey(u)).ToList();
+                // Cached messages that left the window or were expunged are not carried over.
+                cached = cache.Headers.Keys.Where(uids.Contains).ToList();
+                headers = new Dictionary<uint, MailHeader>(cached.Count + newUids.Count);
+                foreach (var uid in cached) headers[uid] = cache.Headers[uid];
+            }
 
             // Refreshes the seen flags of cached messages; skipped when the server's
             // mod-sequence has not changed since the last poll.
@@ -255,8 +260,11 @@ public sealed partial class ImapProvider : ISourceProvider, IMessageSource, IDel
         // The cache is replaced as a whole, storing the mod-sequence that the next sync compares
         // against.
         cache = new FolderCache(status.UidValidity, status.HighestModSeq, headers);
-        lock (_lock) _folders[folder] = cache;
-        return [.. cache.Headers.Values];
+        lock (_lock)
+        {
+            _folders[folder] = cache;
+            return [.. cache.Headers.Values];
+        }
     }
 
     /// <inheritdoc />

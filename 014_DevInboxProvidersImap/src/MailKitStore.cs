@@ -344,6 +344,12 @@ public sealed class MailKitStore : IMailStore, IAsyncDisposable
     }
     try
     {
+      // An operation queued while the store was disposed gets the gate after the reset and must
+      // not open a client that nothing closes.
+      if (_disposed)
+      {
+        throw new ObjectDisposedException(nameof(MailKitStore));
+      }
       // At most two attempts: a connection error on the first attempt resets and loops, while any
       // error on the second attempt, or any non-connection error, propagates. An action that broke
       // mid-command may therefore run twice, so a move or flag change can reach the server again

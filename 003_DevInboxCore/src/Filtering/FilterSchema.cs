@@ -33,7 +33,7 @@ public sealed record FilterSchema(FilterFields Fields, string SourcesLabel)
     /// Quotes: symbols are the sources (instruments), keywords filter by name — the universe is
     /// what *you* put on your page, so the filter picks among yours rather than the market's.
     /// </summary>
-    public static FilterSchema Quote { get; } = new(FilterFields.Keywords, "Symbols");
+    public static FilterSchema Quote { get; } = new(FilterFields.Sources | FilterFields.Keywords, "Symbols");
 
     /// <summary>Sources, keywords, unread and date range, with the sources labelled Folders.</summary>
     public static FilterSchema Folder { get; } = new(

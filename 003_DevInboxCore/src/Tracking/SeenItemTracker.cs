@@ -26,6 +26,7 @@ public sealed class SeenItemTracker : ISeenItemTracker
     private readonly int _capPerPanel;
     private readonly Dictionary<string, Dictionary<string, Entry>> _panels;
     private readonly Lock _lock = new();
+    private readonly Lock _saveLock = new();
     private long _sequence;
     private bool _dirty;
 
@@ -128,6 +129,8 @@ public sealed class SeenItemTracker : ISeenItemTracker
     /// <summary>Persists the baselines if they changed since the last save.</summary>
     public void Save()
     {
+        // Saves run one at a time, so an older snapshot never overwrites a newer one.
+        using var saving = _saveLock.EnterScope();
         Dictionary<string, List<SeenEntryDto>> snapshot;
         using (_lock.EnterScope())
         {
@@ -142,7 +145,17 @@ public sealed class SeenItemTracker : ISeenItemTracker
             _dirty = false;
         }
 
-        _store.Save(StateName, snapshot);
+        try
+        {
+            _store.Save(StateName, snapshot);
+        }
+        catch
+        {
+            // The changes stay unsaved, so the next Save writes them again.
+            using (_lock.EnterScope())
+                _dirty = true;
+            throw;
+        }
     }
 
     /// <summary>

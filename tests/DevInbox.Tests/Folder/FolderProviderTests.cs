@@ -120,4 +120,31 @@ public sealed class FolderProviderTests : IDisposable
         _time.Advance(TimeSpan.FromSeconds(2));
         Assert.Single(raised);
     }
+
+    [Theory]
+    [InlineData("in/listed.txt", "in/listed.bak")]   // a listed file renamed away from the patterns
+    [InlineData("in/sub", "in/moved")]               // a subfolder of listed files renamed
+    [InlineData("in/sub", "out/sub")]                // ... moved out
+    [InlineData("out/more", "in/more")]              // ... moved in
+    public async Task Renames_and_subfolder_moves_raise_SourcesChanged(string from, string to)
+    {
+        foreach (var name in (string[])["in/listed.txt", "in/sub/c.txt", "out/more/d.txt"])
+        {
+            Write(name, name);
+        }
+        var provider = NewProvider();
+        var raised = new List<string?>();
+        provider.SourcesChanged += (_, e) => { lock (raised) raised.Add(e.PanelId); };
+        await provider.QueryAsync(Panel(Root with { Address = Path.Combine(_root, "in") }), new FilterDefinition(), CancellationToken.None);
+
+        (from, to) = (Path.Combine(_root, from), Path.Combine(_root, to));
+        if (Directory.Exists(from)) Directory.Move(from, to); else File.Move(from, to);
+        for (var i = 0; i < 100 && raised.Count == 0; i++)
+        {
+            await Task.Delay(20);
+            _time.Advance(TimeSpan.FromSeconds(2));
+        }
+
+        Assert.Equal(["files"], raised);
+    }
 }
