@@ -129,14 +129,15 @@ public sealed partial class TodoistPanelDialogViewModel : ObservableObject
             }
 
             // GetProjectsAsync gives an empty list on any failure, so the token is checked first.
-            if (await _apiClientFactory(token).TestConnectionAsync(CancellationToken.None) is { } error)
+            var client = _apiClientFactory(token);
+            if (await client.TestConnectionAsync(CancellationToken.None) is { } error)
             {
                 Message = "❌ " + error;
                 return;
             }
 
             IReadOnlyList<TodoistProject> allProjects =
-                await _apiClientFactory(token).GetProjectsAsync(CancellationToken.None);
+                await client.GetProjectsAsync(CancellationToken.None);
 
             // Saved ids that the API no longer returns get no row. Because Apply rebuilds
             // ProjectIds from these rows, saving drops those ids.

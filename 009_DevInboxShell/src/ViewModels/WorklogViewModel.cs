@@ -106,8 +106,8 @@ public sealed partial class WorklogRowViewModel : ObservableObject
     internal static bool TryParseStart(string? text, out TimeOnly time)
     {
         string clean = (text ?? string.Empty).Trim();
-        // A single H would take two of three bare digits ("93" of "930"), so they get the
-        // leading zero of "HHmm" instead.
+        // No format reads three bare digits ("Hmm" would give H the "93" of "930"), so they get
+        // the leading zero of "HHmm".
         if (clean.Length == 3 && clean.All(char.IsAsciiDigit))
         {
             clean = "0" + clean;
@@ -120,7 +120,7 @@ public sealed partial class WorklogRowViewModel : ObservableObject
     /// "%H" takes a bare hour ("9" is 09:00); a lone "H" would be read as a standard format and
     /// throw. Three digits are read as "HHmm" ("930" is 09:30).
     /// </summary>
-    private static readonly string[] StartFormats = ["H:mm", "HH:mm", "H.mm", "HH.mm", "HHmm", "Hmm", "%H"];
+    private static readonly string[] StartFormats = ["H:mm", "HH:mm", "H.mm", "HH.mm", "HHmm", "%H"];
 
     internal static bool TryParseDuration(string? text, out TimeSpan duration)
     {
