@@ -1,4 +1,4 @@
-// Compile-only stand-ins for the shell's *Dialogs classes (009_DevInboxShell/src/Modules/<Name>Dialogs.cs), which open
+// Compile-only stand-ins for the shell's *Dialogs classes (DevInbox.Shell/src/Modules/<Name>Dialogs.cs), which open
 // WPF windows and are not compiled here: the modules' Register methods name them. Tests hand the modules fakes instead;
 // these are never called.
 using DevInbox.Shell.Settings;

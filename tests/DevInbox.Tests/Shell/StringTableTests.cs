@@ -53,7 +53,7 @@ public class StringTableTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "DevInbox.sln"))) root = Path.GetDirectoryName(root)!;
         var keys = new Dictionary<string, int>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "009_DevInboxShell", "src"), "*.cs", SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "DevInbox.Shell", "src"), "*.cs", SearchOption.AllDirectories))
         {
             var code = File.ReadAllText(file);
             foreach (Match call in Regex.Matches(code, @"\bL\.(T|F)\("))
