@@ -12,7 +12,7 @@ public sealed class TodoistReadStore
     private readonly IStateStore _stateStore;
     private readonly ILogger<TodoistReadStore> _logger;
     private const string StorageName = "todoist-read";
-    private const int MaxEntriesPerTask = 5000; // Maximum read state entries
+    private const int MaxEntries = 5000; // Maximum read state entries
 
     private Dictionary<string, HashSet<string>>? _readTasks;
 
@@ -76,11 +76,11 @@ public sealed class TodoistReadStore
         taskSet.Add(taskId);
 
         // Prevent unbounded growth
-        if (taskSet.Count > MaxEntriesPerTask)
+        if (taskSet.Count > MaxEntries)
         {
-            var excess = taskSet.Count - MaxEntriesPerTask;
+            var excess = taskSet.Count - MaxEntries;
             // ToList copies the ids first, because removing from a HashSet while enumerating it
-            // throws. The set is trimmed back to exactly MaxEntriesPerTask, e.g. 5001 entries drop
+            // throws. The set is trimmed back to exactly MaxEntries, e.g. 5001 entries drop
             // 1.
             foreach (var id in taskSet.Take(excess).ToList())
             {
