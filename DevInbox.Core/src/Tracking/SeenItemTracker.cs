@@ -44,7 +44,7 @@ public sealed class SeenItemTracker : ISeenItemTracker
         {
             var map = new Dictionary<string, Entry>(StringComparer.Ordinal);
             foreach (var e in entries)
-                map[e.Key] = new Entry(e.UpdatedTicks2, ++_sequence);
+                map[e.Key] = new Entry(e.UpdatedTicks, ++_sequence);
             _panels[panelId] = map;
         }
     }
@@ -168,5 +168,5 @@ public sealed class SeenItemTracker : ISeenItemTracker
     /// </summary>
     public sealed record SeenEntryDto(
         [property: JsonPropertyName("K")] string Key,
-        [property: JsonPropertyName("U")] long UpdatedTicks2);
+        [property: JsonPropertyName("U")] long UpdatedTicks);
 }
