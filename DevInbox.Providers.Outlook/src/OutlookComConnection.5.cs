@@ -45,7 +45,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         var format = Try(() => (int?)item.GetType().InvokeMember("BodyFormat", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []));
         // BodyFormat 1 skips reading HTMLBody, so html stays null for those items. If BodyFormat
         // can't be read, GetValueOrDefault gives 0 and HTMLBody is still tried.
-        var html = format.GetValueOrDefault() == 1 ? null : Try(() => (string)item.GetType().InvokeMember("HTMLBody", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []));
+        var html = format.GetValueOrDefault() == OlFormatPlain ? null : Try(() => (string)item.GetType().InvokeMember("HTMLBody", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []));
         var text = Try(() => (string)item.GetType().InvokeMember("Body", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []));
         var attachments = new List<OutlookAttachment>();
         // Inline images are keyed case-insensitively, so keys differing only in case share one

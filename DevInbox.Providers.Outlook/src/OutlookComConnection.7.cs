@@ -20,7 +20,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         Connect(startOutlook);
         dynamic session = Namespace;
         var box = OpenMailbox(mailbox);
-        var inbox = Try(() => box.DefaultFolder(6));
+        var inbox = Try(() => box.DefaultFolder(OlFolderInbox));
         var inboxId = inbox is not null
             ? Try(() => (string)inbox.EntryID)
             : null;
@@ -28,7 +28,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
 
         void Walk(dynamic parent, string path, string display, int depth)
         {
-            if (depth > 8 || result.Count >= MaxFolders)
+            if (depth > MaxFolderDepth || result.Count >= MaxFolders)
                 return;
             var folders = Try(() => parent.Folders);
             var count = folders is null
@@ -44,7 +44,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
                     // Mail-only: contact/calendar/note/task folders are
                     // not mailboxes.
                     var type = Try(() => (int?)childFolder.DefaultItemType);
-                    if (type != 0)
+                    if (type != OlMailItem)
                         continue;
                     name = childFolder.Name;
                     if (inboxId is not null && path.Length == 0 &&
