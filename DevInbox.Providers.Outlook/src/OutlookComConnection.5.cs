@@ -18,9 +18,8 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         try { return work(item); } finally { Release(item); }
     }
 
-    private OutlookMessage ReadMessage(object message)
+    private OutlookMessage ReadMessage(object item)
     {
-        var item = message;
         var subject = Try(() => (string)item.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []))
                       ?? string.Empty;
         var senderName = Try(() => (string)item.GetType().InvokeMember("SenderName", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, item, []));

@@ -17,8 +17,7 @@ public sealed partial class OutlookComConnection : IOutlookConnection, IDisposab
         var fileName = Try<string>(() => (string)((dynamic)attachment).FileName!)
             ?? Try<string>(() => (string)((dynamic)attachment).DisplayName!)
             ?? UiText.Pick("anhang", "attachment");
-        var sizeValue = Try<int?>(() => (int?)((dynamic)attachment).Size!);
-        var size = sizeValue is null ? (long?)null : sizeValue.Value;
+        long? size = Try<int?>(() => (int?)((dynamic)attachment).Size!);
         // The angle brackets are stripped so the id can match the "cid:" reference in the HTML.
         // For example, " <img1@x> " becomes "img1@x".
         var contentId = Try<string>(() =>
