@@ -2,7 +2,7 @@ namespace DevInbox.Providers.Imap;
 
 /// <summary>
 /// Factory: (IMAP)接続設定 → 接続済みストア。ソースの取得要求ごとに呼ばれる
-/// (worker-architecture.md 7.1.3)。呼び出し側が Dispose する。asyncio の
+/// 呼び出し側が Dispose する。asyncio の
 /// ImapConnectionFactory (connect → login → aclose) に対応。
 /// </summary>
 public interface IMailConnectionFactory

@@ -3,10 +3,9 @@ using MimeKit;
 namespace DevInbox.Providers.Imap;
 
 /// <summary>
-/// IMAP 操作面。同時に 1 コマンドのみ発行する — 同期ファサードが区間ロックで直列化する前提
-/// (worker-architecture.md 7.1.3)。直列化はファサード (DevInboxImapSource) が担い、実装は
+/// IMAP 操作面。同時に 1 コマンドのみ発行する — 同期ファサードが区間ロックで直列化する前提。
+/// 直列化はファサード (ImapProvider) が担い、実装は
 /// コマンド単位の隔離は行う。RunIdleAsync のみ別接続で実行する (ファサード側が管理)。
-/// IMAP が入ったら実装 1〜2 本を足すだけのつもりで中立インターフェースとして置く。
 /// asyncio imap.py の IMAPStore の各メソッドに対応。
 /// </summary>
 public interface IMailStore : IAsyncDisposable
