@@ -147,7 +147,7 @@ public sealed class JiraClient : IJiraClient {
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         AddAuthentication(request);
 
-        var client = _httpClientFactory.CreateClient("DevInbox.Jira");
+        var client = _httpClientFactory.CreateClient(JiraOptions.HttpClientName);
         HttpResponseMessage response;
         try {
             // ResponseHeadersRead lets the status checks below fail before any body is downloaded.
