@@ -399,8 +399,7 @@ public sealed partial class JiraProvider : ISourceProvider, IReadStateSource, IS
         if (IssueKey().IsMatch(trimmed))
         {
             var issue = await Guarded(client => client.GetIssueAsync(trimmed.ToUpperInvariant(), false, ct)).ConfigureAwait(false);
-            IReadOnlyList<WorkItem> found = issue is null ? [] : [ToWorkItem(issue, SearchSourceId)];
-            return found;
+            return issue is null ? [] : [ToWorkItem(issue, SearchSourceId)];
         }
 
         var terms = TextSearchTerms(trimmed);
