@@ -152,7 +152,7 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
     /// </summary>
     private WorkItem ToWorkItem(DemoTicket t, string sourceId)
     {
-        var item = new WorkItem(ProviderId, sourceId, t.Key, $"{t.Key} {t.Summary}", t.Updated,
+        return new WorkItem(ProviderId, sourceId, t.Key, $"{t.Key} {t.Summary}", t.Updated,
             t.Assignee ?? UiText.Pick("Nicht zugewiesen", "Unassigned"),
             $"https://jira.example.com/browse/{t.Key}",
             t.Read, [new Badge(t.Status, t.StatusKind, "Status")])
@@ -163,7 +163,6 @@ public sealed class DemoJiraProvider : ISourceProvider, IReadStateSource, IWorkl
             Due = t.DueInDays is { } d ? WorkItem.AllDayDue(_today.AddDays(d)) : null,
             IsDueAllDay = true,
         };
-        return item;
     }
 
     /// <summary>
