@@ -172,9 +172,9 @@ public sealed partial class YahooQuoteClient : IStockQuoteClient
                     : string.Create(CultureInfo.InvariantCulture, $"Yahoo Finance: HTTP {(int)response.StatusCode}."));
             }
 
-            var rejectedSize = response.Content.Headers.ContentLength;
+            var contentLength = response.Content.Headers.ContentLength;
             // Without a Content-Length header, only the streaming limit applies.
-            if (rejectedSize.GetValueOrDefault() > _options.MaxResponseBytes && rejectedSize is not null)
+            if (contentLength.GetValueOrDefault() > _options.MaxResponseBytes && contentLength is not null)
                 throw new StockQuoteException("Yahoo Finance: response too large.");
 
             return await ReadLimitedAsync(response.Content, cts.Token).ConfigureAwait(false);
