@@ -122,7 +122,7 @@ public sealed class FolderProvider : ISourceProvider, IReadStateSource, ILocalFi
             // after the next successful scan.
             _listings[folder.Id] = result.Files.ToDictionary(f => f.Id, StringComparer.Ordinal);
             var note = result.Truncated
-                ? UiText.Pick($"Mehr als {100_000:N0} Dateien: nur ein Teil wurde durchsucht.", $"More than {100_000:N0} files: only part of the folder was searched.")
+                ? UiText.Pick($"Mehr als {FolderScanner.MaxScannedFiles:N0} Dateien: nur ein Teil wurde durchsucht.", $"More than {FolderScanner.MaxScannedFiles:N0} files: only part of the folder was searched.")
                 : null;
             return (folder, result.Files, note);
         }
