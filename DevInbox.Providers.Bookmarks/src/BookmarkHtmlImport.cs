@@ -36,8 +36,8 @@ public static partial class BookmarkHtmlImport
             else if (match.Groups["a"].Success)
             {
                 var hrefMatch = Href().Match(match.Groups["attrs"].Value);
-                var document = WebUtility.HtmlDecode(hrefMatch.Success ? hrefMatch.Groups["v"].Value : string.Empty);
-                if (BookmarkProvider.TryNormalizeUrl(document, out var resolved) && document.Contains("://", StringComparison.Ordinal))
+                var href = WebUtility.HtmlDecode(hrefMatch.Success ? hrefMatch.Groups["v"].Value : string.Empty);
+                if (BookmarkProvider.TryNormalizeUrl(href, out var resolved) && href.Contains("://", StringComparison.Ordinal))
                 {
                     var name = Text(match.Groups["a"].Value);
                     stack.Peek().Children.Add(new Link(string.IsNullOrWhiteSpace(name) ? resolved!.Host : name, resolved!.AbsoluteUri));
