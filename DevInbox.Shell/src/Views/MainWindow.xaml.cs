@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 
                     // The today panel has no entry in Panels, so it is matched by its fixed
                     // content id.
-                    if (args.Model.ContentId == "devinbox-today")
+                    if (args.Model.ContentId == TodayViewModel.ContentId)
                     {
                         args.Content = _vm.Today;
                         return;
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
 
     private void OnExportSettings(object sender, RoutedEventArgs e)
     {
-        var target = _dialogs.PickSaveFile(L.T("SettingsTransfer_FileFilter"), "devinbox-settings.json");
+        var target = _dialogs.PickSaveFile(L.T("SettingsTransfer_FileFilter"), SettingsTransfer.DefaultFileName);
         if (target is null)
         {
             return;
@@ -225,8 +225,8 @@ public partial class MainWindow : Window
         try
         {
             var info = new FileInfo(source);
-            // 10L * 1024 * 1024 = 10,485,760 bytes, computed in long arithmetic.
-            if (info.Length > 10L * 1024 * 1024)
+            // MaxFileBytes = 10,485,760 bytes (10 MiB).
+            if (info.Length > SettingsTransfer.MaxFileBytes)
             {
                 // Refuse before reading: an oversized "settings file" must not be pulled into memory.
                 throw new InvalidDataException(L.T("SettingsTransfer_NotSettings"));
