@@ -22,8 +22,7 @@ public partial class AboutDialog : Window
             ?? assembly.GetName().Version?.ToString();
         // Cuts build metadata after '+', e.g. "2.3.1+abc" becomes "2.3.1"; a version without '+'
         // passes through whole.
-        string? buildInCulture = version?.Split('+')[0];
-        VersionText.Text = L.F("About_Version", buildInCulture);
+        VersionText.Text = L.F("About_Version", version?.Split('+')[0]);
 
         RuntimeText.Text = L.F("About_Runtime", RuntimeInformation.FrameworkDescription, HtmlView.IsRuntimeAvailable() ? L.T("About_WebViewYes") : L.T("About_WebViewNo"));
     }
