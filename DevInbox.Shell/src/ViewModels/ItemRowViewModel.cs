@@ -122,14 +122,14 @@ public sealed partial class ItemRowViewModel : ObservableObject
     internal static string FormatTime(DateTimeOffset timestamp, DateTimeOffset now)
     {
         var local = timestamp.ToLocalTime();
-        var ice   = now.ToLocalTime();
+        var today = now.ToLocalTime();
         var culture = CultureInfo.CurrentCulture;
 
         // In custom formats ':' becomes the culture's time separator while '.' stays literal. A
         // future day outside today is treated like a past one.
-        return local.Date == ice.Date ? local.ToString("HH:mm", culture)
-             : local.Year != ice.Year ? local.ToString("dd.MM.yy", culture)
-             :                          local.ToString("dd.MM.", culture);
+        return local.Date == today.Date ? local.ToString("HH:mm", culture)
+             : local.Year != today.Year ? local.ToString("dd.MM.yy", culture)
+             :                            local.ToString("dd.MM.", culture);
     }
 
     /// <summary>

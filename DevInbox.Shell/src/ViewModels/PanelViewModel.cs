@@ -332,7 +332,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         // and the highlight settings allow animation.
         var animateNews = _loadedOnce && IsShown && _host.Highlight.Animate;
 
-        var rowsForSorting = new List<ItemRowViewModel>();
+        var newRows = new List<ItemRowViewModel>();
         var present = new HashSet<string>(StringComparer.Ordinal);
         // Keeps only deleted ids the provider still returns. Once a fetch no longer reports an id,
         // it leaves the set, so if the id comes back later it shows as a fresh row.
@@ -355,7 +355,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
                 if (HasItemStates && !row.IsNew && _tracker.Classify(Id, item) is var state and not NewState.None)
                 {
                     row.SetNew(state, animate: animateNews);
-                    rowsForSorting.Add(row);
+                    newRows.Add(row);
                 }
             }
             else
@@ -366,7 +366,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
                 if (state != NewState.None)
                 {
                     row.SetNew(state, animate: animateNews);
-                    rowsForSorting.Add(row);
+                    newRows.Add(row);
                 }
 
                 _rows[item.Id] = row;
@@ -399,7 +399,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         var filter = SelectedTab?.Filter ?? FilterDefinition.All;
         // Only new rows matching the selected tab count toward the host notification. New rows
         // hidden by the filter still get their New state.
-        var added = rowsForSorting.Count(r => filter.Matches(r.Item, now));
+        var added = newRows.Count(r => filter.Matches(r.Item, now));
         if (added > 0)
             _host.OnNewItems(this, added);
     }

@@ -87,14 +87,14 @@ public sealed partial class TodayViewModel : ObservableObject, IDisposable
         // Reuse existing entries
         var old = _entries;
         _entries = [];
-        var corners = new HashSet<(ISourceProvider, string)>();
+        var listed = new HashSet<(ISourceProvider, string)>();
         foreach (var panel in _panels.Where(static p => p.IsVisible))
         {
             foreach (var row in panel.AllRows)
             {
                 if (Classify(row, panel.Kind, day, _opened.Contains(row)) is not { } section) continue;
                 // The same item of one source appears only once.
-                if (!corners.Add((panel.Provider, row.Id))) continue;
+                if (!listed.Add((panel.Provider, row.Id))) continue;
                 var key = (panel, row, section);
                 var entry = old.GetValueOrDefault(key) ?? new TodayEntryViewModel(panel, row, section);
                 Describe(entry, day);
