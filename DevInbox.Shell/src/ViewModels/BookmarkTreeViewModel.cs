@@ -181,9 +181,9 @@ public sealed partial class BookmarkTreeViewModel : ObservableObject
 		try
 		{
 			var terms = KeywordParser.Parse(SearchText);
-			var rows = (terms.Count is 0
+			var rows = terms.Count is 0
 				? _rows
-				: _rows.Where(r => Matches(r, terms)).ToList()) as IReadOnlyList<ItemRowViewModel>;
+				: _rows.Where(r => Matches(r, terms)).ToList();
 			MatchCount = rows.Count;
 
 			var lines = new List<BookmarkTreeNode>();
