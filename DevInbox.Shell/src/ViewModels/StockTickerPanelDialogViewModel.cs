@@ -6,6 +6,7 @@ using DevInbox.Core.Filtering;
 using DevInbox.Core.Models;
 using DevInbox.Providers.YahooStockTicker;
 using DevInbox.Shell.Infrastructure;
+using DevInbox.Shell.Modules;
 using DevInbox.Shell.Settings;
 
 namespace DevInbox.Shell.ViewModels;
@@ -102,8 +103,8 @@ public sealed partial class StockTickerPanelDialogViewModel : ObservableObject
         // Parsed with the current culture, the same one the constructor formatted with; values
         // below 15 seconds are rejected.
         if (!int.TryParse(RefreshSeconds, NumberStyles.Integer, CultureInfo.CurrentCulture, out var seconds)
-            || seconds < 15)
-            return L.F("StockTicker_RefreshInvalid", 15);
+            || seconds < StockTickerModule.MinRefreshSeconds)
+            return L.F("StockTicker_RefreshInvalid", StockTickerModule.MinRefreshSeconds);
 
         // The panel is only written once every check has passed, so a failed Apply leaves it
         // unchanged.
