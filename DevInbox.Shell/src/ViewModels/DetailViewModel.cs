@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace DevInbox.Shell.ViewModels;
 
 /// <summary>
-/// Detail panel for one item (REQ-DET-01…06): header reference,
+/// Detail panel for one item: header reference,
 /// properties, sandboxed content, attachments, close.
 /// </summary>
 public sealed partial class DetailViewModel : ObservableObject, IDisposable
@@ -54,7 +54,7 @@ public sealed partial class DetailViewModel : ObservableObject, IDisposable
     /// <summary>Identifier for layout persistence.</summary>
     public string ContentId => "detail:" + Panel.Id + ":" + Item.Id;
 
-    /// <summary>Tab title with a hard limit (REQ-DET-01) — AvalonDock would otherwise size the tab to the full string.</summary>
+    /// <summary>Tab title with a hard limit — AvalonDock would otherwise size the tab to the full string.</summary>
     public string Title => Item.Title.Length <= 32 ? Item.Title : Item.Title[..32] + "…";
 
     /// <summary>Full title for the tooltip.</summary>
@@ -75,7 +75,7 @@ public sealed partial class DetailViewModel : ObservableObject, IDisposable
 
     public bool CanOpenFile => Panel.Provider is ILocalFileSource;
 
-    /// <summary>Remote content present, but not loaded yet (REQ-MAIL-07).</summary>
+    /// <summary>Remote content present, but not loaded yet.</summary>
     public bool HasRemoteContent => (Detail?.HasRemoteContent ?? false) && !AllowRemoteImages && !ShowingWebPage;
 
     /// <summary>The provider can deliver the feed's full article text.</summary>
@@ -87,7 +87,7 @@ public sealed partial class DetailViewModel : ObservableObject, IDisposable
     /// <summary>Switching back to the normalized feed text is offered.</summary>
     public bool CanSwitchToFeedText => ShowingWebPage || ShowingArticle;
 
-    /// <summary>The panel's web page can be embedded in the detail (REQ-DET-02).</summary>
+    /// <summary>The panel's web page can be embedded in the detail.</summary>
     public bool CanShowWebPage
     {
         get

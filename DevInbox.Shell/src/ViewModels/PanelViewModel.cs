@@ -68,7 +68,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasSourceErrors), nameof(SourceErrorsText), nameof(HasPanelError))]
     private IReadOnlyList<SourceError> _sourceErrors = [];
 
-    /// <summary>Search text for the header's ticket search box (#97). Editing it searches under a
+    /// <summary>Search text for the header's ticket search box. Editing it searches under a
     /// debounce; clearing it drops the results.</summary>
     [ObservableProperty] private string _ticketSearchText = string.Empty;
     [ObservableProperty] private bool _isTicketSearchOpen;
@@ -143,7 +143,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     public bool IsBookmarkPanel => BookmarkTree != null;
     public bool IsTickerPanel => Kind == ProviderKind.Quote;
 
-    /// <summary>Flat item grid, used by every panel but the bookmark tree and ticker (#75).</summary>
+    /// <summary>Flat item grid, used by every panel but the bookmark tree and ticker.</summary>
     public bool ShowsList => !IsBookmarkPanel && !IsTickerPanel;
 
     public bool ShowsFilterTabs => ShowsList;
@@ -155,12 +155,12 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
 
     public bool HasNew => NewCount > 0;
 
-    /// <summary>Can show a running timer, estimate and booking action for every item (#75).</summary>
+    /// <summary>Can show a running timer, estimate and booking action for every item.</summary>
     public bool CanTrackTime => _provider is IWorklogSource;
 
     public bool HasRunningTimer => CanTrackTime && RunningTimerText != null;
 
-    /// <summary>Ticket-style panels (Jira, …) can search issues from the header (#113).</summary>
+    /// <summary>Ticket-style panels (Jira, …) can search issues from the header.</summary>
     public bool CanSearchTickets => CanTrackTime && _provider is ISearchableSource;
 
     public string NewBadgeText => "+" + NewCount.ToString(CultureInfo.CurrentCulture);
@@ -281,7 +281,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         try
         {
             // Always fetch the panel source unfiltered; tab filters run locally,
-            // so tab switches never hit providers (#5 option A).
+            // so tab switches never hit providers.
             var result = await _provider.QueryAsync(Definition.ToPanelSource(), FilterDefinition.All, ct);
             ApplyResult(result);
             SourceErrors = result.Errors;
@@ -328,7 +328,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         if (!_tracker.HasBaseline(Id))
             _tracker.MarkSeen(Id, result.Items);
 
-        // #45: new rows animate only after the first load, while the panel is shown
+        // New rows animate only after the first load, while the panel is shown
         // and the highlight settings allow animation.
         var animateNews = _loadedOnce && IsShown && _host.Highlight.Animate;
 
@@ -343,7 +343,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
             // wins.
             if (_deleted.Contains(item.Id) || !present.Add(item.Id))
                 // Deleted rows are gone until the provider stops returning them, even if
-                // a refresh that raced the deletion still reports them (#66). An id in the
+                // a refresh that raced the deletion still reports them. An id in the
                 // result more than once is also skipped: there is always one row per id.
                 continue;
 
@@ -379,7 +379,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
 
         // Capture source order before sorting so Bookmark/Ticker panels can
         // preserve the configured/discovery order after local filter changes
-        // (no hardcoded dates or alphabetical resorting — #35). Keyed by Id so
+        // (no hardcoded dates or alphabetical resorting). Keyed by Id so
         // it survives identity-preserving updates.
         if (Kind is ProviderKind.Bookmark or ProviderKind.Quote)
         {
@@ -404,12 +404,12 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
             _host.OnNewItems(this, added);
     }
 
-    /// <summary>Called by the host clock: ages visible-new rows toward clearing (#13).</summary>
+    /// <summary>Called by the host clock: ages visible-new rows toward clearing.</summary>
     public void Tick(TimeSpan elapsed, bool appActive)
     {
         TickTimer();
 
-        // The arrival glow lasts a single tick (#45).
+        // The arrival glow lasts a single tick.
         foreach (var row in Items)
             if (row.JustArrived)
                 row.JustArrived = false;
@@ -490,7 +490,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private Task ToggleRead(ItemRowViewModel? row) => row == null ? Task.CompletedTask : SetReadAsync(row, !row.IsRead);
 
-    /// <summary>Marks a row read or unread at the source and locally (#47 toggle + #49 context menu).</summary>
+    /// <summary>Marks a row read or unread at the source and locally.</summary>
     public async Task SetReadAsync(ItemRowViewModel row, bool read)
     {
         ArgumentNullException.ThrowIfNull(row);
@@ -526,7 +526,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Whether delete is available at all (#49). Providers without a delete API say no.</summary>
+    /// <summary>Whether delete is available at all. Providers without a delete API say no.</summary>
     public bool CanDelete => _provider is IDeletableSource;
 
     [RelayCommand]
@@ -537,7 +537,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         if (row == null || _provider is not IDeletableSource { } deletable || !_rows.ContainsKey(row.Id))
             return;
 
-        // A provider can decide a delete is permanent (#112); that is confirmed first.
+        // A provider can decide a delete is permanent; that is confirmed first.
         if (deletable.WillDeletePermanently(row.Item) && !_host.Confirm(L.F("Panel_DeleteConfirmPermanent", row.Title)))
             return;
 
@@ -556,7 +556,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Whether completing a task is available (#61).</summary>
+    /// <summary>Whether completing a task is available.</summary>
     public bool CanComplete => _provider is ICompletableSource;
 
     [RelayCommand]
@@ -564,11 +564,11 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     {
         if (row == null || _provider is not ICompletableSource { } completable || !_rows.ContainsKey(row.Id))
             return;
-        // A recurring task keeps its row (#92); the panel re-queries once it is completed
+        // A recurring task keeps its row; the panel re-queries once it is completed
         // so the next occurrence shows.
         var recurring = completable.IsRecurring(row.Item);
         if (!recurring)
-            // Leave immediately; the row comes back if completing fails (#61).
+            // Leave immediately; the row comes back if completing fails.
             RemoveRow(row);
         try
         {
@@ -640,7 +640,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Timers live on rows of any panel (#75); one per shell, so starting another moves it.</summary>
+    /// <summary>Timers live on rows of any panel; one per shell, so starting another moves it.</summary>
     [RelayCommand]
     private void ToggleTimer(ItemRowViewModel? row)
     {
@@ -777,9 +777,9 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ShowTimeStats() => _host.ShowTimeStats();
 
-    /// <summary>Mirrors the shell's current timer onto this panel's rows (#75): the running one
-    /// carries its elapsed colon format (#104); any other with recorded time shows its
-    /// accumulated time (#81).</summary>
+    /// <summary>Mirrors the shell's current timer onto this panel's rows: the running one
+    /// carries its elapsed colon format; any other with recorded time shows its
+    /// accumulated time.</summary>
     public void RefreshTimers()
     {
         if (!CanTrackTime || _host.TimeTracker is not { } tracker)
@@ -799,7 +799,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         }
 
         // Tracked-but-not-booked time, account-wide, as a hover tooltip on each panel
-        // header badge (#83).
+        // header badge.
         var unbooked = tracker.Stopped.Aggregate(TimeSpan.Zero, (sum, e) => sum + e.Duration(tracker.Now));
         UnbookedText = unbooked > TimeSpan.Zero ? TimeTracker.Format(unbooked) : null;
         TickTimer();
@@ -831,7 +831,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
             ownRow.TimerText = elapsed;
         }
 
-        // A running ticket found through the ticket search is an outside row (#113).
+        // A running ticket found through the ticket search is an outside row.
         if (running.ProviderId == Definition.ProviderId && running.AccountId == Definition.AccountId
             && _outsideRows.TryGetValue(running.ItemId, out var outside) && outside != ownRow)
         {
@@ -905,7 +905,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
             return;
         var from = Tabs.IndexOf(tab);
         var to = from + delta;
-        // Position 0 is fixed: All stays first (#40).
+        // Position 0 is fixed: All stays first.
         if (to < 1 || to >= Tabs.Count)
             return;
         Tabs.Move(from, to);
@@ -920,14 +920,14 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
 
     private List<ItemRowViewModel> Sort(IEnumerable<ItemRowViewModel> rows) => Kind switch
     {
-        // Meeting panels are chronological by event start (#35).
+        // Meeting panels are chronological by event start.
         ProviderKind.Calendar => rows.OrderBy(r => r.Timestamp).ThenBy(r => r.Id, StringComparer.Ordinal).ToList(),
-        // Bookmark/Ticker panels keep the source-provided order (#35)
+        // Bookmark/Ticker panels keep the source-provided order
         ProviderKind.Bookmark or ProviderKind.Quote => rows
             .OrderBy(r => _sourceOrder.GetValueOrDefault(r.Id, int.MaxValue))
             .ThenBy(r => r.Id, StringComparer.Ordinal)
             .ToList(),
-        // Everything else sorts recent-first (#2).
+        // Everything else sorts recent-first.
         _ => rows.OrderByDescending(r => r.Timestamp).ThenBy(r => r.Id, StringComparer.Ordinal).ToList(),
     };
 
@@ -987,7 +987,7 @@ public sealed partial class PanelViewModel : ObservableObject, IDisposable
         _loopCts?.Cancel();
         _loopCts?.Dispose();
         _loopCts = null;
-        // Whoever acquires a panel's source-owned resources gives them back (#114).
+        // Whoever acquires a panel's source-owned resources gives them back.
         (_provider as IPanelResources)?.ReleasePanel(Id);
     }
 }
