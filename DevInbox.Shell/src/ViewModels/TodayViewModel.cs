@@ -213,7 +213,7 @@ public sealed partial class TodayViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Periodic timeline refresh (driven by DashboardService's timer).</summary>
+    /// <summary>Periodic timeline refresh (driven by the main window's timer).</summary>
     public void Tick(TimeSpan elapsed, bool appActive)
     {
         // Rebuild once per clock minute so times and the day stay current.
