@@ -117,8 +117,8 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
         {
             // True only when no connection already uses the provider id. The legacy connection
             // then takes that id and goes first, so the id is never used twice.
-            bool dupWithProvider = list.TrueForAll(j => j.Id != ProviderId);
-            if (dupWithProvider)
+            bool providerIdUnused = list.TrueForAll(j => j.Id != ProviderId);
+            if (providerIdUnused)
             {
                 legacy.Id = ProviderId;
                 list.Insert(0, legacy);
