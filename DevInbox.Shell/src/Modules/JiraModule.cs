@@ -149,7 +149,7 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
     /// </summary>
     public override IEnumerable<PanelDefinition> BuildPanels(UserSettings settings, bool demo)
     {
-        var result = settings.JiraConnections()
+        return settings.JiraConnections()
             .Where(c => demo ? c.Id == "demo-jira-conn" : c.IsConfigured)
             .SelectMany(connection => connection.Panels.Where(p => p.EffectiveJql.Length > 0)
                 .Select(panel => new PanelDefinition(
@@ -168,7 +168,6 @@ public sealed class JiraModule : ConnectionModule<JiraSettings, JiraPanelSetting
                     AccountId = connection.Id,
                     CanEditConnection = !demo,
                 }));
-        return result;
     }
 
     public override void SyncAccounts(UserSettings settings, AccountProviders accounts)
